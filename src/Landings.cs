@@ -1,0 +1,2 @@
+namespace Broadside {
+}      // Broadside
