@@ -25,6 +25,14 @@ public class Broadside : BaseUnityPlugin
         KwPrefabs.Install(harmony);
         KwCannonPrefabs.Install(harmony);
         KwRepairKit.Install(harmony);
+        KwPierPrefabs.Install(harmony);
+        KwPiles.Install(harmony);
+        KwCargoPrefabs.Install(harmony);
+        KwCrates.Install(harmony);
+        KwDecorTool.Install(harmony);
+        KwDockside.Install(harmony);
+        KwHammocks.Install(harmony);
+        KwTrawl.Install(harmony);
         KwBpCamera.Install();
         KwHelmKeys.Install();
         KwReadyShips.Install();

@@ -210,7 +210,7 @@ namespace Broadside
 
         private static (float, float) Heights(KwOpening o, float sill)
         {
-            float wide = KwOpeningFrames.Width(o.Frame).Wide;
+            float wide = KwOpeningFrames.Width(o.Frame).Width;
             // The frame's width is added above and below, except under a doorway, whose frame
             // stops at its sill.
             return (o.IsDoorway ? sill : sill - wide, sill + o.Height + wide);
@@ -218,7 +218,7 @@ namespace Broadside
 
         private static KwFreeSpan Round(KwLineOpening c)
         {
-            float half = c.Opening.Width / 2f + KwOpeningFrames.Width(c.Opening.Frame).Wide;
+            float half = c.Opening.Width / 2f + KwOpeningFrames.Width(c.Opening.Frame).Width;
             return new KwFreeSpan(c.U - half, c.U + half, "", "", null);
         }
 
@@ -371,7 +371,7 @@ namespace Broadside
         // the ribs where the planking ends on a hull.
         private static string Ends(KwOpeningSite site, KwOpening o)
         {
-            float wide = KwOpeningFrames.Width(o.Frame).Wide;
+            float wide = KwOpeningFrames.Width(o.Frame).Width;
             float ground = o.IsDoorway ? o.Sill : o.Sill - wide;
             float sky = o.Top + wide;
             (float lo, float hi) = site.Allowed(o.Width / 2f, wide, ground, sky);
@@ -399,7 +399,7 @@ namespace Broadside
         // sheer), then whether the surface itself takes the opening there.
         private static string Heights(KwOpeningSite site, KwOpening o)
         {
-            float wide = KwOpeningFrames.Width(o.Frame).Wide;
+            float wide = KwOpeningFrames.Width(o.Frame).Width;
             string height = site.Planking ? PlankHeights(site, o, wide) : CabinHeights(site, o, wide);
             return height ?? (KwOpeningSurfaces.Fits(site.Surface, o) ? null : "It does not fit on this wall there");
         }
@@ -469,13 +469,13 @@ namespace Broadside
         {
             // Each outline grows by its frame plus half Gap, so two frames always keep at least
             // Gap between them.
-            List<Vector2> a = o.Outline(KwOpeningFrames.Width(o.Frame).Wide + Gap / 2f);
+            List<Vector2> a = o.Outline(KwOpeningFrames.Width(o.Frame).Width + Gap / 2f);
             foreach (KwOpening other in others)
             {
                 // Only openings on the same wall are compared, and the opening itself, found by
                 // Id, is skipped when it is being moved.
                 if (other.Wall != o.Wall || other.Id == o.Id ||
-                    !Overlap(a, other.Outline(KwOpeningFrames.Width(other.Frame).Wide + Gap / 2f)))
+                    !Overlap(a, other.Outline(KwOpeningFrames.Width(other.Frame).Width + Gap / 2f)))
                 {
                     continue;
                 }

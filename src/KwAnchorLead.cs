@@ -15,6 +15,8 @@ public sealed class KwAnchorLead
     const int Sags = 8;
 
     public bool Found => Spot != null;
+    /// <summary>Found with no reason: the lead is clear, not forced.</summary>
+    public bool Clear => Found && Why.Length == 0;
     public string Why { get; }
     public KwAnchorSpot Spot { get; }
 
@@ -41,7 +43,7 @@ public sealed class KwAnchorLead
 
     /// <summary>A found lead; the hawse is set out from the spot by the reach.</summary>
     public KwAnchorLead(KwAnchorSpot spot, List<Vector3> deck,
-        float reach, Vector3 ring, Vector3 stock, Vector3 up)
+        float reach, Vector3 ring, Vector3 stock, Vector3 up, string why)
     {
         Spot = spot;
         Deck = deck;
@@ -49,8 +51,8 @@ public sealed class KwAnchorLead
         Ring = ring;
         Stock = stock;
         Up = up;
-        // An empty reason marks a found lead; only stowed leads carry a reason.
-        Why = "";
+        // An empty reason marks a clear lead; a forced one carries why it is forced.
+        Why = why;
         Hawse = spot.Outer + spot.Outward * reach;
     }
 

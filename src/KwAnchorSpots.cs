@@ -96,19 +96,31 @@ namespace Broadside
 			var spots = new List<KwAnchorSpot>();
 			foreach (var hull in ship.Hulls)
 			{
-				var high = hull.Pose.Local(new Vector3(0f, 0f,
-					PipeHigh)).z;
 				// Pipe positions are tried every 0.2 along the hull, twice the chock step.
 				foreach (var side in new[] { 1f, -1f })
 					for (var x = hull.From + Step;
 						x <= hull.To - Step; x += 0.2f)
 					{
-						var s = Free(ship, hull, side, x, high) ?
-							Pipe(ship, hull, side, x, high) : null;
+						var s = PipeAt(ship, hull, side, x);
 						if (s != null) spots.Add(s);
 					}
 			}
 			return Nearest(spots);
+		}
+
+		// A hawse pipe at x on this side, where the wall there is free.
+		public static KwAnchorSpot PipeAt(KwAnchorShip ship, KwAnchorHull hull, float side, float x)
+		{
+			var high = hull.Pose.Local(new Vector3(0f, 0f, PipeHigh)).z;
+			return Free(ship, hull, side, x, high) ? Pipe(ship, hull, side, x, high) : null;
+		}
+
+		// A chock at x on this side's sheer, wherever it falls.
+		public static KwAnchorSpot Abeam(KwAnchorShip ship, KwAnchorHull hull, float side, float x)
+		{
+			var sheer = hull.Sheer(x);
+			var stand = hull.Pose.Out(new Vector3(x, side * sheer.x, sheer.y));
+			return Chock(hull, side, x, Railing(ship, stand, out _, out _) != null);
 		}
 
 		static List<KwAnchorSpot> Nearest(List<KwAnchorSpot> spots)
@@ -152,7 +164,7 @@ namespace Broadside
 			return Apart(places);
 		}
 
-		static List<float> Apart(List<float> places)
+		public static List<float> Apart(List<float> places)
 		{
 			places.Sort();
 			var apart = new List<float>(places.Count);
@@ -280,10 +292,12 @@ namespace Broadside
 				if (Mathf.Abs(hull.Pose.Local(rib).x - x) < RibGap)
 					return false;
 			// A positive side is matched to the "p" wall and a negative side to the "s" wall.
-			var wall = side > 0f ? "p" : "s";
-			return !hull.Openings.Exists(o => o.Wall == wall &&
-				Meets(o, x, top));
+			return !Opened(hull.Openings, side > 0f ? "p" : "s", x, top);
 		}
+
+		// Whether an opening in this wall meets a place at x and height top.
+		public static bool Opened(List<KwOpening> openings, string wall, float x, float top) =>
+			openings.Exists(o => o.Wall == wall && Meets(o, x, top));
 
 		// Whether this opening lies where a place at x and height top
 		// would be, including its frame, a lid hanging and a shutter's

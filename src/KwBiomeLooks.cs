@@ -99,7 +99,7 @@ public static class KwBiomeLooks
     private static void Dress(Material look, (TextureWrapMode u, TextureWrapMode v) wrap)
     {
         string label = look.name;
-        Texture2D? shown = KwTextures.Load(label + ".png", srgb: false, wrap.u, wrap.v);
+        Texture2D? shown = KwTextures.Load(label + ".png", linear: false, wrap.u, wrap.v);
         // Without the main picture nothing else is set, so the look keeps the plank wood copied
         // into it.
         if (shown == null) { Log.Warn("Broadside: " + label + ".png is not embedded; that look wears the plank wood."); return; }
@@ -108,9 +108,9 @@ public static class KwBiomeLooks
             ? tuned : (smoothness: 0.18f, metal: 0.63f, edge: 1f);
         look.mainTexture = shown;
         // A ready normal map is preferred; otherwise normals are built from the height picture.
-        Set(look, "_BumpMap", KwTextures.Load(label + "_n.png", srgb: true, wrap.u, wrap.v) ?? KwRelief.Normals(label + "_h.png", wrap.u, wrap.v));
-        Metal(look, KwTextures.Load(label + "_m.png", srgb: true, wrap.u, wrap.v), finish.metal);
-        Glow(look, KwTextures.Load(label + "_e.png", srgb: false, wrap.u, wrap.v), finish.edge);
+        Set(look, "_BumpMap", KwTextures.Load(label + "_n.png", linear: true, wrap.u, wrap.v) ?? KwRelief.Normals(label + "_h.png", wrap.u, wrap.v));
+        Metal(look, KwTextures.Load(label + "_m.png", linear: true, wrap.u, wrap.v), finish.metal);
+        Glow(look, KwTextures.Load(label + "_e.png", linear: false, wrap.u, wrap.v), finish.edge);
         Number(look, "_Glossiness", finish.smoothness);
     }
 

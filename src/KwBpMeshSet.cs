@@ -23,7 +23,7 @@ public sealed class KwBpMeshSet
 
     public List<(Vector3 At, Vector3 Out, KwDef Def)> Decks { get; set; } = new List<(Vector3 At, Vector3 Out, KwDef Def)>();
 
-    public void Add(KwBpPiece piece, Vector3 anchor)
+    public void Add(KwBpPiece piece, Vector3 anchor = default)
     {
         // The piece is taken as built before anything is read from it, so the matrix, the tool and
         // the cap look all come from the built piece.

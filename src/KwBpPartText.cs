@@ -26,7 +26,7 @@ internal static class KwBpPartText
 
     /// <summary>The piece moved, with its span text replaced when given one and its rudder lay
     /// dropped when asked.</summary>
-    public static KwBpPiece Moved(KwBpPiece piece, Vector3 at, string text, bool dropLay = false)
+    public static KwBpPiece Moved(KwBpPiece piece, Vector3 at, string text = null, bool dropLay = false)
     {
         List<KwBpValue> data = new List<KwBpValue>(piece.Data.Count);
         foreach (KwBpValue value in piece.Data)

@@ -88,7 +88,7 @@ public static class KwCannonFiring
         gun.Fire
             .Key(0, Vector3.zero)
             .Key(Shot, Vector3.zero)
-            .Key(Kicked, away * 1.08f, binding: false)
+            .Key(Kicked, away * 1.08f, eased: false)
             .Key(Bounced, away * 0.96f)
             .Key(Settled, away);
     }
@@ -109,8 +109,8 @@ public static class KwCannonFiring
 
             // The pull is bound to the block, which rides the gun, so subtracting the kick keeps
             // it where the fist is.
-            sling.Fire.Key(at, drawn - kick, Along(breech, drawn, kick), binding: false);
-            fist.Fire.Key(at, drawn, binding: false);
+            sling.Fire.Key(at, drawn - kick, Along(breech, drawn, kick), eased: false);
+            fist.Fire.Key(at, drawn, eased: false);
         }
     }
 
@@ -177,9 +177,9 @@ public static class KwCannonFiring
         var hangs = Vector3.zero;
 
         sling.Fire
-            .Key(Release, amount, Along(breech, breech.Pull, drawn), binding: false)
-            .Key(Reeling, off, Along(breech, off + drawn, drawn), binding: false)
-            .Key(0.715f, top, Along(breech, top + drawn, drawn), binding: false)
-            .Key(Home, hangs, binding: false);
+            .Key(Release, amount, Along(breech, breech.Pull, drawn), eased: false)
+            .Key(Reeling, off, Along(breech, off + drawn, drawn), eased: false)
+            .Key(0.715f, top, Along(breech, top + drawn, drawn), eased: false)
+            .Key(Home, hangs, eased: false);
     }
 }

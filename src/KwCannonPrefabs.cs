@@ -28,6 +28,7 @@ namespace Broadside
                 Log.Warn("Broadside cannons: the game has no "
                          + string.Join(", ", missing) + "; cannons cannot be manned.");
             }
+            MannedWeapons.MannedWeapon.InstallEscape(harmony);
             MannedWeapons.WeaponShot.InstallPassThrough(harmony);
             KwBroadside.Install();
 

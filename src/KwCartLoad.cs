@@ -125,7 +125,7 @@ public static class KwCartLoad
     /// </summary>
     public static string Refusal(KwCrate crate)
     {
-        var bed = crate != null ? KwCrateRest.Below(crate).Cart : null;
+        var bed = crate != null ? KwCrateRest.Below(crate).cart : null;
 
         if (bed == null) return null;
 

@@ -94,6 +94,23 @@ public static class KwCartScene
         }
     }
 
+    /// <summary>A crate riding a cart can be aimed at, rather than the cart or its store.</summary>
+    [HarmonyPatch(typeof(Player), "FindHoverObject")]
+    [HarmonyPostfix]
+    private static void Hover(Player __instance, ref GameObject hover)
+    {
+        if (hover == null || KwCartBed.Carried == 0) return;
+
+        try
+        {
+            KwCartHover.Pick(__instance, ref hover);
+        }
+        catch (System.Exception e)
+        {
+            PatchGuard.Guard.Report(e, "Broadside cart hover");
+        }
+    }
+
     private static void Run(KwCartBed bed, bool destroyed)
     {
         try

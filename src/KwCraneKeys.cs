@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Splatform;
 using TMPro;
-using Localization = global::Localization;
 
 namespace Broadside
 {

@@ -66,7 +66,7 @@ namespace Broadside
                 && Mathf.Abs(d.x * Forward.x + d.z * Forward.z) <= HalfZ;
         }
 
-        public bool Overlaps(KwDecorBox other, float margin)
+        public bool Overlaps(KwDecorBox other, float margin = 0f)
         {
             // Only this box grows, so the boxes must be at least `margin` apart. Testing two axes
             // per box separates two rectangles in the plane.

@@ -5,7 +5,7 @@ namespace Broadside
     /// <summary>One decoration and where it goes.</summary>
     public sealed class KwDecorPlan
     {
-        public KwDecorPlan(KwDecorKind kind, Vector3 position, Quaternion rotation, KwSlot slot, int level, int group)
+        public KwDecorPlan(KwDecorKind kind, Vector3 position, Quaternion rotation, KwSlot slot, int level, int group = -1)
         {
             this.Kind = kind;
             this.Position = position;

@@ -102,7 +102,7 @@ namespace Broadside
         }
 
         /// <summary>One piece against the run's ledge edge.</summary>
-        public static bool Against(KwDecorLayout layout, KwEdgeRun run, float t, string piece, KwDecorPlace place, int level, int group)
+        public static bool Against(KwDecorLayout layout, KwEdgeRun run, float t, string piece, KwDecorPlace place, int level, int group = -1)
         {
             KwDecorPlan plan = Plan(layout, run, t, piece, place, level, group);
             if (plan == null)

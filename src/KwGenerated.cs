@@ -98,7 +98,7 @@ public sealed class KwGenerated : MonoBehaviour
         else KwSailRig.Rerig(transform.position, 30f);
         // The collider gets its own mesh only where the def has boards; otherwise the look mesh
         // serves as collider too.
-        Wear(built, read?.Boards != null ? KwMesh.Build(read, collider: true) : null);
+        Wear(built, read?.Boards != null ? KwMesh.Build(read, solid: true) : null);
         // The planks are seated against the world's keel lines from this transform, then the sole
         // deck is laid on those seats.
         if (Tool == "planking" && read != null && KwSpan.TryParse(zdo.GetString(Key, ""), out var planks))
@@ -135,7 +135,7 @@ public sealed class KwGenerated : MonoBehaviour
         else def = SpanDef(tool, saved, at, seat);
         // Holes and boards must go into the def before KwMesh.Build reads it.
         if (def != null && tool == "deck") Deck(def, at, holes, tier);
-        var made = def != null ? KwMesh.Build(def, collider: false) : null;
+        var made = def != null ? KwMesh.Build(def, solid: false) : null;
         // Shifted only for a live plank; a preview or seat-built plank keeps the mesh as made.
         if (made != null && at != null && tool == "planking") KwPlankShift.Apply(made, at);
         return made;

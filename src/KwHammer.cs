@@ -39,6 +39,13 @@ namespace Broadside {
             foreach (GameObject piece in KwPrefabs.All.Where(p => !p.name.StartsWith("KW_gen_") && !p.name.StartsWith("KW_cap_") && !KwRudderTiers.Held(p.name)).OrderBy(p => Order(p.name)).ThenBy(p => p.name))
                 if (!pieces.Contains(piece)) pieces.Add(piece);
             KwCannonHammer.Add(db, pieces);
+            KwPierHammer.Add(pieces);
+            KwPileHammer.Add(db, pieces);
+            KwCrateHammer.Add(db, pieces);
+            KwDockHammer.Add(db, pieces);
+            KwHammockHammer.Add(db, pieces);
+            KwTrawlHammer.Add(db, pieces);
+            KwDecorTool.AddTo(pieces);
             Log.Info($"Broadside: {KwPrefabs.All.Count} pieces and {KwCannonHammer.Offered} of {KwCannonPrefabs.All.Count} cannons in the hammer's Misc tab.");
         }
     }

@@ -79,7 +79,7 @@ public static class KwIcons
     /// from the cache when there, otherwise drawn and kept in it.  It is <c>null</c> when
     /// nothing could be drawn.
     /// </summary>
-    public static Sprite? Icon(ref KwIconRig? rig, Transform prefab, string name, string? source)
+    public static Sprite? Icon(ref KwIconRig? rig, Transform prefab, string name, string? source = null)
     {
         Sprite? cached = KwIconCache.Find(name, source);
         if (cached != null)

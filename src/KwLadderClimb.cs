@@ -27,6 +27,8 @@ namespace Broadside {
     // A fixed span, used instead of the saved one when set.
     public float FixedLength;
     public KwBpPiece Piece;
+    // Hung down into the water: going down lets you off at the surface, not at the sunk foot.
+    public bool IntoWater;
 
     private float Length {
       get {
@@ -67,6 +69,7 @@ namespace Broadside {
       // floor.
       var from = Point(Out, -0.3f);
       var target = Point(Out, -length + 0.02f);
+      if (IntoWater) target.y = Mathf.Max(target.y, Floating.GetLiquidLevel(target, 0f, LiquidType.Water));
       var floor = float.MaxValue;
       foreach (var hit in Physics.RaycastAll(from, Vector3.down, length, player.m_placeRayMask, QueryTriggerInteraction.Ignore)) {
         // The ladder's own colliders are skipped, or the ray would stop on its rungs.

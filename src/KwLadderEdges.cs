@@ -69,7 +69,7 @@ namespace Broadside {
 
     // The two ends of the deck, from one hull side to the other, in the deck piece's own kit frame, with
     // the way out of each end.
-    public static List<(Vector3, Vector3, Vector3)> Ends(KwDef deck) {
+    public static List<(Vector3 From, Vector3 To, Vector3 Normal)> Ends(KwDef deck) {
       var height = KwMesh.DeckHeight(deck);
       var stations = KwShapes.DeckEdge(deck.Stations, height, KwShapes.InsideWidth);
       var ends = new List<(Vector3, Vector3, Vector3)>();

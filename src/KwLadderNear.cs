@@ -102,7 +102,7 @@ namespace Broadside
         {
             // A view that is missing or invalid gives null, which Add treats as nothing saved.
             ZDO zdo = piece.m_nview != null && piece.m_nview.IsValid() ? piece.m_nview.GetZDO() : null;
-            return zdo?.GetString(KwDecks.Span, "");
+            return zdo?.GetString(KwGenerated.Key, "");
         }
     }
 }

@@ -44,6 +44,8 @@ namespace Broadside
 
         public static void Click(Player player)
         {
+            // A dock's or a loose floor's edge takes the dock ladder.
+            if (KwPierLadderTool.Click(player)) return;
             KwLadderPlan plan = Plan(KwLadderAim.Of(player), out string why, out string tell);
             if (plan == null)
             {

@@ -6,7 +6,7 @@ namespace Broadside {
   public static class KwMesh {
     // Kit space is X along the keel, Y across the beam and Z up; Unity's X is
     // the beam mirrored, its Y is up and its Z runs along the keel.
-    public static Vector3 ToUnity(Vector3 kit) => new(-kit.y, kit.z, kit.x);
+    public static Vector3 ToUnity(this Vector3 kit) => new(-kit.y, kit.z, kit.x);
     public static Vector3 ToKit(Vector3 unity) => new(unity.z, -unity.x, unity.y);
 
     public static Mesh Build(KwDef def, bool solid = false) {

@@ -162,7 +162,7 @@ namespace Broadside {
 
         public static KwOpening At(IEnumerable<KwOpening> openings, string wall, float u, float z) {
             foreach (KwOpening opening in openings) {
-                if (opening.Wall == wall && Inside(opening.Outline(KwOpeningFrames.Width(opening.Frame).bezel), new Vector2(u, z))) {
+                if (opening.Wall == wall && Inside(opening.Outline(KwOpeningFrames.Width(opening.Frame).Width), new Vector2(u, z))) {
                     return opening;
                 }
             }
@@ -206,7 +206,7 @@ namespace Broadside {
             Vector3 hit = from + way * travel - center;
             Vector2 outline = new(o.U + Vector3.Dot(hit, s.Along(o.U, z)),
                                   z + Vector3.Dot(hit, s.Up(o.U, z)));
-            return travel >= 0f && Inside(o.Outline(KwOpeningFrames.Width(o.Frame).bezel), outline) ? travel : -1f;
+            return travel >= 0f && Inside(o.Outline(KwOpeningFrames.Width(o.Frame).Width), outline) ? travel : -1f;
         }
 
         /// Every edge's own left test, so a convex ring comes out as one and anything else as neither.

@@ -43,7 +43,7 @@ namespace Broadside {
         /// The default sill on a cabin's wall: 1 m up.
         public const float CabinSill = 1.00f;
 
-        public static KwOpeningAsk Of(KwOpening o, float? floor) => new() {
+        public static KwOpeningAsk Of(KwOpening o, float? floor = null) => new() {
             Kind = o.Shape,
             Wide = o.Width,
             Tall = o.Height,

@@ -50,7 +50,7 @@ namespace Broadside {
 
         public static (float low, float high) Heights(KwOpeningPlacing placing) {
             KwOpeningAsk ask = placing.Ask;
-            float frame = KwOpeningFrames.Width(ask.Framed).bezel;
+            float frame = KwOpeningFrames.Width(ask.Framed).Width;
             // A doorway's frame adds only above; a window's adds both below the sill and above its
             // top.
             return placing.Type.Doorway
@@ -63,7 +63,7 @@ namespace Broadside {
             KwOpeningAsk ask = placing.Ask;
             (float low, float high) = Heights(placing);
             KwPartMap map = placing.Line.Holding(u, ask.Wide / 2f,
-                KwOpeningFrames.Width(ask.Framed).bezel, low, high);
+                KwOpeningFrames.Width(ask.Framed).Width, low, high);
             if (map == null) {
                 plan.Skip("a rib, an end or a corner post there");
                 return null;

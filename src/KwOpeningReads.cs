@@ -61,6 +61,14 @@ namespace Broadside
 
         static readonly KwOpeningContext[] contexts = { Made("window"), Made("doorway") };
 
+        // The tool's context; the water test is added the first time one is asked for after a reset.
+        public static KwOpeningContext Context(string tool)
+        {
+            KwOpeningContext context = Array.Find(contexts, c => c.Tool == tool) ?? contexts[0];
+            if (!watered) Water(context);
+            return context;
+        }
+
         public static List<Piece> Ship(Piece part, Vector3 at)
         {
             bool known = docked && members.Contains(part.GetInstanceID());
@@ -87,6 +95,7 @@ namespace Broadside
             next = retry = 0f;
             key = 0;
             Clear();
+            KwOpeningRowShown.Forget();
         }
 
         static void Refresh(Vector3 at)

@@ -173,7 +173,7 @@ namespace Broadside
         /// The openings as they stand right now, drawn the same way as
         /// the preview.
         public static KwOpeningPlan Still (
-            IEnumerable<(KwOpeningSite, KwOpening)> openings)
+            params IEnumerable<(KwOpeningSite, KwOpening)> openings)
         {
             var plan = new KwOpeningPlan ();
             foreach (var pair in openings) {

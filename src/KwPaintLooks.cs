@@ -40,7 +40,7 @@ public static class KwPaintLooks
     {
         if (shown == null || shown.isReadable) return shown;
         // The copy is loaded readable under the shown texture's name, with its wrapping.
-        return KwTextures.Load(shown.name + ".png", srgb: false, shown.wrapModeU, shown.wrapModeV, true);
+        return KwTextures.Load(shown.name + ".png", linear: false, shown.wrapModeU, shown.wrapModeV, true);
     }
 
     /// <summary>The paint's colour washed down the wood's own grain.</summary>

@@ -32,6 +32,7 @@ namespace Broadside
             // Hover text is handled before the own-preview tools run, so it can clear when the
             // opening tool is not held.
             KwOpeningHover.Unless(tool);
+            KwCapTool.Frame(player, tool == KwCapTool.Tool);
             if (tool != null && KwForm.IsOpen && player.m_placementGhost != null)
             {
                 // The game's own ghost is put away while a form is open.
@@ -139,6 +140,10 @@ namespace Broadside
         /// </summary>
         private static void Ladder(Player player)
         {
+            if (KwPierLadderTool.Preview(player))
+            {
+                return;
+            }
             var plan = KwLadderTool.Hover(player);
             if (plan == null)
             {

@@ -67,7 +67,7 @@ namespace Broadside
             joined = true;
             // Update only runs while an action is pending.
             enabled = false;
-            View.Register<long>(AskOwner, (long sender) => PatchGuard.Guard.Run(
+            View.Register(AskOwner, (long sender) => PatchGuard.Guard.Run(
                 "Broadside shield hook owner", () => HandOver(sender)));
             // Hung shields drop when the rail is destroyed.
             WearNTear wear = GetComponent<WearNTear>();

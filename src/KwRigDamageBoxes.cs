@@ -218,7 +218,7 @@ public static class KwRigDamageBoxes
     }
 
     /// <summary>A capsule hit box along one spar.</summary>
-    public static CapsuleCollider Spar(Transform frame, KwRigSpar spar, string kind, int piece, int part)
+    public static CapsuleCollider Spar(Transform frame, KwRigSpar spar, string kind, int piece, int part = -1)
     {
         Transform holder = Holder(frame, "hit_" + kind + part, Vector3.zero, Quaternion.identity);
         CapsuleCollider capsule = holder.gameObject.AddComponent<CapsuleCollider>();
@@ -257,7 +257,7 @@ public static class KwRigDamageBoxes
     /// signed, and only its extent goes onto the collider.
     /// </summary>
     public static BoxCollider Box(Transform frame, Vector3 middle, Vector3 size,
-        string kind, int piece, int part)
+        string kind, int piece, int part = -1)
     {
         Transform holder = Holder(frame, "hit_" + kind + part, Vector3.zero, Quaternion.identity);
         BoxCollider box = holder.gameObject.AddComponent<BoxCollider>();
@@ -282,7 +282,7 @@ public static class KwRigDamageBoxes
     }
 
     /// <summary>A square sail's hit box at one set share, in rigging space: its drop and belly.</summary>
-    public static (Vector3 middle, Vector3 size) Square(KwSailLayout s, float f)
+    public static (Vector3 middle, Vector3 size) Square(KwSailLayout s, float f = 1f)
     {
         // Height is never below 0.35 and the drop is measured at no less than 0.1 of height, so a
         // furled sail still has a box.
@@ -293,7 +293,7 @@ public static class KwRigDamageBoxes
     }
 
     /// <summary>A fore-and-aft sail's hit box at one set share, in rigging space: its length and belly.</summary>
-    public static (Vector3 middle, Vector3 size) Along(KwSailLayout s, float f)
+    public static (Vector3 middle, Vector3 size) Along(KwSailLayout s, float f = 1f)
     {
         // Length is kept at 0.3 or more so a furled sail still takes shots.
         float length = Mathf.Max(s.Bundle(f) + f * s.Height, 0.3f);

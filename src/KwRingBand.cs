@@ -48,7 +48,7 @@ namespace Broadside
             var bands = new List<KwRingBand>();
             var tunnel = Ringed(o);
             if (tunnel == null) return bands;
-            float frame = KwOpeningFrames.Width(o.Frame).frame;
+            float frame = KwOpeningFrames.Width(o.Frame).Width;
             // The first band is at most half the ring width; e.g. frame 0.05 with ring 0.2 gives
             // depth 0.05 and share 0.75.
             float depth = Mathf.Min(frame, tunnel.Ring / 2f);

@@ -145,7 +145,7 @@ namespace Broadside
     /// <summary>
     /// The average of the edge midpoints, or the origin with no edges.
     /// </summary>
-    private static Vector2 Middle(List<KwRoofSegment> edges)
+    public static Vector2 Middle(List<KwRoofSegment> edges)
     {
       Vector2 sum = Vector2.zero;
       foreach (KwRoofSegment e in edges) sum += (e.A + e.B) / 2f;

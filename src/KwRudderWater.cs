@@ -33,7 +33,7 @@ namespace Broadside
         {
             KwBpDockInfo dock = KwBpDock.Find(point);
             if (dock == null) return float.NaN;
-            KwBlueprint ship = KwBpDock.Ship(dock);
+            var ship = KwBpDock.Ship(dock);
             // The point is moved into the dock's frame, so its height is measured the same way as
             // the captured ship's keel.
             return Over(KwBpStrays.Trim(KwBlueprint.Capture("", dock.Frame, ship)),

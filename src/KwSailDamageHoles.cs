@@ -63,12 +63,23 @@ public static class KwSailDamageHoles
     /// A copy of the worn material with the holes cut into its texture, or null where the texture cannot be read.
     public static Material Holed(Material worn, KwSailSpec spec, List<KwRigMark> holes)
     {
-        Texture source = worn.mainTexture;
-        if (source == null || !KwSailPixels.Drawn) return null;
-        // The copy is always 256 square, whatever size the source is.
-        const int size = 256;
+        Color32[] pixels = Pixels(worn);
         KwSailFrame frame = KwSailFrame.Of(spec.Shape, spec.Width, spec.Height, 90f, 0f);
-        Color32[] pixels = KwSailDamageHoles.Cut(KwSailPixels.Read(source, size, size), size, frame, spec.Height, holes);
+        return pixels == null ? null : Made(worn, Cut(pixels, KwSailHide.Size, frame, spec.Height, holes));
+    }
+
+    /// The worn texture's pixels, always Size square whatever size the source is; null where it cannot be read.
+    public static Color32[] Pixels(Material worn)
+    {
+        Texture source = worn.mainTexture;
+        return source == null || !KwSailPixels.Drawn ? null : KwSailPixels.Read(source, KwSailHide.Size, KwSailHide.Size);
+    }
+
+    /// A copy of the worn material wearing the cut pixels.
+    public static Material Made(Material worn, Color32[] pixels)
+    {
+        Texture source = worn.mainTexture;
+        const int size = KwSailHide.Size;
         Texture2D map = new Texture2D(size, size, TextureFormat.RGBA32, true) { name = "broadside_sail_holed" };
         map.wrapMode = TextureWrapMode.Clamp;
         map.filterMode = source.filterMode;

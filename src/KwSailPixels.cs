@@ -17,7 +17,7 @@ namespace Broadside
             .GetType("UnityEngine.ImageConversion, UnityEngine.ImageConversionModule")?
             .GetMethod("LoadImage", new[] { typeof(Texture2D), typeof(byte[]), typeof(bool) });
 
-        public static Texture2D Decode(byte[] bytes, string name, bool linear)
+        public static Texture2D Decode(byte[] bytes, string name, bool linear = false)
         {
             // The 2×2 size is replaced by the picture's own size once LoadImage succeeds.
             var image = new Texture2D(2, 2, TextureFormat.RGBA32, true, linear) { name = name };

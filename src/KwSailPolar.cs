@@ -7,7 +7,7 @@ namespace Broadside
         Square,
         Triangle,
         Gaff,
-        Settee,
+        Jib,
     }
 
     // What a cut can do with its own area at each bearing off the wind: the share that acts
@@ -16,7 +16,7 @@ namespace Broadside
     {
         public const int Kinds = 4;
         /// <summary>
-        /// Any shape other than 0 or 1 reads as gaff, so Settee is never returned here.
+        /// Any shape other than 0 or 1 reads as gaff, so Jib is never returned here.
         /// </summary>
         public static KwSailKind Of(KwSailSpec sail) => sail.Shape switch
         {

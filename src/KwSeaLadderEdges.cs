@@ -48,7 +48,7 @@ public static class KwSeaLadderEdges
     return new KwLadderEdge([o, i], [outward], null, clear, "hull side", "hull side", index);
   }).ToList();
 
-  static bool Carried(KwSeaLadderShip ship, int index, Vector3 point) => ship.Decks.Exists(d => d.Index != index && KwLadderEdges.Carries(d.Spec, KwSeaLadderShip.In(d.Piece, point)));
+  static bool Carried(KwSeaLadderShip ship, int index, Vector3 point) => ship.Decks.Exists(d => d.Index != index && KwLadderEdges.Carries(d.Def, KwSeaLadderShip.In(d.Piece, point)));
 
   /// A cabin's roof edges.
   static List<KwLadderEdge> RoofEdges(KwBpPiece cabin, KwCabinSpec spec, int index)

@@ -54,7 +54,7 @@ namespace Broadside
                 Object.Destroy(probe.Parts[i].Mesh);
             return probe.Parts.Count <= 0
                 ? (null, null, Matrix4x4.identity)
-                : (probe.Parts[0].Material, probe.Parts[0].Mesh, probe.Parts[0].Local);
+                : (probe.Parts[0].Material, probe.Parts[0].Mesh, probe.Parts[0].At);
         }
     }
 }

@@ -110,6 +110,8 @@ public sealed class KwShipBody : MonoBehaviour
             KwShipColliders.Add(transform.Find("ship/colliders"), blueprint));
         Step("Broadside ship tuning", () =>
             KwShipTuning.Apply(transform, blueprint, hull));
+        Step("Broadside ship target", () =>
+            KwShipTarget.Add(transform, hull));
 
         // Each yield of true marks a point where a staged build may pause for the next frame.
         yield return true;

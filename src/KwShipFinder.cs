@@ -108,6 +108,29 @@ public static class KwShipFinder
 		return mine;
 	}
 
+	// The ship stamped with this id, out of the ones the server knows of, or null.
+	public static ZDO ById(long id)
+	{
+		ZDOMan man = ZDOMan.instance;
+		if (id == 0 || man == null)
+		{
+			return null;
+		}
+		if (!ReferenceEquals(scanned, man))
+		{
+			Scan(man);
+		}
+		foreach (ZDOID known in ships.Keys)
+		{
+			ZDO zdo = man.GetZDO(known);
+			if (zdo != null && zdo.GetLong(KwShipRiders.IdHash, 0L) == id)
+			{
+				return zdo;
+			}
+		}
+		return null;
+	}
+
 	// Every ship in the world, in one pass the first time this world is
 	// asked about.
 	private static void Scan(ZDOMan man)

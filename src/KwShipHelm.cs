@@ -27,6 +27,6 @@ public static class KwShipHelm
         controls.m_attachPoint.rotation = ship.rotation;
         controls.m_attachAnimation = "attach_sitship";
         controls.m_detachOffset = new Vector3(0f, 0.5f, -0.6f);
-        KwHelmsman.OnShip(controls);
+        KwHelmsman.OnShip(controls, null);
     }
 }

@@ -66,7 +66,7 @@ public static class KwShipHouses
     {
         foreach ((float keel, float bow, float mast, float speak, int face) in wall.Boxes())
         {
-            (Vector2 normal, _, _) = wall.Way(face);
+            (Vector2 normal, _) = wall.Way(face);
             // The slab is set 0.03 off the wall face, half its 0.06 thickness, so its face lies on
             // the wall.
             Vector3 at = wall.At((keel + bow) / 2f, (mast + speak) / 2f, 0.03f);

@@ -33,7 +33,7 @@ public static class KwShipMaterials
     }
   }
 
-  private static Material Ship(Material source)
+  public static Material Ship(Material source)
   {
     // Materials without both properties are not cloth and are returned as they are.
     if (!source.HasProperty("_ValueNoise") || !source.HasProperty("_MoveableObject"))

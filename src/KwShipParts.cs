@@ -17,7 +17,7 @@ namespace Broadside;
 public static class KwShipParts {
   static readonly int SpanHash = "kw_span".GetStableHashCode();
 
-  public static string Saved(KwBpPiece piece) => piece.Data.Text(SpanHash) ?? "";
+  public static string Saved(KwBpPiece piece) => KwBpData.Text(piece.Data, SpanHash) ?? "";
 
   /// <summary>True for a generated keel whose saved spec parses; gives its
   /// length and body.</summary>

@@ -49,6 +49,7 @@ public static class KwShipPrefab {
     Quiet(copy.transform.Find("SurfaceEffects/SpeedWake"));
     copy.AddComponent<KwShipBody>();
     copy.AddComponent<KwShipRiders>();
+    copy.AddComponent<KwShipSync>();
     return copy;
   }
 

@@ -49,7 +49,7 @@ public sealed class KwShipRiders : MonoBehaviour {
     public long Id => Zdo?.GetLong(IdHash) ?? 0L;
 
     /// This hull's pose, read off its rigidbody where it has one, the transform otherwise.
-    public (Vector3, Quaternion) Pose =>
+    public (Vector3 position, Quaternion rotation) Pose =>
         body != null ? (body.position, body.rotation) : (transform.position, transform.rotation);
 
     /// Carries a point and a direction written in the frame of Pose over to where the transform

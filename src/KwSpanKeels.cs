@@ -32,6 +32,12 @@ namespace Broadside
             return end.IndexOf(Split) >= 0;
         }
 
+        // Whether a two-keel end stands flat at the fore (the second keel's) or aft (the first's) end.
+        public static bool Flat(string end, bool fore)
+        {
+            return TryRead(end, out var first, out var second) && (fore ? second : first).Curve == "transom";
+        }
+
         // Both ends, each carrying its own keel's length, joined by the split.
         public static string Token(KwKeelEnds first, KwKeelEnds second)
         {

@@ -30,11 +30,11 @@ public static class KwTrawlCast
     public static bool Use(KwTrawlWinch winch, Humanoid user)
     {
         var step = KwTrawlState.Step(winch.Zdo);
-        // Hauling needs no checks. Only Out hauls, only Ready may cast, and any other step counts
+        // Hauling needs no checks. Only Out hauls, only Stowed may cast, and any other step counts
         // as busy.
         if (step == KwTrawlStep.Out) return Ask(winch, user, Hoist,
             "You haul in the trawl net");
-        if (step != KwTrawlStep.Ready)
+        if (step != KwTrawlStep.Stowed)
         {
             ((Character)user).Message(MessageHud.MessageType.Center, "The net winch is busy");
             return false;

@@ -222,7 +222,7 @@ public static class KwUndo
     }
 }
 
-// Every ship piece put down by the local player, recorded for undo.
+// Every ship piece put down by the local player, recorded for undo and told it was placed.
 [HarmonyPatch(typeof(Player), "PlacePiece")]
 public static class KwUndoPlaced
 {
@@ -246,6 +246,7 @@ public static class KwUndoPlaced
         if (made != null)
         {
             KwUndo.Made(player, made.gameObject, Localization.instance.Localize(made.m_name), false);
+            made.GetComponent<IPlaced>()?.OnPlaced();
         }
     }
 

@@ -12,6 +12,7 @@ namespace Broadside
         Vector3 World(Vector3 kit);
         bool Clear(Vector3 from, Vector3 to, float r);
         float? DeckAt(float x, float y, float above);
+        bool Capped(Vector3 kit);
     }
 
     public sealed class KwRudderSweep : IKwRudderStern

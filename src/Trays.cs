@@ -335,7 +335,7 @@ namespace Broadside
         }
 
         /// <summary>The drawn outline, in kit space from the aft transom to the fore, then back down the other side.</summary>
-        public static List<(Vector3, Vector3, string)> KitEdges(KwCabinSpec spec)
+        public static List<(Vector3 From, Vector3 To, string Face)> KitEdges(KwCabinSpec spec)
         {
             var roof = KwCabinOutline.Roof(spec);
             var edges = new List<(Vector3, Vector3, string)>();

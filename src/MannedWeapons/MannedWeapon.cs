@@ -226,7 +226,7 @@ namespace MannedWeapons
             Feet.Start(this, player);
             player.StartDoodadControl(this);
             player.HideHandItems(false);
-            WeaponHold.Collide(this, player, drop: false);
+            WeaponHold.Collide(this, player, collide: false);
         }
 
         public bool Interact(Humanoid user, bool hold, bool alt)
@@ -248,7 +248,7 @@ namespace MannedWeapons
             holding = false;
             Feet.Stop();
             GameAccess.ShowHandItems(player);
-            WeaponHold.Collide(this, player, drop: true);
+            WeaponHold.Collide(this, player, collide: true);
             if (!Net.IsValid())
                 return;
             if (Net.IsOwner())

@@ -1,0 +1,7 @@
+namespace Broadside;
+
+// A piece told when it has been placed.
+public interface IPlaced
+{
+    void OnPlaced();
+}

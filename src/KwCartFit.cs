@@ -1,0 +1,3 @@
+namespace Broadside;
+
+public enum KwCartFit { NotReady, Fits, Full, TooBig }

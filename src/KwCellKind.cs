@@ -1,0 +1,3 @@
+namespace Broadside;
+
+public enum KwCellKind { Ground, Deck, Water, Void, Blocked }

@@ -1,0 +1,3 @@
+namespace Broadside;
+
+public enum KwDoorStyle { Plain, Strapped, Banded }

@@ -1,0 +1,3 @@
+namespace Broadside;
+
+public enum KwFacing { Open, Water, Path, Heart, Slip }

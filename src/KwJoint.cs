@@ -1,0 +1,3 @@
+namespace Broadside;
+
+public enum KwJoint { Foot, Yaw, Pitch, Body }

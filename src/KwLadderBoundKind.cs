@@ -1,0 +1,3 @@
+namespace Broadside;
+
+public enum KwLadderBoundKind { Solid, NoFloor, End, Ladder, Door, Doorway, Window, Opening }

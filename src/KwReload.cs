@@ -1,0 +1,3 @@
+namespace Broadside;
+
+public enum KwReload { Ready, Wait, Asked, Begun, Short, Gone }

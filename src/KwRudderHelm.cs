@@ -1,0 +1,4 @@
+namespace Broadside;
+
+// Saved as its number.
+public enum KwRudderHelm { None, Tiller, Lines, Yoke, Gear }

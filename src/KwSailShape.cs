@@ -1,0 +1,4 @@
+namespace Broadside;
+
+// The numbers of KwSailSpec.Shape.
+public enum KwSailShape { RightTriangle = 1, GaffTriangle = 2 }

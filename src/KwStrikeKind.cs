@@ -1,0 +1,3 @@
+namespace Broadside;
+
+public enum KwStrikeKind { None, Target, Ground, Sea }

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace Broadside;
+
+public sealed class KwSupport : MonoBehaviour
+{
+}

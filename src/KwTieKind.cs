@@ -1,0 +1,3 @@
+namespace Broadside;
+
+public enum KwTieKind { Cleat, Deadeye, Eyebolt }

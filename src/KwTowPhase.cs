@@ -1,0 +1,3 @@
+namespace Broadside;
+
+public enum KwTowPhase { None, StepIn, Holding }
