@@ -180,7 +180,6 @@ public sealed class KwDockLanternPiece : MonoBehaviour
     private void Build(KwDockLanternSpec spec)
     {
         Spec = spec;
-        enabled = false;
         // The box and post are looked up under the child named dock.
         var post = transform.Find("dock/" + BoxName)?.GetComponent<BoxCollider>();
         if (post != null) {

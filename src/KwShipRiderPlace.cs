@@ -119,7 +119,7 @@ namespace Broadside
         {
             if (building != null && KwShipRiderRules.Refused(building))
             {
-                return "Only ship cannons are built on a launched ship";
+                return KwShipRiderRules.Refusal;
             }
             // Refused without a message: a ship with no id, no piece, or a piece not allowed on
             // wood aimed at the deck.

@@ -19,15 +19,15 @@ public static class GameMaterials
     }
 
     /// <summary>
-    /// The shared material of the prefab's renderer named <paramref name="renderer"/> (any
-    /// renderer when null), or null. It is the game's own: copy it before changing it.
+    /// The material of the prefab's renderer named <paramref name="renderer"/> (any renderer when
+    /// null), or null: a copy of its own, or with <paramref name="copy"/> false the game's shared one.
     /// </summary>
-    public static Material Borrow(GameObject prefab, string renderer = null, bool inactive = true)
+    public static Material Borrow(GameObject prefab, string renderer = null, bool copy = true)
     {
         if (prefab == null) return null;
-        foreach (var found in prefab.GetComponentsInChildren<Renderer>(inactive))
+        foreach (var found in prefab.GetComponentsInChildren<Renderer>(true))
             if ((renderer == null || found.name == renderer) && found.sharedMaterial != null)
-                return found.sharedMaterial;
+                return copy ? new Material(found.sharedMaterial) : found.sharedMaterial;
         return null;
     }
 

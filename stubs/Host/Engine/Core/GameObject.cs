@@ -145,7 +145,8 @@ public sealed class GameObject : Object
 
     private IEnumerable<GameObject> Below(bool includeInactive)
     {
-        if (!includeInactive && !activeInHierarchy) yield break;
+        // Prefabs are kept under an inactive holder; like the engine's prefab assets they are searched by their own activity.
+        if (!includeInactive && (!active || destroyed)) yield break;
         yield return this;
         foreach (Transform child in transform.kids.ToArray())
             foreach (GameObject g in child.gameObject.Below(includeInactive)) yield return g;

@@ -140,6 +140,13 @@ public class Object
                 var dict = (IDictionary)Activator.CreateInstance(value.GetType());
                 foreach (DictionaryEntry e in d) dict[e.Key] = Remap(e.Value, map);
                 return dict;
+            // A serialisable plain class is copied by value, as the engine copies it.
+            case object c when c.GetType().IsClass && c.GetType().Assembly != typeof(object).Assembly
+                && c.GetType().IsDefined(typeof(SerializableAttribute), false):
+                object clone = c.GetType().GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(c.GetType())
+                    : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(c.GetType());
+                foreach (FieldInfo f in Fields(c.GetType())) f.SetValue(clone, Remap(f.GetValue(c), map));
+                return clone;
             default: return value;
         }
     }

@@ -32,15 +32,21 @@ public static class GameContent
         ("Eitr", ItemDrop.ItemData.ItemType.Material, 50, 1f, "eitr"),
         ("Catapult_ammo", ItemDrop.ItemData.ItemType.AmmoNonEquipable, 20, 10f, null),
         ("Hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, null),
+        ("ShieldWood", ItemDrop.ItemData.ItemType.Shield, 1, 4f, null),
+        ("Fish1", ItemDrop.ItemData.ItemType.Fish, 1, 1f, null), ("Fish2", ItemDrop.ItemData.ItemType.Fish, 1, 1f, null),
+        ("Fish3", ItemDrop.ItemData.ItemType.Fish, 1, 1f, null), ("Fish5", ItemDrop.ItemData.ItemType.Fish, 1, 1f, null),
+        ("Fish6", ItemDrop.ItemData.ItemType.Fish, 1, 1f, null), ("Fish7", ItemDrop.ItemData.ItemType.Fish, 1, 1f, null),
+        ("Fish8", ItemDrop.ItemData.ItemType.Fish, 1, 1f, null), ("Fish9", ItemDrop.ItemData.ItemType.Fish, 1, 1f, null),
+        ("Fish10", ItemDrop.ItemData.ItemType.Fish, 1, 1f, null), ("Fish11", ItemDrop.ItemData.ItemType.Fish, 1, 1f, null),
+        ("Fish12", ItemDrop.ItemData.ItemType.Fish, 1, 1f, null),
     };
 
     // Pieces: prefab name, health, material type, build cost in wood, and a material name the plug-in borrows (or null).
     public static readonly (string Name, float Health, WearNTear.MaterialType Type, int Wood, string Material)[] Pieces =
     {
         ("wood_floor", 400f, WearNTear.MaterialType.Wood, 1, "wood"),
-        ("wood_wall_log", 500f, WearNTear.MaterialType.Wood, 2, "wood"),
-        ("wood_door", 400f, WearNTear.MaterialType.Wood, 4, "wood"),
-        ("door_wood", 400f, WearNTear.MaterialType.Wood, 4, "wood"),
+        ("wood_wall_log", 500f, WearNTear.MaterialType.Wood, 2, "logwall"),
+        ("wood_door", 400f, WearNTear.MaterialType.Wood, 4, "door_wood"),
         ("darkwood_gate", 1000f, WearNTear.MaterialType.HardWood, 8, "DarkWood_mat"),
         ("darkwood_beam", 1000f, WearNTear.MaterialType.HardWood, 2, "DarkWood_mat"),
         ("ashwood_wall_2x2", 1500f, WearNTear.MaterialType.HardWood, 4, "AshWood_mat"),
@@ -82,6 +88,9 @@ public static class GameContent
     public static readonly string[] Projectiles = { "Catapult_Ammo_Projectile" };
     public static readonly string[] Blasts = { "Catapult_Ammo_Projectile_AOE", "siegebomb_explosion" };
 
+    // The game's boats, each copied by the plug-in or read for its hull and sail materials.
+    public static readonly string[] Ships = { "Karve", "VikingShip" };
+
     public static GameObject Holder;
     public static ZNetScene Scene;
     public static ObjectDB Database;
@@ -116,6 +125,8 @@ public static class GameContent
             prefab.AddComponent<Projectile>();
             Scene.m_prefabs.Add(prefab);
         }
+        foreach (string ship in Ships) Scene.m_prefabs.Add(MakeShip(ship));
+        Scene.m_prefabs.Add(MakeCart());
         foreach (string blast in Blasts)
         {
             GameObject prefab = MakeEffect(blast);
@@ -133,13 +144,27 @@ public static class GameContent
         sceneObject.SetActive(true);
 
         new GameObject("_Hud").AddComponent<Hud>().m_rootObject = new GameObject("_HudRoot");
+        Hud.instance.m_hoverName = new GameObject("_HoverName").AddComponent<TMPro.TextMeshProUGUI>();
         Hud.instance.m_buildUi = new GameObject("_BuildUi").AddComponent<BuildUi>();
+        Hud.instance.m_pieceDescription = new GameObject("_PieceDescription", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>();
         new GameObject("_MessageHud").AddComponent<MessageHud>();
-        new GameObject("_KeyHints").AddComponent<KeyHints>();
+        // The key hints' keyboard line the plug-in copies: its words and its key box.
+        Transform line = Part(Part(Part(new GameObject("_KeyHints").AddComponent<KeyHints>().transform, "CombatHints").transform, "Keyboard").transform, "PrimaryAttack").transform;
+        Part(line, "Text").AddComponent<TMPro.TextMeshProUGUI>();
+        Part(Part(line, "key_bkg").transform, "Key").AddComponent<TMPro.TextMeshProUGUI>();
         new GameObject("_Minimap").AddComponent<Minimap>();
-        new GameObject("_Menu").AddComponent<Menu>();
+        var menuRoot = new GameObject("_MenuRoot");
+        menuRoot.SetActive(false);
+        new GameObject("_Menu").AddComponent<Menu>().m_root = menuRoot;
         new GameObject("_TextInput").AddComponent<TextInput>();
-        new GameObject("_InventoryGui").AddComponent<InventoryGui>();
+        var inventory = new GameObject("_InventoryGui").AddComponent<InventoryGui>();
+        inventory.transform.SetParent(new GameObject("_GuiRoot", typeof(RectTransform)).transform, false);
+        inventory.m_crafting = new GameObject("Crafting", typeof(RectTransform)).GetComponent<RectTransform>();
+        inventory.m_crafting.SetParent(inventory.transform, false);
+        new GameObject("topic", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(inventory.m_crafting, false);
+        inventory.m_craftButton = new GameObject("CraftButton", typeof(RectTransform)).AddComponent<UnityEngine.UI.Button>();
+        inventory.m_craftButton.transform.SetParent(inventory.m_crafting, false);
+        Hud.instance.m_buildUi.m_searchField = new GameObject("SearchField", typeof(RectTransform)).AddComponent<TMPro.TMP_InputField>();
         new GameObject("_Chat").AddComponent<Chat>();
         new GameObject("_Console").AddComponent<Console>();
     }
@@ -155,6 +180,13 @@ public static class GameContent
             Database.m_items.Add(prefab);
             Database.m_itemByHash[prefab.name.GetStableHashCode()] = prefab;
         }
+    }
+
+    private static GameObject Child(GameObject parent, string name)
+    {
+        var child = new GameObject(name);
+        child.transform.SetParent(parent.transform, false);
+        return child;
     }
 
     // A prefab object under the inactive holder, so nothing on it wakes until it is copied into the world.
@@ -192,7 +224,10 @@ public static class GameContent
         shared.m_weight = weight;
         shared.m_icons = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
         drop.m_itemData.m_dropPrefab = prefab;
+        if (type == ItemDrop.ItemData.ItemType.Fish) prefab.AddComponent<Fish>();
         if (material != null) Look(prefab, material);
+        // What an item stand or hook shows of a shield.
+        if (type == ItemDrop.ItemData.ItemType.Shield) Part(prefab.transform, "attach");
         return prefab;
     }
 
@@ -216,12 +251,75 @@ public static class GameContent
         if (name == "piece_workbench" || name == "forge" || name == "blackforge")
             prefab.AddComponent<CraftingStation>().m_name = "$piece_" + name;
         if (name.Contains("chest") || name == "CargoCrate") prefab.AddComponent<Container>().m_name = piece.m_name;
-        if (name == "sign") prefab.AddComponent<Sign>();
+        if (name == "sign")
+        {
+            var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
+            canvas.transform.SetParent(prefab.transform, false);
+            var text = new GameObject("Text", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>();
+            text.transform.SetParent(canvas.transform, false);
+            prefab.AddComponent<Sign>().m_textWidget = text;
+        }
         if (name.Contains("door") || name.Contains("gate")) prefab.AddComponent<Door>();
         if (name == "bed") prefab.AddComponent<Bed>();
         if (name == "itemstand") prefab.AddComponent<ItemStand>();
         if (name == "fire_pit" || name.Contains("brazier") || name.Contains("torch")) prefab.AddComponent<Fireplace>();
+        // The fire pit's lit fire (a flame's light) and the cauldron's steam, which the plug-in copies.
+        if (name == "fire_pit") prefab.GetComponent<Fireplace>().m_enabledObjectHigh = Child(Child(prefab, "_enabled_high"), "flame").AddComponent<Light>().transform.parent.gameObject;
+        if (name == "piece_cauldron") Child(Child(prefab, "HaveFire"), "steam");
         return prefab;
+    }
+
+    // The cart: a body with a bed 0.52 m up, its store, pulled by whoever uses it.
+    private static GameObject MakeCart()
+    {
+        GameObject prefab = Prefab("Cart");
+        prefab.layer = LayerMask.NameToLayer("vehicle");
+        prefab.AddComponent<ZNetView>().m_persistent = true;
+        prefab.AddComponent<Rigidbody>();
+        prefab.AddComponent<ZSyncTransform>();
+        var bed = Child(prefab, "bed").AddComponent<BoxCollider>();
+        bed.gameObject.layer = prefab.layer;
+        (bed.center, bed.size) = (new Vector3(0f, 0.47f, -0.017f), new Vector3(1.406f, 0.107f, 1.939f));
+        var store = Child(prefab, "Container").AddComponent<Container>();
+        (store.m_name, store.m_width, store.m_height) = ("$piece_cart", 6, 3);
+        store.m_wagon = prefab.AddComponent<Vagon>();
+        return prefab;
+    }
+
+    // A boat: body, hull holder with its planks and sail, helm, ladder, chest, onboard trigger and float collider.
+    private static GameObject MakeShip(string name)
+    {
+        GameObject prefab = Prefab(name);
+        prefab.layer = LayerMask.NameToLayer("vehicle");
+        prefab.AddComponent<ZNetView>().m_persistent = true;
+        prefab.AddComponent<Rigidbody>();
+        var piece = prefab.AddComponent<Piece>();
+        piece.m_name = "$ship_" + name.ToLowerInvariant();
+        piece.m_waterPiece = true;
+        prefab.AddComponent<WearNTear>().m_health = 1000f;
+        prefab.AddComponent<Ship>();
+        prefab.AddComponent<ZSyncTransform>();
+        prefab.AddComponent<StaticTarget>();
+        GameObject hull = Part(prefab.transform, "ship");
+        hull.layer = prefab.layer;
+        Look(Part(hull.transform, "visual_new"), "shipplanks").name = "hull";
+        Look(Part(hull.transform, "mast"), "sail_white");
+        GameObject helm = Part(Part(prefab.transform, "interactive").transform, "controlls");
+        helm.AddComponent<BoxCollider>();
+        helm.AddComponent<ShipControlls>().m_attachPoint = Part(helm.transform, "attachpoint").transform;
+        Part(prefab.transform.Find("interactive"), "ladder").AddComponent<Ladder>().m_targetPos =
+            Part(prefab.transform.Find("interactive"), "ladder_TargetPoint").transform;
+        Part(prefab.transform, "piece_chest").AddComponent<Container>();
+        Part(prefab.transform, "OnboardTrigger").AddComponent<BoxCollider>().isTrigger = true;
+        Part(prefab.transform, "FloatCollider").AddComponent<BoxCollider>();
+        return prefab;
+    }
+
+    private static GameObject Part(Transform parent, string name)
+    {
+        var part = new GameObject(name);
+        part.transform.SetParent(parent, false);
+        return part;
     }
 
     private static GameObject MakeEffect(string name)

@@ -58,8 +58,8 @@ public class CraftingStation : MonoBehaviour
     public void Awake() => m_allStations.Add(this);
     public void OnDestroy() => m_allStations.Remove(this);
 
-    public static bool HaveBuildStationInRange(string name, Vector3 point) =>
-        m_allStations.Any(s => s != null && s.m_name == name && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild);
+    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point) =>
+        m_allStations.FirstOrDefault(s => s != null && s.m_name == name && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild);
 }
 
 public class ItemDrop : MonoBehaviour

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public static class ZRpcCall
+internal static class ZRpcCall
 {
     // Calls a handler as a remote call would arrive: a package argument comes fresh, read from its start.
     public static void Run(Delegate handler, long sender, object[] args)
@@ -30,7 +30,7 @@ public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     public long m_worldUID = 1234567890L;
-    private static readonly long s_uid = 1000L + Environment.ProcessId;
+    private const long s_uid = 100000001L;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -229,6 +229,16 @@ public class ZSyncTransform : MonoBehaviour
     public uint m_posRevision;
     public int m_lastUpdateFrame;
     public bool m_isKinematicBody;
+
+    // The owner writes where the object is into its ZDO, so others read it there.
+    public void LateUpdate()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        if (view == null || !view.IsOwner()) return;
+        ZDO zdo = view.GetZDO();
+        if (m_syncPosition && zdo.GetPosition() != transform.position) zdo.SetPosition(transform.position);
+        if (m_syncRotation && zdo.GetRotation() != transform.rotation) zdo.SetRotation(transform.rotation);
+    }
 }
 
 public class ZSyncAnimation : MonoBehaviour

@@ -106,6 +106,9 @@ public class Piece : MonoBehaviour
         foreach (Piece piece in s_allPieces)
         {
             if (piece == null || Vector3.Distance(point, piece.transform.position) >= radius) continue;
+            // Pieces are found by their colliders, so one whose colliders are all off (the placement ghost) is not.
+            Collider[] colliders = piece.GetComponentsInChildren<Collider>();
+            if (colliders.Length > 0 && Array.TrueForAll(colliders, c => !c.enabled)) continue;
             pieces.Add(piece);
             piece.GetSnapPoints(points);
         }
@@ -132,7 +135,7 @@ public class PieceTable : MonoBehaviour
     public Piece GetSelectedPiece() => m_availablePieces.Count > 0 ? m_availablePieces[Mathf.Clamp(m_selectedPiece.x, 0, m_availablePieces.Count - 1)] : null;
 }
 
-public class WearNTear : MonoBehaviour
+public class WearNTear : MonoBehaviour, IDestructible
 {
     public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient }
 

@@ -228,10 +228,11 @@ public class Projectile : MonoBehaviour, IProjectile
         m_vel += Vector3.down * (m_gravity * dt);
         m_vel -= m_vel * Mathf.Clamp01(m_drag * dt);
         Vector3 step = m_vel * dt;
-        if (step.sqrMagnitude > 0f && Physics.Raycast(from, step.normalized, out RaycastHit hit, step.magnitude))
+        if (step.sqrMagnitude > 0f && Physics.Raycast(from, step.normalized, out RaycastHit hit, step.magnitude,
+            Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
         {
             OnHit(hit.collider, hit.point, false, hit.normal);
-            return;
+            if (m_didHit) return;
         }
         Vector3 to = from + step;
         float water = Floating.GetLiquidLevel(to, 1f, LiquidType.All);
@@ -246,7 +247,7 @@ public class Projectile : MonoBehaviour, IProjectile
 
     public static GameObject FindHitObject(Collider collider)
     {
-        IDestructible destructible = collider.GetComponent<IDestructible>();
+        IDestructible destructible = collider.GetComponentInParent<IDestructible>();
         if (destructible != null) return (destructible as Component).gameObject;
         if (collider.attachedRigidbody != null) return collider.attachedRigidbody.gameObject;
         return collider.gameObject;

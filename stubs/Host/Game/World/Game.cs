@@ -196,6 +196,8 @@ public static class GameWorld
         go.AddComponent<Rigidbody>();
         go.AddComponent<CapsuleCollider>();
         go.AddComponent<ZNetView>();
+        go.AddComponent<ZSyncTransform>();
+        go.AddComponent<ZSyncAnimation>();
         Player player = go.AddComponent<Player>();
         player.m_eye = eye.transform;
         go.AddComponent<PlayerController>();

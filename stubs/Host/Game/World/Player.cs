@@ -32,6 +32,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_body = GetComponent<Rigidbody>();
         m_collider = GetComponent<CapsuleCollider>();
         m_baseAI = GetComponent<BaseAI>();
+        m_zanim = GetComponent<ZSyncAnimation>();
         if (m_eye == null) m_eye = transform;
         s_characters.Add(this);
     }
@@ -212,13 +213,17 @@ public class Player : Humanoid
 
     public void UpdatePlacement(bool takeInput, float dt)
     {
+        UpdatePlacementGhost(false);
         if (takeInput)
         {
             UpdateBuildGuiInput();
-            if (ZInput.GetButtonDown("Attack")) TryPlacePiece(GetSelectedPiece());
+            // The wheel turns the ghost a notch at a time.
+            m_placeRotation -= Math.Sign(Input.mouseScrollDelta.y);
+            Piece selected = GetSelectedPiece();
+            if (ZInput.GetButtonDown("Attack") && TryPlacePiece(selected) && !NoCostCheat()
+                && !ZoneSystem.instance.GetGlobalKey(selected.FreeBuildKey())) ConsumeResources(selected.m_resources, 0);
             if (ZInput.GetButtonDown("Remove")) RemovePiece();
         }
-        UpdatePlacementGhost(false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -366,7 +371,8 @@ public class Player : Humanoid
         Transform eye = GameCamera.instance != null ? GameCamera.instance.transform : m_eye;
         int mask = water ? m_placeWaterRayMask : m_placeRayMask;
         if (eye != null && Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, 50f, mask)
-            && hit.collider != null && Vector3.Distance(m_eye.position, hit.point) < m_maxPlaceDistance)
+            && hit.collider != null && Vector3.Distance(m_eye.position, hit.point) < m_maxPlaceDistance
+            && (hit.collider.attachedRigidbody == null || hit.collider.attachedRigidbody.isKinematic))
         {
             point = hit.point;
             normal = hit.normal;
@@ -422,9 +428,7 @@ public class Player : Humanoid
             Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
             return false;
         }
-        bool noCost = NoCostCheat();
-        PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true, noCost);
-        if (!noCost) ConsumeResources(piece.m_resources, 0);
+        PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true, NoCostCheat());
         return true;
     }
 
@@ -461,6 +465,14 @@ public class Player : Humanoid
         Piece piece = hit.collider.GetComponentInParent<Piece>();
         if (piece == null || !piece.m_canBeRemoved || !piece.CanBeRemoved()) return false;
         if (Location.IsInsideNoBuildLocation(piece.transform.position)) return false;
+        // A piece that wears is removed through its own removal call, which drops its resources.
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear != null && wear.m_nview != null && wear.m_nview.IsValid())
+        {
+            wear.Remove();
+            return true;
+        }
+        piece.DropResources();
         ZNetView view = piece.GetComponent<ZNetView>();
         if (view != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(piece.gameObject);
         else UnityEngine.Object.Destroy(piece.gameObject);
@@ -482,7 +494,8 @@ public class Player : Humanoid
         hover = null;
         hoverCreature = null;
         Transform eye = GameCamera.instance != null ? GameCamera.instance.transform : m_eye;
-        if (eye == null || !Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, 50f, m_interactMask) || hit.collider == null) return;
+        if (eye == null || !Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, 50f, m_interactMask, QueryTriggerInteraction.Ignore)
+            || hit.collider == null) return;
         if (m_eye != null && Vector3.Distance(m_eye.position, hit.point) >= m_maxInteractDistance) return;
         hover = hit.collider.attachedRigidbody != null ? hit.collider.attachedRigidbody.gameObject : hit.collider.gameObject;
         hoverCreature = hit.collider.GetComponentInParent<Character>();

@@ -82,13 +82,14 @@ public class Ship : MonoBehaviour
     public void Forward()
     {
         if (m_speed == Speed.Back) m_speed = Speed.Stop;
+        else if (m_speed == Speed.Stop) m_speed = Speed.Slow;
         else if (m_speed < Speed.Full) m_speed++;
     }
 
     public void Backward()
     {
         if (m_speed == Speed.Stop) m_speed = Speed.Back;
-        else if (m_speed > Speed.Stop) m_speed = m_speed == Speed.Slow ? Speed.Stop : m_speed - 1;
+        else if (m_speed > Speed.Back) m_speed = m_speed == Speed.Slow ? Speed.Stop : m_speed - 1;
     }
 
     public void ApplyControlls(Vector3 dir)

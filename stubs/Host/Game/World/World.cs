@@ -1,4 +1,4 @@
-// Stand-in for the game's world: a flat sea at a fixed level over flat ground, a settable wind, no zones closed to building.
+// Stand-in for the game's world: a flat sea at a fixed level over a plain shore (land on one side of z = 0, seabed on the other), a settable wind, no zones closed to building.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -62,7 +62,10 @@ public class ZoneSystem : MonoBehaviour
     public const float c_ZoneSize = 64f;
     public static ZoneSystem instance;
     public float m_waterLevel = 30f;
-    public float m_groundHeight;
+    // A plain shore along z = 0: land on the side z <= 0, seabed beyond it.
+    public float m_groundHeight = 31f;
+    public float m_seabedHeight = 10f;
+    public float GroundAt(Vector3 p) => p.z <= 0f ? m_groundHeight : m_seabedHeight;
     public readonly HashSet<string> m_globalKeys = new HashSet<string>();
 
     public void Awake() => instance = this;
@@ -72,15 +75,15 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString().ToLowerInvariant());
     public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString().ToLowerInvariant());
-    public float GetGroundHeight(Vector3 p) => m_groundHeight;
+    public float GetGroundHeight(Vector3 p) => GroundAt(p);
     public bool GetGroundHeight(Vector3 p, out float height)
     {
-        height = m_groundHeight;
+        height = GroundAt(p);
         return true;
     }
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
     {
-        height = m_groundHeight;
+        height = GroundAt(p);
         return true;
     }
 }
@@ -89,7 +92,7 @@ public class WorldGenerator
 {
     public static WorldGenerator instance;
 
-    public float GetHeight(float wx, float wy) => ZoneSystem.instance != null ? ZoneSystem.instance.m_groundHeight : 0f;
+    public float GetHeight(float wx, float wy) => ZoneSystem.instance != null ? ZoneSystem.instance.GroundAt(new Vector3(wx, 0f, wy)) : 0f;
     public Heightmap.Biome GetBiome(Vector3 point) => GetHeight(point.x, point.z) < (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f) ? Heightmap.Biome.Ocean : Heightmap.Biome.Meadows;
 }
 

@@ -1,0 +1,57 @@
+using System;
+using System.Linq;
+using Broadside;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Broadside.Tests;
+
+/// <summary>Launches ships as the player does: a saved blueprint's hammer entry placed on the water.</summary>
+public static class Launched
+{
+    /// <summary>Places the ready-made Skiff on the water at a point and steps frames until it is built.</summary>
+    public static GameObject Ship(Vector3 at) => Ship(at, "Skiff");
+
+    /// <summary>Places the blueprint whose library name ends with the given name, at a point at sea (z > 0).</summary>
+    public static GameObject Ship(Vector3 at, string blueprint)
+    {
+        // The library looks at its folder every two seconds, so a file just written may take that long to show.
+        for (int i = 0; i < 50 && !KwBpLibrary.Names().Any(n => n.EndsWith(blueprint, StringComparison.Ordinal)); i++)
+            System.Threading.Thread.Sleep(100);
+        Player player = Startup.Player;
+        PieceTable table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+        // Taking the build mode lists the library's files on the hammer.
+        player.SetPlaceMode(table);
+        Piece entry = table.m_pieces.Select(p => p.GetComponent<Piece>())
+            .First(p => KwBpEntries.IsEntry(p.gameObject) && p.m_name.EndsWith(blueprint, StringComparison.Ordinal));
+        Assert(player.SetSelectedPiece(entry), "the entry could not be selected");
+
+        // The aim: the player stands 4 m to the side of the point and looks at the water surface there.
+        at.y = ZoneSystem.instance.m_waterLevel;
+        player.transform.position = at - Vector3.right * 4f;
+        Transform eye = GameCamera.instance.transform;
+        eye.SetPositionAndRotation(player.m_eye.position, Quaternion.LookRotation(at - player.m_eye.position));
+        var sea = new GameObject("sea surface") { layer = LayerMask.NameToLayer("Water") };
+        sea.transform.position = at - Vector3.up * 0.5f;
+        sea.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
+        var before = Object.FindObjectsByType<KwShipBody>(FindObjectsSortMode.None);
+        bool free = player.m_noPlacementCost;
+        player.m_noPlacementCost = true;
+        try { Assert(player.TryPlacePiece(entry), "placement refused: " + KwBpWater.Reason); }
+        finally
+        {
+            player.m_noPlacementCost = free;
+            Object.DestroyImmediate(sea);
+        }
+
+        KwShipBody body = Object.FindObjectsByType<KwShipBody>(FindObjectsSortMode.None).Except(before).Single();
+        for (int i = 0; i < 200 && !body.Built; i++) EngineLoop.Step();
+        Assert(body.Built, "the ship's build stages did not finish");
+        return body.gameObject;
+    }
+
+    private static void Assert(bool ok, string why)
+    {
+        if (!ok) throw new InvalidOperationException("Launched.Ship: " + why);
+    }
+}
