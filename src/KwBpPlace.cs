@@ -36,7 +36,7 @@ public static class KwBpPlace
             return Say(player, KwBpWater.Reason ?? "$msg_invalidplacement");
         }
 
-        string missing = player.NoCostCheat() ? null : KwBpCost.Missing(player, entry.Cost);
+        string missing = player.NoCostCheat() ? null : KwBpCost.Missing(player, entry.Rest);
         if (missing != null) { return Say(player, entry.Blueprint.Name + " also needs " + missing); }
 
         Quaternion turn = ghost.transform.rotation;

@@ -92,14 +92,15 @@ namespace Broadside
 
         void Away()
         {
+            // Released every frame the tool is not held, before the early return.
+            KwToolWheel.Own(false);
+
             if (!held)
             {
                 return;
             }
 
             held = false;
-            // Released once, on the first frame the tool is not held, so another tool may own it.
-            KwToolWheel.Own(false);
 
             KwDecorSession.Cancel();
             KwDecorGhosts.Hide();

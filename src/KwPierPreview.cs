@@ -14,7 +14,6 @@ namespace Broadside
         private static KwPierPlan planned;
         private static string asked = "";
         private static string note = "";
-        private static bool steering;
 
         [HarmonyPostfix]
         private static void Postfix(Player __instance, bool flashGuardStone)
@@ -31,8 +30,8 @@ namespace Broadside
             bool live = held != null && player.TakeInput() && !Hud.IsPieceSelectionVisible() &&
                         !Hotkeys.Typing.Active;
             // The tool wheel is claimed only while the dock tool is held and input reaches the
-            // game, not the build menu or a text field; it is let go only once, so another tool may own it.
-            if (live || steering) KwToolWheel.Own(steering = live);
+            // game, not the build menu or a text field.
+            KwToolWheel.Own(live);
 
             // Putting the tool away cancels a pending dock and clears the cached key and plan, so
             // the next time it is held the dock is planned afresh.

@@ -9,16 +9,19 @@ namespace Broadside;
 public static class KwToolWheel
 {
     private static bool owned;
-    private static int rest, notches;
+    private static int rest, notches, claimed = -2;
 
     /// Alt held hands the wheel to the tool.
     public static bool Alt => ZInput.GetKey(KeyCode.LeftAlt) || ZInput.GetKey(KeyCode.RightAlt);
 
+    /// Every tool says each frame whether it wants the wheel; a tool that lets go does not take it
+    /// from one that claimed it this frame or the last.
     public static void Own(bool own)
     {
         Player player = Player.m_localPlayer;
         if (own && !owned && player != null) (rest, notches) = (player.m_placeRotation, 0);
-        owned = own;
+        if (own) claimed = Time.frameCount;
+        owned = own || Time.frameCount - claimed <= 1;
     }
 
     /// The notches turned since the last ask.

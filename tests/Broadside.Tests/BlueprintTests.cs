@@ -150,7 +150,7 @@ public class BlueprintTests
         GameObject sea = AimAtSea(new Vector3(3000f, 30f, 6f), new Vector3(3000f, 30f, 9f));
         var before = Object.FindObjectsByType<KwShipBody>(FindObjectsSortMode.None);
         Press(KeyCode.Mouse0);
-        Assert.StartsWith("Center: " + bp.Blueprint.Name + " also needs ", MessageHud.Shown.Last());
+        Assert.Equal("Center: $msg_missingrequirement", MessageHud.Shown.Last());
         Assert.Empty(Object.FindObjectsByType<KwShipBody>(FindObjectsSortMode.None).Except(before));
 
         foreach ((string item, int amount) in bp.Cost) Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount + 5);

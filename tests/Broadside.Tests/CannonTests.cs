@@ -30,6 +30,13 @@ public class CannonTests
         Me.m_lookPitch = -Mathf.Asin(Me.m_lookDir.y) * Mathf.Rad2Deg;
     }
 
+    // The captain looks that way, and the game's camera with him.
+    static void Face(Vector3 way)
+    {
+        Look(way);
+        GameCamera.instance.transform.rotation = Quaternion.LookRotation(way);
+    }
+
     static void Give(string item, int amount) =>
         Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount);
 
@@ -170,6 +177,8 @@ public class CannonTests
     [Fact]
     public void BronzeCannonIsBuiltAboardALaunchedShipAtItsCost()
     {
+        Me.GetInventory().RemoveItem("$item_bronze", 999);
+        Me.GetInventory().RemoveItem("$item_finewood", 999);
         Give("Bronze", 10);
         Give("FineWood", 20);
         KwArm arm = Cannon(6000f, free: false);
@@ -336,12 +345,10 @@ public class CannonTests
         EngineLoop.Run(3);
         Assert.InRange(ship.transform.Find("Broadside_ShotArcLines").GetComponentInChildren<LineRenderer>().positionCount, 2, 160);
         MessageHud.Shown.Clear();
-        Look(Vector3.left);
-        EngineLoop.Step();
+        Face(Vector3.left);
         Press(KeyCode.U);
         Assert.Contains("TopLeft: Port broadside: no cannons on the port side.", MessageHud.Shown);
-        Look(Vector3.right);
-        EngineLoop.Step();
+        Face(Vector3.right);
         int shots = arm.State.Shots;
         Press(KeyCode.U);
         EngineLoop.Run(5);
@@ -352,6 +359,7 @@ public class CannonTests
         Assert.True(arm.State.Loaded);
         Assert.Equal(0, Me.GetInventory().CountItems("Stone cannonball"));
         Assert.Equal(0, Me.GetInventory().CountItems("Black powder"));
+        KwShotArcs.On = false;
         Me.StopDoodadControl();
         Me.AttachStop();
     }

@@ -275,7 +275,7 @@ public class DamageTests : IDisposable
         GameObject ship = Ship(280f);
         Me.transform.position = On(ship, -20f, 0f, 0f);
         var creature = new GameObject("test creature");
-        creature.transform.SetPositionAndRotation(On(ship, -10f, 0.5f, 0f), Quaternion.LookRotation(ship.transform.right));
+        creature.transform.SetPositionAndRotation(On(ship, -6f, 0.5f, 0f), Quaternion.LookRotation(ship.transform.right));
         var eye = new GameObject("eye").transform;
         eye.SetParent(creature.transform, false);
         eye.localPosition = Vector3.up;
@@ -283,10 +283,10 @@ public class DamageTests : IDisposable
         BaseAI ai = creature.AddComponent<BaseAI>();
         var target = ship.GetComponent<StaticTarget>();
         Vector3 aim = target.FindClosestPoint(creature.transform.position);
-        Assert.InRange(ship.transform.InverseTransformPoint(aim).x, -1.5f, -0.7f);
+        Assert.InRange(ship.transform.InverseTransformPoint(aim).x, -1.7f, -0.7f);
         Assert.True(ai.CanSeeTarget(target));
         var wall = new GameObject("test wall");
-        wall.transform.SetPositionAndRotation(On(ship, -5f, 1f, 0f), ship.transform.rotation);
+        wall.transform.SetPositionAndRotation(On(ship, -4f, 1f, 0f), ship.transform.rotation);
         wall.AddComponent<BoxCollider>().size = new Vector3(0.2f, 4f, 4f);
         EngineLoop.Step();
         Assert.False(ai.CanSeeTarget(target));

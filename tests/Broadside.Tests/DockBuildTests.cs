@@ -38,10 +38,12 @@ public class DockBuildTests
     static bool Place(string prefab, Vector3 spot, float back = 2f, float up = 1.6f)
     {
         Me.SetPlaceMode(Hammer);
-        Me.m_noPlacementCost = true;
+        Me.m_placeRotation = 0;
         Assert.True(Me.SetSelectedPiece(ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>()), prefab);
         Aim(spot, back, up);
-        return Me.TryPlacePiece(Me.GetSelectedPiece());
+        Me.m_noPlacementCost = true;
+        try { return Me.TryPlacePiece(Me.GetSelectedPiece()); }
+        finally { Me.m_noPlacementCost = false; }
     }
 
     static void Press(KeyCode key)
@@ -98,8 +100,11 @@ public class DockBuildTests
         MessageHud.Shown.Clear();
         Assert.False(Place("KW_tool_" + tool, spot, back, up));
         if (ok && global::Broadside.KwForm.IsOpen) Press(KeyCode.Return);
-        return MessageHud.Shown.LastOrDefault();
+        return Said;
     }
+
+    // The last message shown, leaving out a cleared tip.
+    static string Said => MessageHud.Shown.LastOrDefault(m => m.Trim() != "Center:");
 
     // Steps a choice of the open form (the last one by default) on until it shows the option.
     static void Choose(string option, int row = -1)
@@ -107,7 +112,6 @@ public class DockBuildTests
         var form = Object.FindObjectsByType<global::Broadside.KwFormTicker>(FindObjectsSortMode.None).Single();
         var shown = form.GetComponentsInChildren<Transform>().Where(t => t.name == "Option").ToArray();
         var next = form.GetComponentsInChildren<UnityEngine.UI.Button>().Where(b => b.name == "Next").ToArray();
-        if (shown.Length == 0) throw new System.Exception("DBGX " + string.Join("|", MessageHud.Shown) + " att " + Me.IsAttached() + " pos " + Me.transform.position + " take " + Me.TakeInput() + " sel " + Me.GetSelectedPiece()?.name + " ghost " + Me.m_placementGhost?.activeSelf + " " + Me.m_placementStatus + " dead " + Me.IsDead() + " ship " + Me.GetStandingOnShip() + " cam " + GameCamera.instance.transform.position + " form " + global::Broadside.KwForm.IsOpen);
         if (row < 0) row = shown.Length - 1;
         for (int i = 0; i < 10 && shown[row].GetComponentInChildren<TMPro.TMP_Text>(true).text != option; i++)
             next[row].onClick.Invoke();
@@ -128,7 +132,7 @@ public class DockBuildTests
         Choose("Quick", 0);
         Choose(tier);
         Fill(length, "0", "1", "0.3", "0.35");
-        Assert.Equal($"Center: {tier} keel built", MessageHud.Shown.Last());
+        Assert.Equal($"Center: {tier} keel built", Said);
         EngineLoop.Step();
         return Near(block.transform.position + Vector3.up * 0.9f, "KW_gen_keel", 0.1f).Single();
     }
@@ -174,14 +178,14 @@ public class DockBuildTests
         Assert.Equal("Center: Click a keel where the rib should stand", Click("rib", keel.transform.position + new Vector3(0.45f, 0f, 0f)));
 
         Rib(Top(keel, 2f), 1);
-        Assert.Equal("Center: Meadows rib built", MessageHud.Shown.Last());
+        Assert.Equal("Center: Meadows rib built", Said);
         EngineLoop.Step();
         Piece rib = Near(keel.transform.position + Vector3.forward * 2f, "KW_gen_rib", 0.5f).Single();
         Assert.Equal("viking|4x1.6", Saved(rib));
         Assert.True(rib.transform.Find("model").GetComponent<MeshFilter>().sharedMesh.bounds.size.x > 2f);
 
         Rib(Top(keel, 4f), 3);
-        Assert.Equal("Center: 2 ribs built, spread evenly along the keel", MessageHud.Shown.Last());
+        Assert.Equal("Center: 2 ribs built, spread evenly along the keel", Said);
         Assert.Equal(3, Near(keel.transform.position + Vector3.forward * 2f, "KW_gen_rib", 2.1f).Length);
     }
 
@@ -230,7 +234,7 @@ public class DockBuildTests
         Choose("Red", 1);
         Fill("2", "1", "0");
         Assert.False(preview.gameObject.activeSelf);
-        Assert.Equal("Center: Meadows planking built", MessageHud.Shown.Last());
+        Assert.Equal("Center: Meadows planking built", Said);
         Piece planking = Near(aft.transform.position, "KW_gen_planking", 0.1f).Single();
         Assert.Equal("viking|4x1.6|4x1.6|4|rib|0.54|0.54|paint=2-2:red", Saved(planking));
         EngineLoop.Step();
@@ -255,7 +259,7 @@ public class DockBuildTests
         Choose("Meadows", 0);
         Choose(KwRailBow.Labels[0]);
         Fill("2");
-        Assert.Equal("Center: Meadows railing built", MessageHud.Shown.Last());
+        Assert.Equal("Center: Meadows railing built", Said);
         Assert.Equal("viking|4x1.6|4x1.6|4|rib|1.54|1.54|posts=2", Saved(Near(aft.transform.position, "KW_gen_rail", 0.1f).Single()));
     }
 
@@ -269,7 +273,7 @@ public class DockBuildTests
         foreach (var (box, value) in new[] { (0, "10"), (1, "4"), (2, "3") }) Type(box, value);
         Assert.True(Object.FindObjectsByType<MeshFilter>(FindObjectsSortMode.None).Single(m => m.name == "KwPreview").gameObject.activeSelf);
         Press(KeyCode.Return);
-        Assert.Equal("Center: Mast and sail built (4 × 3 m sail)", MessageHud.Shown.Last());
+        Assert.Equal("Center: Mast and sail built (4 × 3 m sail)", Said);
         EngineLoop.Step();
         Piece mast = Near(Top(keel, 2f), "KW_gen_sail", 0.5f).Single();
         Assert.True(KwMastSpec.TryParse(Saved(mast), out KwMastSpec spec));
@@ -295,7 +299,7 @@ public class DockBuildTests
         Click("bowsprit", Top(keel, 3.9f), ok: false);
         Choose("One jib");
         Fill("3", "12");
-        Assert.Equal("Center: Bowsprit built with 1 jib(s) (7 m² of sail)", MessageHud.Shown.Last());
+        Assert.Equal("Center: Bowsprit built with 1 jib(s) (7 m² of sail)", Said);
         Piece sprit = Near(Top(keel, 4f), "KW_gen_bowsprit", 1f).Single();
         Assert.True(KwBowsprit.TryParse(Saved(sprit), out KwBowsprit spec));
         Assert.Equal(3f, spec.Length);
@@ -310,7 +314,7 @@ public class DockBuildTests
 
         Me.m_placeRotation++;
         EngineLoop.Step();
-        var step = System.Text.RegularExpressions.Regex.Match(MessageHud.Shown.Last(), @"\((\d+)/(\d+)\)$");
+        var step = System.Text.RegularExpressions.Regex.Match(Said, @"\((\d+)/(\d+)\)$");
         Assert.Equal(KwCaps.Styles.Length.ToString(), step.Groups[2].Value);
         Assert.EndsWith(": post cap built", Click("cap", Top(keel, 3.9f)));
         Piece cap = Near(Top(keel, 3.9f), "KW_gen_cap", 1f).Single();
@@ -359,14 +363,14 @@ public class DockBuildTests
         Click("cabin", floor, ok: false, back: 0.4f, up: 0.2f);
         Choose("Meadows");
         Fill("2", "0", "0", "0", "0");
-        Assert.Equal("Center: Meadows cabin built", MessageHud.Shown.Last());
+        Assert.Equal("Center: Meadows cabin built", Said);
         EngineLoop.Step();
         Piece cabin = Near(high.transform.position, "KW_gen_cabin", 0.1f).Single();
         Assert.Equal("Center: Ladder built (2.8 m)", Click("ladder", Top(cabin, 3.7f) + Vector3.right * 0.5f));
         Click("rail", Top(cabin, 2f), ok: false);
         Choose("Meadows");
         Fill("1");
-        Assert.Equal("Center: Meadows railing built", MessageHud.Shown.Last());
+        Assert.Equal("Center: Meadows railing built", Said);
         Piece rail = Near(cabin.transform.position + Vector3.up * 3.34f, "KW_gen_rail", 0.1f).Single();
         Assert.Equal("roofrail|1|faps|a:0:-1.905:0:1.905;p:0:1.905:4:1.905;f:4:1.905:4:-1.905;s:4:-1.905:0:-1.905|4:-0.5", Saved(rail));
         // From inside the railing's box, so the aim meets the roof.

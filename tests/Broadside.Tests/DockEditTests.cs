@@ -118,7 +118,13 @@ public class DockEditTests
         Me.TryPlacePiece(Me.GetSelectedPiece());
     }
 
-    static void Stand(Vector3 at) => Me.transform.position = at + Vector3.right * 4f;
+    // The player walks up beside the spot, away from any window left open.
+    static void Stand(Vector3 at)
+    {
+        KwForm.Close();
+        KwBpShelf.Shelf.Close();
+        Me.transform.position = at + Vector3.right * 4f;
+    }
 
     [Fact]
     public void CabinToolBuildsTheCabinFromTheFormAndCutsTheRail()
@@ -548,8 +554,8 @@ public class DockEditTests
     public void DockWaterlineShowsOnAHullInTheDryDockWhileAKitPieceIsHeld()
     {
         var at = new Vector3(2000f, 32f, -450f);
-        Hull hull = Build(at);
         Stand(at);
+        Build(at);
         Hold("KW_tool_deck");
         EngineLoop.Run(40);
         var line = GameObject.Find("KW_dockwaterline");

@@ -126,6 +126,9 @@ public class HarbourTests
         wear.UpdateSupport();
         Assert.Equal(0f, wear.m_support);
         ZNetScene.instance.Destroy(floor);
+        // Put the ship-building tool away, so its tool-switch tip is let go here.
+        Hold("BS_tool_pier");
+        EngineLoop.Run(30);
     }
 
     [Fact]
@@ -587,6 +590,7 @@ public class HarbourTests
         var fish = ItemDrop.s_instances.Where(d => d.GetComponent<KwTrawlDeck>() != null && Vector3.Distance(d.transform.position, placed.transform.position) < 4f).ToList();
         Assert.Equal(caught, fish.Count);
         Assert.True(Kept() > dragged);
+        Me.m_placeRotation = 0;
     }
 
     [Fact]

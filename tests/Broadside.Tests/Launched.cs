@@ -22,6 +22,7 @@ public static class Launched
         PieceTable table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
         // Taking the build mode lists the library's files on the hammer.
         player.SetPlaceMode(table);
+        Piece held = player.GetSelectedPiece();
         Piece entry = table.m_pieces.Select(p => p.GetComponent<Piece>())
             .First(p => KwBpEntries.IsEntry(p.gameObject) && p.m_name.EndsWith(blueprint, StringComparison.Ordinal));
         Assert(player.SetSelectedPiece(entry), "the entry could not be selected");
@@ -42,6 +43,8 @@ public static class Launched
         {
             player.m_noPlacementCost = free;
             Object.DestroyImmediate(sea);
+            // The piece held before goes back in hand, so no ship ghost follows the aim afterwards.
+            if (held != null) player.SetSelectedPiece(held);
         }
 
         KwShipBody body = Object.FindObjectsByType<KwShipBody>(FindObjectsSortMode.None).Except(before).Single();

@@ -72,6 +72,7 @@ public class ShipTests : System.IDisposable
     public void Dispose()
     {
         Leave();
+        EnvMan.instance.SetWind(Vector3.forward, 0.5f);
         foreach (GameObject ship in made)
             if (ship != null) ZNetScene.instance.Destroy(ship);
         made.Clear();
@@ -387,7 +388,7 @@ public class ShipTests : System.IDisposable
     }
 
     [Fact]
-    public void HammockAboardKeepsTheSpawnPointWithTheShip()
+    public void HammockAboardKeepsTheSpawnPointAndTheRespawnWithTheShip()
     {
         GameObject ship = Skiff();
         float deck = ship.GetComponent<KwShipBody>().Hull.DeckTop;
@@ -405,8 +406,17 @@ public class ShipTests : System.IDisposable
         EngineLoop.Step();
         Assert.True(bed.IsCurrent());
         Assert.True(Vector3.Distance(bed.GetSpawnPoint(), profile.GetCustomSpawnPoint()) < 0.1f);
+        // Dead, the player waits for the search until the spawn point has followed the ship again.
+        ship.transform.position += Vector3.forward * 5f;
+        Game.instance.m_respawnAfterDeath = true;
+        Vector3 point = Vector3.zero;
+        bool found = false;
+        for (int i = 0; i < 60 && !found; i++, EngineLoop.Step()) found = Game.instance.FindSpawnPoint(out point, out _, 0.02f);
+        Game.instance.m_respawnAfterDeath = false;
         profile.m_customSpawnPoint = null;
         KwBedSpawn.Forget();
+        Assert.True(found);
+        Assert.True(Vector3.Distance(bed.GetSpawnPoint(), point) < 0.1f, $"{point} {bed.GetSpawnPoint()}");
     }
 
     [Fact]
@@ -422,6 +432,13 @@ public class ShipTests : System.IDisposable
         EngineLoop.Run(5);
         Assert.True(Vector3.Distance(ship.transform.TransformPoint(local), player.transform.position) < 0.3f);
         Assert.Contains("[Info: Broadside] Broadside: back on the ship you logged off on.", BepInEx.Logging.ManualLogSource.Lines);
+        // Spawned more than 40 m from where he logged off, the player is left where he is.
+        player.Save(new ZPackage());
+        Vector3 elsewhere = player.transform.position + Vector3.right * 50f;
+        player.transform.position = elsewhere;
+        player.OnSpawned();
+        EngineLoop.Run(5);
+        Assert.Equal(elsewhere, player.transform.position);
     }
 
     [Fact]

@@ -220,7 +220,10 @@ public class Player : Humanoid
             // The wheel turns the ghost a notch at a time.
             m_placeRotation -= Math.Sign(Input.mouseScrollDelta.y);
             Piece selected = GetSelectedPiece();
-            if (ZInput.GetButtonDown("Attack") && TryPlacePiece(selected) && !NoCostCheat()
+            // A valid spot's own requirements are checked before trying, and taken once it is placed.
+            if (ZInput.GetButtonDown("Attack") && m_placementStatus == PlacementStatus.Valid && !HaveRequirements(selected, RequirementMode.CanBuild))
+                Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            else if (ZInput.GetButtonDown("Attack") && TryPlacePiece(selected) && !NoCostCheat()
                 && !ZoneSystem.instance.GetGlobalKey(selected.FreeBuildKey())) ConsumeResources(selected.m_resources, 0);
             if (ZInput.GetButtonDown("Remove")) RemovePiece();
         }
