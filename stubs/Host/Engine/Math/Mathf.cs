@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's Mathf: plain float math, written from what the plug-in calls.
 using System;
+using System.Linq;
 
 namespace UnityEngine;
 
@@ -27,34 +28,10 @@ public static class Mathf
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Min(params float[] values)
-    {
-        if (values.Length == 0) return 0f;
-        float m = values[0];
-        foreach (float v in values) if (v < m) m = v;
-        return m;
-    }
-    public static float Max(params float[] values)
-    {
-        if (values.Length == 0) return 0f;
-        float m = values[0];
-        foreach (float v in values) if (v > m) m = v;
-        return m;
-    }
-    public static int Min(params int[] values)
-    {
-        if (values.Length == 0) return 0;
-        int m = values[0];
-        foreach (int v in values) if (v < m) m = v;
-        return m;
-    }
-    public static int Max(params int[] values)
-    {
-        if (values.Length == 0) return 0;
-        int m = values[0];
-        foreach (int v in values) if (v > m) m = v;
-        return m;
-    }
+    public static float Min(params float[] values) => values.Length == 0 ? 0f : values.Min();
+    public static float Max(params float[] values) => values.Length == 0 ? 0f : values.Max();
+    public static int Min(params int[] values) => values.Length == 0 ? 0 : values.Min();
+    public static int Max(params int[] values) => values.Length == 0 ? 0 : values.Max();
 
     public static float Floor(float f) => MathF.Floor(f);
     public static float Ceil(float f) => MathF.Ceiling(f);
