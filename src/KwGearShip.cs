@@ -280,7 +280,7 @@ namespace Broadside
         {
             Vector3 local = pose.Local(new Vector3(x, y, 0f));
             // Off the deck's outline sideways means no top here.
-            if (Mathf.Abs(local.y) > Half(local.x)) return null;
+            if (Mathf.Abs(local.y) >= Half(local.x)) return null;
             foreach (Rect hole in holes)
             {
                 // A margin widens every hole, so a point just beside a hatch also counts as open.

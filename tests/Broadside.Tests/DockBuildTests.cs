@@ -16,11 +16,14 @@ public class DockBuildTests
     // The ground under the dock area, as the terrain's collider.
     static DockBuildTests()
     {
-        var ground = new GameObject("ground");
-        ground.layer = LayerMask.NameToLayer("terrain");
-        ground.transform.position = new Vector3(1000f, 30f, -50f);
-        ground.AddComponent<BoxCollider>().size = new Vector3(200f, 2f, 100f);
-        ground.AddComponent<Heightmap>();
+        foreach (float x in new[] { 1000f, 1825f })
+        {
+            var ground = new GameObject("ground");
+            ground.layer = LayerMask.NameToLayer("terrain");
+            ground.transform.position = new Vector3(x, 30f, -50f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(x > 1000f ? 250f : 200f, 2f, 100f);
+            ground.AddComponent<Heightmap>();
+        }
     }
 
     // The player stands back from the spot and looks at it; the game's camera follows the look.
@@ -375,5 +378,50 @@ public class DockBuildTests
         Assert.Equal("roofrail|1|faps|a:0:-1.905:0:1.905;p:0:1.905:4:1.905;f:4:1.905:4:-1.905;s:4:-1.905:0:-1.905|4:-0.5", Saved(rail));
         // From inside the railing's box, so the aim meets the roof.
         Assert.Equal("Center: This roof has its railing already", Click("rail", Top(cabin, 2f) + Vector3.right * 0.5f, back: 0.4f, up: 0.3f));
+    }
+
+    [Fact]
+    public void LadderToolHangsALadderThroughAHatch()
+    {
+        var (ribs, _, low) = Decks(new Vector3(1710f, 31f, -60f));
+        Click("deck", Side(ribs[2], 1.3f), back: -2f);
+        Click("deck", Side(ribs[3], 1.3f), back: -2f);
+        EngineLoop.Step();
+        Piece upper = Near(ribs[2].transform.position, "KW_gen_deck", 0.1f).Single(p => p != low);
+        Assert.True(Place("KW_hatch_small", Top(upper, 2f)));
+        EngineLoop.Step();
+        KwHatchCover hatch = KwHatchCover.Nearest(Top(upper, 2f), 1f);
+        Assert.Equal("Center: Ladder built (0.8 m)", Click("ladder", hatch.transform.position + new Vector3(0.4f, 0f, 0f)));
+        Piece ladder = Near(hatch.transform.position, "KW_gen_ladder", 1f).Single();
+        Assert.Equal("ladder|0.80", Saved(ladder));
+        Assert.Equal(hatch.transform.position.x + 0.5f, ladder.transform.position.x, 2);
+    }
+
+    [Fact]
+    public void LadderToolCutsAGapInARoofRailStandingAtItsEdge()
+    {
+        var (ribs, high, _) = Decks(new Vector3(1730f, 31f, -60f));
+        Click("planking", Side(ribs[1], 0.5f));
+        Click("planking", Side(ribs[2], 0.5f), back: -2f);
+        Vector3 floor = Top(high, 2f) + Vector3.right * 0.5f;
+        Click("cabin", floor, back: 0.4f, up: 0.2f);
+        Click("cabin", floor, ok: false, back: 0.4f, up: 0.2f);
+        Choose("Meadows");
+        Fill("2", "0", "0", "0", "0");
+        EngineLoop.Step();
+        Piece cabin = Near(high.transform.position, "KW_gen_cabin", 0.1f).Single();
+        Vector3 aim = Top(cabin, 3.7f) + Vector3.right * 0.5f;
+        KwLadderPlan plan = KwLadderTool.Plan(new KwLadderAim(cabin, null, aim), out _);
+        Click("rail", Top(cabin, 2f), ok: false);
+        Choose("Meadows");
+        Fill("1");
+        Assert.Equal("Center: Meadows railing built", Said);
+        // The box physics takes the rail's box for something standing on the edge, so the tool's build is
+        // driven with the plan its aim gave before the rail.
+        Assert.Equal(1, KwLadderGaps.Build(Me, plan));
+        EngineLoop.Step();
+        Assert.Equal("ladder|2.80", Saved(Near(plan.Top, "KW_gen_ladder", 0.1f).Single()));
+        Piece rail = Near(cabin.transform.position + Vector3.up * 3.34f, "KW_gen_rail", 0.1f).Single();
+        Assert.Equal("roofrail|1|faps|a:0:-1.905:0:1.905;p:0:1.905:4:1.905;f:4:1.905:4:-1.905;s:4:-1.905:0:-1.905|4:-0.5", Saved(rail));
     }
 }

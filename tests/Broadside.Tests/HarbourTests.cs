@@ -581,6 +581,18 @@ public class HarbourTests
         Assert.Equal(KwTrawlFare.Snagged, KwTrawlState.Fare(placed.Zdo));
         Assert.Contains("Center: " + KwTrawlWords.SnaggedNow, MessageHud.Shown);
 
+        // Filled to its twelve, the net reads full, those aboard are told, and it catches no more.
+        while (KwTrawlState.Count(placed.Zdo) < 12) KwTrawlState.Add(placed.Zdo, "Fish3");
+        Me.transform.position = ship.transform.position + Vector3.up * 0.5f;
+        Sail(100);
+        Assert.Equal(KwTrawlFare.Full, KwTrawlState.Fare(placed.Zdo));
+        Assert.Contains("Center: " + KwTrawlWords.FullNow, MessageHud.Shown);
+        EngineLoop.FrameTime = 0.1f;
+        try { Sail(350); }
+        finally { EngineLoop.FrameTime = frame; }
+        Assert.Equal(caught = 12, KwTrawlState.Count(placed.Zdo));
+        Me.transform.position = ship.transform.position + Vector3.up * 0.5f;
+
         // E again hauls it in; the catch lands on the deck and the net is stowed.
         Assert.True(placed.Interact(Me, false, false));
         Assert.Equal("You haul in the trawl net", Said);
@@ -607,6 +619,36 @@ public class HarbourTests
         // The prefab itself stays unlit.
         Assert.Null(ZNetScene.instance.GetPrefab("BS_dock_steambox").transform.Find("fire").GetComponentInChildren<Light>(true));
         ZNetScene.instance.Destroy(box);
+    }
+
+    [Fact]
+    public void HarbourBeaconBurnsTheBraziersFireAtItsModelsFirePoint()
+    {
+        // The beacon made from its base as at start-up, with a model carrying the fire point high on its post.
+        KwDockDef def = KwDockside.Defs.First(d => d.Prefab == "BS_dock_beacon");
+        GameObject model = KwDockModel.Load(def.Bundle).Value.Prefab;
+        if (model.transform.Find("fire") == null)
+        {
+            var high = new GameObject("fire").transform;
+            high.SetParent(model.transform, false);
+            high.localPosition = new Vector3(0f, 3.9f, 0f);
+        }
+        GameObject beacon = BundlePrefabs.PrefabBench.Copy(ZNetScene.instance.GetPrefab("piece_brazierfloor01"), def.Prefab);
+        beacon.GetComponent<Piece>().m_name = def.Label;
+        var fire = beacon.GetComponent<Fireplace>();
+        GameObject lit = fire.m_enabledObject;
+        Vector3 fromBed = lit.transform.localPosition + new Vector3(0f, 0.32f, 0f), start = fire.m_igniteCapsuleStart;
+
+        Transform point = KwDockModel.Wear(beacon, model, null, def, null).transform.Find("fire");
+        // The lit fire sits as far above the fire point as it sat above the brazier's bed, and is kept.
+        Assert.Same(point, lit.transform.parent);
+        Assert.True(Vector3.Distance(fromBed, lit.transform.localPosition) < 0.001f, lit.transform.localPosition.ToString());
+        Assert.NotNull(lit.GetComponentInChildren<Light>(true));
+        Assert.Equal(4.1f, fire.m_coverCheckOffset, 3);
+        Assert.Equal(3.9f, fire.m_checkTerrainOffset, 3);
+        Assert.True(Vector3.Distance(start + new Vector3(0f, 4.22f, 0f), fire.m_igniteCapsuleStart) < 0.001f);
+        Assert.Equal("Harbour beacon", fire.m_name);
+        Object.Destroy(beacon);
     }
 
     [Fact]

@@ -267,8 +267,8 @@ public class ShipTests : System.IDisposable
         Assert.True(Vector3.Dot(player.m_moveDir.normalized, toHelm.normalized) > 0.9f, "walks " + player.m_moveDir);
         Transform blade = game.m_rudderObject.transform, tiller = ship.transform.Find("ship/fittings/rudder/link/helm");
         KwShipWheel deckWheel = ship.GetComponentInChildren<KwShipWheel>();
-        // The shallow hull leaves no room for the gear below the wheel, so the tiller keeps the helm.
-        Assert.Contains("Not linked to the rudder: It does not stand inside the rudder's hull", deckWheel.GetHoverText());
+        // The wheel stands just aft of the deck, so the tiller keeps the helm.
+        Assert.Contains("Not linked to the rudder: Stand it on a deck or a cabin's roof", deckWheel.GetHoverText());
         Transform wheel = deckWheel.transform.Find("wheel");
         Quaternion tillerWas = tiller.localRotation;
         Input.SetAxis("Horizontal", 1f);

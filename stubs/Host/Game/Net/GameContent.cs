@@ -263,8 +263,9 @@ public static class GameContent
         if (name == "bed") prefab.AddComponent<Bed>();
         if (name == "itemstand") prefab.AddComponent<ItemStand>();
         if (name == "fire_pit" || name.Contains("brazier") || name.Contains("torch")) prefab.AddComponent<Fireplace>();
-        // The fire pit's lit fire (a flame's light) and the cauldron's steam, which the plug-in copies.
+        // The fire pit's lit fire (a flame's light) and the cauldron's steam, which the plug-in copies; the brazier's lit fire, which it moves.
         if (name == "fire_pit") prefab.GetComponent<Fireplace>().m_enabledObjectHigh = Child(Child(prefab, "_enabled_high"), "flame").AddComponent<Light>().transform.parent.gameObject;
+        if (name.Contains("brazier")) prefab.GetComponent<Fireplace>().m_enabledObject = Child(Child(prefab, "_enabled"), "flame").AddComponent<Light>().transform.parent.gameObject;
         if (name == "piece_cauldron") Child(Child(prefab, "HaveFire"), "steam");
         return prefab;
     }
@@ -310,8 +311,10 @@ public static class GameContent
         Part(prefab.transform.Find("interactive"), "ladder").AddComponent<Ladder>().m_targetPos =
             Part(prefab.transform.Find("interactive"), "ladder_TargetPoint").transform;
         Part(prefab.transform, "piece_chest").AddComponent<Container>();
-        Part(prefab.transform, "OnboardTrigger").AddComponent<BoxCollider>().isTrigger = true;
-        Part(prefab.transform, "FloatCollider").AddComponent<BoxCollider>();
+        GameObject onboard = Part(prefab.transform, "OnboardTrigger");
+        onboard.AddComponent<BoxCollider>().isTrigger = true;
+        onboard.layer = LayerMask.NameToLayer("Ignore Raycast");
+        Part(prefab.transform, "FloatCollider").AddComponent<BoxCollider>().gameObject.layer = LayerMask.NameToLayer("Ignore Raycast");
         return prefab;
     }
 

@@ -156,7 +156,7 @@ public class Player : Humanoid
     public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     public int m_placeRotation;
     public int m_manualSnapPoint = -1;
-    public int m_placeRayMask = ~0;
+    public int m_placeRayMask = Physics.DefaultRaycastLayers;
     public int m_placeWaterRayMask = ~0;
     public int m_removeRayMask = ~0;
     public int m_interactMask = ~0;
