@@ -300,7 +300,7 @@ public class DockBuildTests
         Click("sail", Top(keel, 1f), ok: false);
         Fill("8", "6", "5");
         Click("bowsprit", Top(keel, 3.9f), ok: false);
-        Choose("One jib");
+        Choose("One jib", 0);
         Fill("3", "12");
         Assert.Equal("Center: Bowsprit built with 1 jib(s) (7 m² of sail)", Said);
         Piece sprit = Near(Top(keel, 4f), "KW_gen_bowsprit", 1f).Single();
