@@ -354,10 +354,10 @@ public class DockBuildTests
         Assert.Equal(low.transform.position.z, ladder.transform.position.z, 2);
     }
 
-    [Fact]
-    public void RoofRailToolRailsACabinRoofOnceLeavingGapsForItsLadders()
+    /// <summary>A Meadows cabin built from its form on the high deck of the decks laid at a point, planked at its sides.</summary>
+    static Piece Cabin(Vector3 at)
     {
-        var (ribs, high, low) = Decks(Land + new Vector3(90f, 0f, -60f));
+        var (ribs, high, _) = Decks(at);
         Click("planking", Side(ribs[1], 0.5f));
         Click("planking", Side(ribs[2], 0.5f), back: -2f);
         // Aimed from inside the planking's box, which the box physics would hit first.
@@ -368,7 +368,13 @@ public class DockBuildTests
         Fill("2", "0", "0", "0", "0");
         Assert.Equal("Center: Meadows cabin built", Said);
         EngineLoop.Step();
-        Piece cabin = Near(high.transform.position, "KW_gen_cabin", 0.1f).Single();
+        return Near(high.transform.position, "KW_gen_cabin", 0.1f).Single();
+    }
+
+    [Fact]
+    public void RoofRailToolRailsACabinRoofOnceLeavingGapsForItsLadders()
+    {
+        Piece cabin = Cabin(Land + new Vector3(90f, 0f, -60f));
         Assert.Equal("Center: Ladder built (2.8 m)", Click("ladder", Top(cabin, 3.7f) + Vector3.right * 0.5f));
         Click("rail", Top(cabin, 2f), ok: false);
         Choose("Meadows");
@@ -400,16 +406,7 @@ public class DockBuildTests
     [Fact]
     public void LadderToolCutsAGapInARoofRailStandingAtItsEdge()
     {
-        var (ribs, high, _) = Decks(new Vector3(1730f, 31f, -60f));
-        Click("planking", Side(ribs[1], 0.5f));
-        Click("planking", Side(ribs[2], 0.5f), back: -2f);
-        Vector3 floor = Top(high, 2f) + Vector3.right * 0.5f;
-        Click("cabin", floor, back: 0.4f, up: 0.2f);
-        Click("cabin", floor, ok: false, back: 0.4f, up: 0.2f);
-        Choose("Meadows");
-        Fill("2", "0", "0", "0", "0");
-        EngineLoop.Step();
-        Piece cabin = Near(high.transform.position, "KW_gen_cabin", 0.1f).Single();
+        Piece cabin = Cabin(new Vector3(1730f, 31f, -60f));
         Vector3 aim = Top(cabin, 3.7f) + Vector3.right * 0.5f;
         KwLadderPlan plan = KwLadderTool.Plan(new KwLadderAim(cabin, null, aim), out _);
         Click("rail", Top(cabin, 2f), ok: false);
