@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -33,13 +32,7 @@ public class GearTests : System.IDisposable
         float deck = hull.Origin.y + hull.DeckTop;
         bp.Pieces.Add(Piece("KW_helm", new Vector3(0f, deck, 4f)));
         if (prefab != null) bp.Pieces.Add(Piece(prefab, new Vector3(0f, deck, z), span));
-        string path = KwBpLibrary.PathOf(name), text = KwBpFile.Write(bp);
-        // A changed file is only seen at the library's next look, two seconds on.
-        if (!File.Exists(path) || File.ReadAllText(path) != text)
-        {
-            File.WriteAllText(path, text);
-            System.Threading.Thread.Sleep(2100);
-        }
+        Launched.Save(bp);
         if (ship != null) ZNetScene.instance.Destroy(ship);
         return ship = Launched.Ship(new Vector3(8060f + 60f * (slot++ % 7), 30f, 80f), name);
     }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Broadside;
 using UnityEngine;
@@ -51,6 +52,18 @@ public static class Launched
         for (int i = 0; i < 200 && !body.Built; i++) EngineLoop.Step();
         Assert(body.Built, "the ship's build stages did not finish");
         return body.gameObject;
+    }
+
+    /// <summary>Writes a blueprint to the library folder; a changed file is waited for until the library's next look.</summary>
+    public static void Save(KwBlueprint blueprint)
+    {
+        string path = KwBpLibrary.PathOf(blueprint.Name), text = KwBpFile.Write(blueprint);
+        // A changed file is only seen at the library's next look, two seconds on.
+        if (!File.Exists(path) || File.ReadAllText(path) != text)
+        {
+            File.WriteAllText(path, text);
+            System.Threading.Thread.Sleep(2100);
+        }
     }
 
     private static void Assert(bool ok, string why)

@@ -38,13 +38,7 @@ public class SeaToolTests : System.IDisposable
             KwBpHull measured = KwBpHull.Measure(own);
             if (hatch)
                 own.Pieces.Add(new KwBpPiece("KW_hatch_small", new Vector3(0f, measured.Origin.y + measured.DeckTop, measured.Origin.z + 1f), Quaternion.identity, new List<KwBpValue>()));
-            string path = KwBpLibrary.PathOf(name), text = KwBpFile.Write(own);
-            // A changed file is only seen at the library's next look, two seconds on.
-            if (!System.IO.File.Exists(path) || System.IO.File.ReadAllText(path) != text)
-            {
-                System.IO.File.WriteAllText(path, text);
-                System.Threading.Thread.Sleep(2100);
-            }
+            Launched.Save(own);
         }
         return Launch(name);
     }

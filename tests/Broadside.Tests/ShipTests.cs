@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -47,13 +46,7 @@ public class ShipTests : System.IDisposable
                 new List<KwBpValue> { new("kw_span".GetStableHashCode(), new KwBowsprit(2f, 10f, 1, "").ToString()) }));
             rich.Pieces.Add(new KwBpPiece("KW_gen_ladder", new Vector3(1.3f, deck, 5.5f), Quaternion.Euler(0f, 90f, 0f),
                 new List<KwBpValue> { new("kw_span".GetStableHashCode(), "ladder|2") }));
-            string path = KwBpLibrary.PathOf(RichName), text = KwBpFile.Write(rich);
-            // A changed file is only seen at the library's next look, two seconds on.
-            if (!File.Exists(path) || File.ReadAllText(path) != text)
-            {
-                File.WriteAllText(path, text);
-                System.Threading.Thread.Sleep(2100);
-            }
+            Launched.Save(rich);
         }
         return Kept(Launched.Ship(Sea(), RichName));
     }
