@@ -29,8 +29,8 @@ public class Broadside : BaseUnityPlugin
         KwPiles.Install(harmony);
         KwCargoPrefabs.Install(harmony);
         KwCrates.Install(harmony);
-        KwDecorTool.Install(harmony);
         KwDockside.Install(harmony);
+        KwDecorTool.Install(harmony);
         KwHammocks.Install(harmony);
         KwTrawl.Install(harmony);
         KwBpCamera.Install();

@@ -13,6 +13,8 @@ public sealed class KwCapEdit : KwEditKind
   //The tool's caps and the caps sold as pieces of their own are all one line
   public override bool Edits(string prefab) => KwCaps.Is(prefab);
 
+  public override Piece Over(KwClick click) => KwCapTool.CapOn(click);
+
   public override KwPartValues Read(string saved, KwBiomeTier tier) =>
     KwCapSpec.TryParse(saved, out KwCapSpec spec) ? Of(spec, spec.Width, spec.Depth, tier, false) : null;
 

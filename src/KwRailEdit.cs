@@ -9,6 +9,8 @@ public sealed class KwRailEdit : KwEditKind
 {
   public KwRailEdit() : base("rail", "railing", "railings") { }
 
+  public override Piece Over(KwClick click) => KwRailOver.At(click);
+
   public override KwPartValues Read(string saved, KwBiomeTier tier)
   {
     KwPartValues read = new();

@@ -264,6 +264,10 @@ public class DockBuildTests
         Fill("2");
         Assert.Equal("Center: Meadows railing built", Said);
         Assert.Equal("viking|4x1.6|4x1.6|4|rib|1.54|1.54|posts=2", Saved(Near(aft.transform.position, "KW_gen_rail", 0.1f).Single()));
+        // The planking under the railing, clicked with the rail tool, opens that railing to change.
+        Click("rail", (aft.transform.position + fore.transform.position) / 2f + new Vector3(1.5f, 0.5f, 0f), ok: false, back: 0.5f);
+        Fill("3");
+        Assert.Equal("viking|4x1.6|4x1.6|4|rib|1.54|1.54|posts=3", Saved(Near(aft.transform.position, "KW_gen_rail", 0.1f).Single()));
     }
 
     [Fact]
@@ -324,8 +328,11 @@ public class DockBuildTests
         Assert.True(KwCapSpec.TryParse(Saved(cap), out KwCapSpec spec));
         Assert.Equal(KwCaps.Styles[int.Parse(step.Groups[1].Value) - 1].Id, spec.Style);
         Assert.Equal(KwBiomeTiers.Offered[1].Id, cap.GetComponent<ZNetView>().GetZDO().GetString("kw_tier"));
-        Assert.Equal("Center: Nothing changed", Click("cap", Top(keel, 2.5f)));
-        Assert.Single(Near(Top(keel, 3.9f), "KW_gen_cap", 1f));
+        // The keel by the capped post top, clicked with the cap tool, opens that cap to change.
+        Click("cap", Top(keel, 2.5f), ok: false);
+        Fill("1.7");
+        Assert.True(KwCapSpec.TryParse(Saved(Near(Top(keel, 3.9f), "KW_gen_cap", 1f).Single()), out spec));
+        Assert.Equal(1.7f, spec.Length);
     }
 
     // An 8 m keel with ribs at 0, 4 and 8 m: a high deck over the aft half, a low one over the fore half.

@@ -381,7 +381,8 @@ public class HarbourTests
     [Fact]
     public void AutoDecorateReadsLaysOutRerollsPlacesAndUndoes()
     {
-        Hold(KwDecorTool.Prefab);
+        // The tool wears a dockside piece's icon on the hammer.
+        Assert.True(Hold(KwDecorTool.Prefab).m_icon != null);
         Vector3 stand = new Vector3(7160f, 31f, -12f), site = new Vector3(7160f, 31f, -8f);
         Aim(stand, site);
         Assert.Equal(site.x, KwDecorDriver.Aim.Value.x, 1);
