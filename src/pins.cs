@@ -53,9 +53,11 @@ public sealed class KwShipPins : MonoBehaviour {
   void Place(Minimap map, ZDOID id, Vector3 at, string name) {
     // If the map dropped a pin on its own, a fresh one is added instead of moving the lost one.
     if (pins.TryGetValue(id, out var pin) && map.m_pins.Contains(pin)) {
-      // Compares squared distances, so the pin only moves after drifting more than 0.25 m.
-      if ((pin.m_pos - at).sqrMagnitude > Moved * Moved) {
+      // Compares squared distances, so the pin only moves after drifting more than 0.25 m; a new
+      // name is taken at once.
+      if ((pin.m_pos - at).sqrMagnitude > Moved * Moved || pin.m_name != name) {
         pin.m_pos = at;
+        pin.m_name = name;
         map.m_pinUpdateRequired = true;
       }
       return;

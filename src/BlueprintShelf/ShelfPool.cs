@@ -189,7 +189,7 @@ internal sealed class ShelfPool
             File.Delete(PathOf(name));
             gone++;
         }
-        Say(sender, settings.Words["removed", Shelf.Label(names), gone]);
+        if (gone > 0) Say(sender, settings.Words["removed", Shelf.Label(names), gone]);
         List(sender);
     }
 

@@ -410,6 +410,8 @@ public class BlueprintTests
         KwBpStation table = Dock(3060f);
         string pool = Path.Combine(BepInEx.Paths.ConfigPath, "Broadside.SharedShips");
         string status() => Window.Find("Status").GetComponent<TMPro.TMP_Text>().text;
+        Directory.CreateDirectory(Path.Combine(pool, "Mara"));
+        File.WriteAllText(Path.Combine(pool, "Mara", "Dory.json"), "{}");
         try
         {
             Open(table, "Ready-made", "Skiff");
@@ -433,11 +435,22 @@ public class BlueprintTests
             EngineLoop.Step();
             Assert.StartsWith("Removed Skiff from the shared ships", status());
             Assert.False(File.Exists(Path.Combine(pool, Me.GetPlayerName(), "Skiff.json")));
+
+            // Another player's ship stays, and the shelf says why.
+            Pick(1, "..");
+            EngineLoop.Run(20);
+            Pick(1, "Mara");
+            Click("Delete");
+            Click("Confirm/Yes");
+            EngineLoop.Step();
+            Assert.Equal("Ships are shared into your own part", status());
+            Assert.True(File.Exists(Path.Combine(pool, "Mara", "Dory.json")));
         }
         finally
         {
             KwBpShelf.Shelf.Close();
             Forget("Skiff");
+            Directory.Delete(Path.Combine(pool, "Mara"), true);
         }
     }
 

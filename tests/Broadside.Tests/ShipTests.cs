@@ -501,6 +501,8 @@ public class ShipTests : System.IDisposable
         ShipControlls helm = ship.GetComponentInChildren<ShipControlls>();
         Assert.Equal("Tern", board.GetText());
         Assert.StartsWith("<noparse>Tern</noparse>\n", helm.GetHoverText());
+        EngineLoop.Run(260);
+        Minimap.PinData pin = Minimap.instance.m_pins.Single(p => (p.m_pos - ship.transform.position).magnitude < 0.5f);
         Assert.True(board.Interact(player, false, false));
         Assert.Same(board, TextInput.instance.m_queuedSign);
         TextInput.instance.m_queuedSign.SetText("Gull");
@@ -508,6 +510,8 @@ public class ShipTests : System.IDisposable
         Assert.Equal("Gull", board.GetText());
         Assert.Equal("Gull", ship.GetComponent<KwShipName>().Name);
         Assert.StartsWith("<noparse>Gull</noparse>\n", helm.GetHoverText());
+        EngineLoop.Run(260);
+        Assert.Equal("Gull", pin.m_name);
     }
 
     [Fact]
