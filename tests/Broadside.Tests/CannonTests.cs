@@ -239,15 +239,18 @@ public class CannonTests
         Assert.Same(arm.Tow, KwArmTow.Mine);
         Assert.Equal(Me.GetZDOID(), arm.Tower);
 
-        Input.SetAxis("Vertical", 1f);
+        Input.SetAxis("Horizontal", -1f);
         try
         {
             for (int i = 0; i < 300 && arm.Tow.Hitch.Phase != KwTowPhase.Holding; i++) EngineLoop.Step();
-            EngineLoop.Run(3);
+            // Half a second backing away from the muzzle: the player walks at the haul's pace and the cannon follows as far.
+            Vector3 me = Me.transform.position, at = arm.transform.position;
+            EngineLoop.Run(25);
             Assert.True(Me.m_walk);
-            Assert.InRange(Me.m_moveDir.magnitude, 0.01f, arm.Tow.Spec.Pace / Me.m_walkSpeed + 0.001f);
+            Assert.Equal(arm.Tow.Spec.Pace / 2f, Vector3.Distance(me, Me.transform.position), 0.03f);
+            Assert.Equal(arm.Tow.Spec.Pace / 2f, Vector3.Distance(at, arm.transform.position), 0.03f);
         }
-        finally { Input.SetAxis("Vertical", 0f); }
+        finally { Input.SetAxis("Horizontal", 0f); }
 
         arm.Interact(Me, false, true);
         EngineLoop.Step();

@@ -258,6 +258,10 @@ public class ShipTests : System.IDisposable
         Vector3 toHelm = helm.m_attachPoint.position - player.transform.position;
         toHelm.y = 0f;
         Assert.True(Vector3.Dot(player.m_moveDir.normalized, toHelm.normalized) > 0.9f, "walks " + player.m_moveDir);
+        // A second on, the helmsman stands still at the tiller, holding the helm.
+        EngineLoop.Run(50);
+        Assert.True(Vector3.Distance(helm.m_attachPoint.position, player.transform.position) < 0.2f && player.m_moveDir == Vector3.zero);
+        Assert.Same(game, player.GetControlledShip());
         Transform blade = game.m_rudderObject.transform, tiller = ship.transform.Find("ship/fittings/rudder/link/helm");
         KwShipWheel deckWheel = ship.GetComponentInChildren<KwShipWheel>();
         // The wheel stands just aft of the deck, so the tiller keeps the helm.

@@ -18,10 +18,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Vector3 m_lookDir = Vector3.forward;
     public Quaternion m_lookYaw = Quaternion.identity;
     public float m_walkSpeed = 1.6f;
+    public float m_speed = 4f;
+    public float m_runSpeed = 7f;
     public float m_maxAirAltitude;
     public float m_health = 25f;
     public string m_name = "";
     public bool m_walk;
+    public bool m_run;
     public bool m_dead;
     public bool m_pvp;
     public Action<float, Character> m_onDamaged;
@@ -38,6 +41,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
 
     public virtual void OnDestroy() => s_characters.Remove(this);
+
+    // Walks by the move direction at the walking, jogging or running speed; nothing collides.
+    public void FixedUpdate() => transform.position += m_moveDir * (m_walk ? m_walkSpeed : m_run ? m_runSpeed : m_speed) * Time.fixedDeltaTime;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool TakeInput() => true;
@@ -250,6 +256,7 @@ public class Player : Humanoid
             return;
         }
         m_moveDir = movedir;
+        m_run = run;
     }
 
     public override bool IsPlayer() => true;
