@@ -103,12 +103,6 @@ public class CannonTests
     [Fact]
     public void AmmunitionPilesTakeOnlyTheirOwnKindAndShowHowFull()
     {
-        // The pile's model comes from its bundle, which here is empty: its ten fill steps are added as the model carries them.
-        var balls = ZNetScene.instance.GetPrefab("BS_pile_cannonballs");
-        var look = balls.transform.Find("pile");
-        for (int i = 0; i < 10; i++)
-            if (look.Find("fill_" + i) == null) new GameObject("fill_" + i).transform.SetParent(look, false);
-
         Give("Wood", 8);
         Give("Stone", 4);
         Vector3 spot = Land + Vector3.right * 8f;

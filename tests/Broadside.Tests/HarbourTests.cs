@@ -136,9 +136,6 @@ public class HarbourTests
     {
         var dock = Dock(7040f);
         KwPier pier = dock.Last();
-        // The lantern head's hanging point, which its bundle's model carries.
-        var prefab = ZNetScene.instance.GetPrefab("BS_dock_lantern");
-        if (prefab.transform.Find("light") == null) new GameObject("light").transform.SetParent(prefab.transform, false);
         Piece lantern = Hold("BS_dock_lantern");
         Vector3 side = pier.Middle + pier.transform.right * (pier.Spec.Width * 0.5f - 0.1f);
         Aim(side + new Vector3(3f, 0f, -2f), side);
@@ -160,13 +157,10 @@ public class HarbourTests
         Assert.False(lamp.activeSelf);
     }
 
-    /// Spawns a piece near x = 7000, giving its prefab first the named parts its bundle's model carries.
-    static GameObject Spawn(string prefab, Vector3 at, params string[] parts)
+    /// Spawns a piece near x = 7000.
+    static GameObject Spawn(string prefab, Vector3 at)
     {
-        var source = ZNetScene.instance.GetPrefab(prefab);
-        foreach (string part in parts)
-            if (source.transform.Find(part) == null) new GameObject(part).transform.SetParent(source.transform, false);
-        var made = Object.Instantiate(source, at, Quaternion.identity);
+        var made = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
         EngineLoop.Step();
         return made;
     }
@@ -175,8 +169,8 @@ public class HarbourTests
     public void DockBellRingsForEveryoneAndSwings()
     {
         Aim(new Vector3(7060f, 31f, -8f), new Vector3(7060f, 31f, -4f));
-        var bell = Spawn("BS_dock_bell", new Vector3(7060f, 31f, -4f), "bell");
-        Transform swinging = bell.transform.Find("bell");
+        var bell = Spawn("BS_dock_bell", new Vector3(7060f, 31f, -4f));
+        Transform swinging = bell.transform.Find("dock/bell");
         Assert.Contains("Ring", bell.GetComponent<KwDockBell>().GetHoverText());
         int sounds = Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Count(v => v.name.StartsWith("sfx_fader_bell"));
         Assert.True(bell.GetComponent<KwDockBell>().Interact(Me, false, false));
@@ -212,27 +206,11 @@ public class HarbourTests
         Assert.Null(KwDockMooring.Snap(new Vector3(7080f, 31f, -10f), "BS_dock_mooringpost"));
     }
 
-    /// Gives the crane prefab the working parts its bundle's model carries, as arranged at build:
-    /// a turntable carrying the boom (with its tip) and the seat, and the hook's head below the tip.
+    /// A crane as built at start-up, on the shore: its model's boom reaches 3 m out, its hook 2.8 m up.
     static GameObject Crane(Vector3 at)
     {
         Shore();
-        var prefab = ZNetScene.instance.GetPrefab(KwCargo.CranePrefab);
-        if (prefab.transform.Find("turn") == null)
-        {
-            Transform Part(string name, Transform parent, Vector3 local)
-            {
-                var part = new GameObject(name).transform;
-                part.SetParent(parent, false);
-                part.localPosition = local;
-                return part;
-            }
-            Transform turn = Part("turn", prefab.transform, Vector3.zero);
-            Part("tip", Part("boom", turn, new Vector3(0f, 5f, 0f)), new Vector3(0f, 0f, 3f));
-            Part("operator", turn, new Vector3(0f, 0.5f, -1f));
-            Part("hook", Part("head", prefab.transform, new Vector3(0f, 3f, 3f)), new Vector3(0f, -0.2f, 0f));
-        }
-        var crane = Object.Instantiate(prefab, at, Quaternion.identity);
+        var crane = Object.Instantiate(ZNetScene.instance.GetPrefab(KwCargo.CranePrefab), at, Quaternion.identity);
         EngineLoop.Step();
         return crane;
     }
@@ -271,7 +249,7 @@ public class HarbourTests
         Assert.Equal(Me.GetZDOID(), crane.Operator);
 
         // Sideways turns the turntable, forward runs the boom out; both come back.
-        Transform turn = crane.transform.Find("turn"), hook = crane.Rig.Hook;
+        Transform turn = crane.transform.Find("model/turn"), hook = crane.Rig.Hook;
         Vector3 rest = hook.position;
         Steer("Horizontal", 1f, 50);
         Assert.InRange(Quaternion.Angle(Quaternion.identity, turn.localRotation), 25f, 35f);
@@ -506,8 +484,6 @@ public class HarbourTests
     [Fact]
     public void StorageCrateIsPlacedAtItsCostHoldsItsSizeAndOpensItsLid()
     {
-        var prefab = ZNetScene.instance.GetPrefab("BS_crate_large");
-        if (prefab.transform.Find("lid") == null) new GameObject("lid").transform.SetParent(prefab.transform, false);
         Piece piece = Hold("BS_crate_large");
         Aim(new Vector3(7180f, 31f, -11.5f), new Vector3(7180f, 31f, -8f));
         Afford(piece);
@@ -519,7 +495,7 @@ public class HarbourTests
         Assert.Equal((6, 3), (box.GetWidth(), box.GetHeight()));
         Assert.Equal("Large storage crate", crate.GetComponent<Container>().GetHoverName());
 
-        Transform lid = crate.transform.Find("lid");
+        Transform lid = crate.transform.Find("crate/lid");
         Quaternion shut = lid.localRotation;
         Assert.True(crate.GetComponent<Container>().Interact(Me, false, false));
         EngineLoop.Run(100);
@@ -608,8 +584,8 @@ public class HarbourTests
     [Fact]
     public void SteamBoxHearthBurnsALowFireAndSteams()
     {
-        var box = Spawn("BS_dock_steambox", new Vector3(7190f, 31f, -8f), "fire", "steam");
-        Transform fire = box.transform.Find("fire"), steam = box.transform.Find("steam");
+        var box = Spawn("BS_dock_steambox", new Vector3(7190f, 31f, -8f));
+        Transform fire = box.transform.Find("dock/fire"), steam = box.transform.Find("dock/steam");
         Light flame = fire.GetComponentInChildren<Light>(true);
         Assert.NotNull(flame);
         Assert.True(flame.gameObject.activeInHierarchy);
@@ -617,38 +593,36 @@ public class HarbourTests
         Assert.Equal("steam", steam.GetChild(0).name);
         Assert.True(steam.GetChild(0).gameObject.activeInHierarchy);
         // The prefab itself stays unlit.
-        Assert.Null(ZNetScene.instance.GetPrefab("BS_dock_steambox").transform.Find("fire").GetComponentInChildren<Light>(true));
+        Assert.Null(ZNetScene.instance.GetPrefab("BS_dock_steambox").transform.Find("dock/fire").GetComponentInChildren<Light>(true));
         ZNetScene.instance.Destroy(box);
     }
 
     [Fact]
     public void HarbourBeaconBurnsTheBraziersFireAtItsModelsFirePoint()
     {
-        // The beacon made from its base as at start-up, with a model carrying the fire point high on its post.
-        KwDockDef def = KwDockside.Defs.First(d => d.Prefab == "BS_dock_beacon");
-        GameObject model = KwDockModel.Load(def.Bundle).Value.Prefab;
-        if (model.transform.Find("fire") == null)
-        {
-            var high = new GameObject("fire").transform;
-            high.SetParent(model.transform, false);
-            high.localPosition = new Vector3(0f, 3.9f, 0f);
-        }
-        GameObject beacon = BundlePrefabs.PrefabBench.Copy(ZNetScene.instance.GetPrefab("piece_brazierfloor01"), def.Prefab);
-        beacon.GetComponent<Piece>().m_name = def.Label;
+        // The beacon as built at start-up, off the standing brazier, whose lit fire sat on its bed.
+        var brazier = ZNetScene.instance.GetPrefab("piece_brazierfloor01").GetComponent<Fireplace>();
+        Vector3 fromBed = brazier.m_enabledObject.transform.localPosition + new Vector3(0f, 0.32f, 0f);
+        var beacon = Spawn("BS_dock_beacon", new Vector3(7065f, 31f, -8f));
         var fire = beacon.GetComponent<Fireplace>();
         GameObject lit = fire.m_enabledObject;
-        Vector3 fromBed = lit.transform.localPosition + new Vector3(0f, 0.32f, 0f), start = fire.m_igniteCapsuleStart;
 
-        Transform point = KwDockModel.Wear(beacon, model, null, def, null).transform.Find("fire");
-        // The lit fire sits as far above the fire point as it sat above the brazier's bed, and is kept.
-        Assert.Same(point, lit.transform.parent);
+        // The lit fire sits as far above its model's fire point, high on the post, as it sat above the brazier's bed.
+        Assert.Same(beacon.transform.Find("dock/fire"), lit.transform.parent);
         Assert.True(Vector3.Distance(fromBed, lit.transform.localPosition) < 0.001f, lit.transform.localPosition.ToString());
         Assert.NotNull(lit.GetComponentInChildren<Light>(true));
         Assert.Equal(4.1f, fire.m_coverCheckOffset, 3);
         Assert.Equal(3.9f, fire.m_checkTerrainOffset, 3);
-        Assert.True(Vector3.Distance(start + new Vector3(0f, 4.22f, 0f), fire.m_igniteCapsuleStart) < 0.001f);
+        Assert.True(Vector3.Distance(brazier.m_igniteCapsuleStart + new Vector3(0f, 4.22f, 0f), fire.m_igniteCapsuleStart) < 0.001f);
         Assert.Equal("Harbour beacon", fire.m_name);
-        Object.Destroy(beacon);
+
+        // Unfed it stands dark; fed a coal, it burns there.
+        Assert.False(lit.activeSelf);
+        Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coal"), 1);
+        Assert.True(fire.Interact(Me, false, false));
+        EngineLoop.Step();
+        Assert.True(lit.activeInHierarchy);
+        ZNetScene.instance.Destroy(beacon);
     }
 
     [Fact]
@@ -799,8 +773,8 @@ public class HarbourTests
     public void WeatherVaneTurnsWithTheWind()
     {
         Aim(new Vector3(7070f, 31f, -10f), new Vector3(7070f, 31f, -4f));
-        var vane = Spawn("BS_dock_vane", new Vector3(7070f, 31f, -4f), "vane");
-        Transform arm = vane.transform.Find("vane");
+        var vane = Spawn("BS_dock_vane", new Vector3(7070f, 31f, -4f));
+        Transform arm = vane.transform.Find("dock/vane");
         var (dir, force) = (EnvMan.instance.m_windDir, EnvMan.instance.m_windIntensity);
         EnvMan.instance.SetWind(Vector3.right, 0.5f);
         EngineLoop.Run(500);

@@ -159,13 +159,26 @@ namespace UnityEngine
 
     /// <summary>
     /// The project's own art is not here: a bundle answers every asked name with a blank stand-in of
-    /// that name (an empty object, a small blank texture or sprite).
+    /// that name (an empty object, a small blank texture or sprite). A placeholder bundle's bytes are
+    /// text lines "asset part x y z", and an asked model gets each of its parts as an empty child at
+    /// that place; "#" lines and any other line are no part.
     /// </summary>
     public class AssetBundle : Object
     {
         readonly Dictionary<string, Object> made = new Dictionary<string, Object>();
+        readonly List<string[]> parts = new List<string[]>();
 
-        public static AssetBundle LoadFromMemory(byte[] binary) => new AssetBundle();
+        public static AssetBundle LoadFromMemory(byte[] binary)
+        {
+            var bundle = new AssetBundle();
+            foreach (string line in System.Text.Encoding.UTF8.GetString(binary).Split('\n'))
+            {
+                string[] part = line.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                if (part.Length == 5 && !line.StartsWith("#")) bundle.parts.Add(part);
+            }
+            return bundle;
+        }
+
         public static AssetBundle LoadFromFile(string path) => new AssetBundle { name = path };
 
         public Object LoadAsset(string name) => LoadAsset(name, typeof(GameObject));
@@ -174,7 +187,18 @@ namespace UnityEngine
         {
             string key = type.Name + "/" + name;
             if (made.TryGetValue(key, out var asset)) return asset;
-            if (type == typeof(GameObject)) { var prefab = new GameObject(name); GameObject.Roots.Remove(prefab); asset = prefab; }
+            if (type == typeof(GameObject))
+            {
+                var prefab = new GameObject(name);
+                GameObject.Roots.Remove(prefab);
+                foreach (string[] part in parts.FindAll(p => p[0] == name))
+                {
+                    Transform child = new GameObject(part[1]).transform;
+                    child.SetParent(prefab.transform, false);
+                    child.localPosition = new Vector3(Number(part[2]), Number(part[3]), Number(part[4]));
+                }
+                asset = prefab;
+            }
             else if (type == typeof(Texture2D) || type == typeof(Texture)) asset = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
             else if (type == typeof(Sprite)) asset = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name }, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
             else return null;
@@ -183,5 +207,7 @@ namespace UnityEngine
         }
 
         public void Unload(bool unloadAllLoadedObjects) => made.Clear();
+
+        static float Number(string text) => float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
     }
 }

@@ -263,9 +263,10 @@ public static class GameContent
         if (name == "bed") prefab.AddComponent<Bed>();
         if (name == "itemstand") prefab.AddComponent<ItemStand>();
         if (name == "fire_pit" || name.Contains("brazier") || name.Contains("torch")) prefab.AddComponent<Fireplace>();
-        // The fire pit's lit fire (a flame's light) and the cauldron's steam, which the plug-in copies; the brazier's lit fire, which it moves.
+        // The fire pit's lit fire (a flame's light) and the cauldron's steam, which the plug-in copies; the brazier's lit fire, which it moves, and its coal.
         if (name == "fire_pit") prefab.GetComponent<Fireplace>().m_enabledObjectHigh = Child(Child(prefab, "_enabled_high"), "flame").AddComponent<Light>().transform.parent.gameObject;
         if (name.Contains("brazier")) prefab.GetComponent<Fireplace>().m_enabledObject = Child(Child(prefab, "_enabled"), "flame").AddComponent<Light>().transform.parent.gameObject;
+        if (name.Contains("brazier")) prefab.GetComponent<Fireplace>().m_fuelItem = Database.GetItemPrefab("Coal").GetComponent<ItemDrop>();
         if (name == "piece_cauldron") Child(Child(prefab, "HaveFire"), "steam");
         return prefab;
     }

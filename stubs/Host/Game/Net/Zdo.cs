@@ -154,4 +154,5 @@ public static class ZDOVars
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_text = "text".GetStableHashCode();
+    public static readonly int s_fuel = "fuel".GetStableHashCode();
 }

@@ -250,6 +250,26 @@ public class Fireplace : MonoBehaviour
 
     public void OnEnable() => s_fireplaces.Add(this);
     public void OnDisable() => s_fireplaces.Remove(this);
+
+    // Feeds it one of the user's fuel items, up to the most it holds.
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        ZDO zdo = GetComponent<ZNetView>().GetZDO();
+        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
+        if (hold || !user.GetInventory().HaveItem(fuel) || zdo.GetFloat(ZDOVars.s_fuel) + 1f > m_maxFuel) return false;
+        user.GetInventory().RemoveItem(fuel, 1);
+        zdo.Set(ZDOVars.s_fuel, zdo.GetFloat(ZDOVars.s_fuel) + 1f);
+        return true;
+    }
+
+    // Burns its fuel down, its lit fire shown while any is left.
+    public void Update()
+    {
+        ZDO zdo = GetComponent<ZNetView>()?.GetZDO();
+        if (zdo == null) return;
+        zdo.Set(ZDOVars.s_fuel, Mathf.Max(0f, zdo.GetFloat(ZDOVars.s_fuel) - Time.deltaTime / m_secPerFuel));
+        if (m_enabledObject != null) m_enabledObject.SetActive(zdo.GetFloat(ZDOVars.s_fuel) > 0f);
+    }
 }
 
 public class ItemStand : MonoBehaviour
