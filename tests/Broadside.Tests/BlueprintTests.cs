@@ -368,6 +368,13 @@ public class BlueprintTests
         try
         {
             Enter();
+            Transform view = GameCamera.instance.transform;
+            Vector3 from = view.position, ahead = BuildCamera.CameraPose.Rotation * Vector3.forward;
+            Input.SetKey(KeyCode.W, true);
+            EngineLoop.Run(10);
+            Input.SetKey(KeyCode.W, false);
+            // Forward along the dock at 10 m/s for 0.2 s (held above the ground), and the view is drawn from there.
+            Assert.Equal(from.z + ahead.z * 2f, view.position.z, 2);
             Press(KeyCode.Escape);
             Assert.False(KwBpCamera.Out);
 

@@ -245,6 +245,7 @@ public class DamageTests : IDisposable
         EngineLoop.Step();
         Me.m_noPlacementCost = false;
         KwShipRider rider = Assert.Single(ship.GetComponent<KwShipRiders>().Riders);
+        Assert.True(rider.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Iron"), 3));
         int wood = KwBpCost.Of(ship.GetComponent<KwShipBody>().Blueprint).Single(c => c.item == "Wood").amount
             + crate.m_resources.Where(r => r.m_resItem.name == "Wood").Sum(r => r.m_amount);
         // Jumping over the aft deck, looking at the deck ahead.
@@ -265,7 +266,9 @@ public class DamageTests : IDisposable
         var crates = Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
             .Where(c => c.name.StartsWith("CargoCrate") && (c.transform.position - side).magnitude < 15f).ToList();
         Assert.NotEmpty(crates);
-        Assert.Equal(wood, crates.SelectMany(c => c.GetInventory().GetAllItems()).Where(i => i.m_dropPrefab?.name == "Wood").Sum(i => i.m_stack));
+        int Held(string item) => crates.SelectMany(c => c.GetInventory().GetAllItems()).Where(i => i.m_dropPrefab?.name == item).Sum(i => i.m_stack);
+        Assert.Equal(wood, Held("Wood"));
+        Assert.Equal(3, Held("Iron"));
         Assert.True(rider == null);
     }
 

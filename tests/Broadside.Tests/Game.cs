@@ -5,10 +5,14 @@ using Xunit;
 
 namespace Broadside.Tests;
 
-/// <summary>Starts the plug-in and the game once, through the start program's own start-up.</summary>
+/// <summary>Starts the plug-in and the game once, through the start program's own start-up, the camera zoomed all the way in to the player's eyes.</summary>
 public class GameFixture
 {
-    public GameFixture() => Startup.Run();
+    public GameFixture()
+    {
+        Startup.Run();
+        GameCamera.instance.m_minDistance = GameCamera.instance.m_distance = 0f;
+    }
 }
 
 [CollectionDefinition("game")]

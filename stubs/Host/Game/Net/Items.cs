@@ -442,6 +442,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
         m_inventory.m_onChanged = Save;
+        if (TryGetComponent(out WearNTear wear)) wear.m_onDestroyed += OnDestroyed;
         if (m_nview != null && m_nview.GetZDO() != null)
         {
             string items = m_nview.GetZDO().GetString(ZDOVars.s_items, "");
@@ -460,6 +461,14 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         var pkg = new ZPackage();
         m_inventory.Save(pkg);
         m_nview.GetZDO().Set(ZDOVars.s_items, pkg.GetBase64());
+    }
+
+    // All it holds drops where it stood.
+    private void OnDestroyed()
+    {
+        if (!m_nview.IsOwner()) return;
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) ItemDrop.DropItem(item, 0, transform.position + Vector3.up * 0.5f, transform.rotation);
+        m_inventory.RemoveAll();
     }
 
     public Inventory GetInventory() => m_inventory;

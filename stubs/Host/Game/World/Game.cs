@@ -179,7 +179,7 @@ public static class GameWorld
         WorldGenerator.instance = new WorldGenerator();
         var camera = new GameObject("Main Camera");
         camera.AddComponent<Camera>();
-        camera.AddComponent<AudioListener>();
+        new GameObject("Listener", typeof(AudioListener)).transform.SetParent(camera.transform, false);
         camera.AddComponent<GameCamera>();
         return main;
     }

@@ -63,6 +63,7 @@ public class ZInput
         ["Attack"] = KeyCode.Mouse0, ["Remove"] = KeyCode.Mouse2, ["Block"] = KeyCode.Mouse1, ["Use"] = KeyCode.E,
         ["Jump"] = KeyCode.Space, ["Crouch"] = KeyCode.LeftControl, ["Run"] = KeyCode.LeftShift, ["AltPlace"] = KeyCode.LeftShift,
         ["BuildMenu"] = KeyCode.Mouse1, ["Inventory"] = KeyCode.Tab,
+        ["Forward"] = KeyCode.W, ["Backward"] = KeyCode.S, ["Left"] = KeyCode.A, ["Right"] = KeyCode.D,
     };
     private static readonly HashSet<string> reset = new HashSet<string>();
 
