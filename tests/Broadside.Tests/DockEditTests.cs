@@ -387,7 +387,8 @@ public class DockEditTests
         Assert.Equal(game * 3f, GameCamera.instance.m_maxDistance);
         Vector3 still = GameCamera.instance.transform.position;
         Input.SetKey(KeyCode.Mouse2, true);
-        Input.SetAxis("Mouse X", 100f);
+        // At the eyes (distance 0) a delta of 400 pans 400 * 0.0025 * 2 = 2 units.
+        Input.SetAxis("Mouse X", 400f);
         EngineLoop.Step();
         Input.SetKey(KeyCode.Mouse2, false);
         Input.SetAxis("Mouse X", 0f);
