@@ -16,15 +16,6 @@ public class BlueprintTests
 
     static PieceTable Hammer => ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
 
-    // The land of this area, as the terrain's collider (its top at the ground's 31 m).
-    static BlueprintTests()
-    {
-        var ground = new GameObject("ground") { layer = LayerMask.NameToLayer("terrain") };
-        ground.transform.position = new Vector3(3000f, 30f, -40f);
-        ground.AddComponent<BoxCollider>().size = new Vector3(160f, 2f, 80f);
-        ground.AddComponent<Heightmap>();
-    }
-
     // The player stands back from the spot, looks at it, and clicks as the attack button would.
     static bool Place(string prefab, Vector3 spot)
     {
@@ -120,16 +111,12 @@ public class BlueprintTests
         EngineLoop.Step();
     }
 
-    // The player stands at a spot and looks at a point on the sea, whose surface is a collider there.
-    static GameObject AimAtSea(Vector3 stand, Vector3 at)
+    // The player stands at a spot and looks at a point on the sea.
+    static void AimAtSea(Vector3 stand, Vector3 at)
     {
         Me.transform.position = stand;
         Look(at);
-        var sea = new GameObject("sea surface") { layer = LayerMask.NameToLayer("Water") };
-        sea.transform.position = new Vector3(at.x, 29.5f, at.z);
-        sea.AddComponent<BoxCollider>().size = new Vector3(30f, 1f, 30f);
         EngineLoop.Run(2);
-        return sea;
     }
 
     static Piece Entry(string name)
@@ -147,7 +134,7 @@ public class BlueprintTests
         KwBpEntry bp = KwBpEntries.Of(entry);
         Me.m_noPlacementCost = false;
         foreach ((string item, int amount) in bp.Cost) Me.GetInventory().RemoveItem(Named(item), Me.GetInventory().CountItems(Named(item)));
-        GameObject sea = AimAtSea(new Vector3(3000f, 30f, 6f), new Vector3(3000f, 30f, 9f));
+        AimAtSea(new Vector3(3000f, 30f, 6f), new Vector3(3000f, 30f, 9f));
         var before = Object.FindObjectsByType<KwShipBody>(FindObjectsSortMode.None);
         Press(KeyCode.Mouse0);
         Assert.Equal("Center: $msg_missingrequirement", MessageHud.Shown.Last());
@@ -156,7 +143,6 @@ public class BlueprintTests
         foreach ((string item, int amount) in bp.Cost) Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount + 5);
         MessageHud.Shown.Clear();
         Press(KeyCode.Mouse0);
-        Object.DestroyImmediate(sea);
 
         Assert.Contains("Center: " + bp.Blueprint.Name + " is on the water", MessageHud.Shown);
         KwShipBody ship = Object.FindObjectsByType<KwShipBody>(FindObjectsSortMode.None).Except(before).Single();
@@ -285,12 +271,11 @@ public class BlueprintTests
         Assert.DoesNotContain(Hammer.m_pieces, p => p.name == "KW_bp_BlueprintTests_Listed");
 
         Piece entry = Entry("Ready-made/Skiff");
-        GameObject sea = AimAtSea(new Vector3(3040f, 30f, 0.5f), new Vector3(3040f, 30f, 2.5f));
+        AimAtSea(new Vector3(3040f, 30f, 0.5f), new Vector3(3040f, 30f, 2.5f));
         var before = Object.FindObjectsByType<KwShipBody>(FindObjectsSortMode.None).Length;
         MessageHud.Shown.Clear();
         Press(KeyCode.Mouse0);
         Me.UpdatePlacementGhost(false);
-        Object.DestroyImmediate(sea);
         Assert.Equal(ZoneSystem.instance.m_waterLevel - KwShipTuning.Draught(KwBpEntries.Of(entry).Hull), Me.m_placementGhost.transform.position.y, 3);
         Assert.Equal(Player.PlacementStatus.Invalid, Me.m_placementStatus);
         Assert.Equal("Center: Too shallow here: the hull would sit on the sea floor", MessageHud.Shown.Last());

@@ -224,6 +224,26 @@ public class CannonTests
     }
 
     [Fact]
+    public void ACannonAboardIsMannedByLookingAtItAndPressingUse()
+    {
+        KwArm arm = StandBy(Cannon(6060f));
+        GameCamera camera = GameCamera.instance;
+        (camera.m_minDistance, camera.m_distance) = (1f, 4f);
+        try
+        {
+            Look(arm.transform.position - Me.m_eye.position);
+            EngineLoop.Run(2);
+            Press(KeyCode.E);
+            Assert.Same(arm, Me.GetDoodadController());
+        }
+        finally
+        {
+            (camera.m_minDistance, camera.m_distance) = (0f, 0f);
+            Press(KeyCode.Escape);
+        }
+    }
+
+    [Fact]
     public void HaulingACannonHoldsThePlayerToAWalkAndLetsGoAgain()
     {
         KwArm arm = StandBy(Cannon(6040f));

@@ -13,19 +13,6 @@ public class DockBuildTests
 
     static PieceTable Hammer => ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
 
-    // The ground under the dock area, as the terrain's collider.
-    static DockBuildTests()
-    {
-        foreach (float x in new[] { 1000f, 1825f })
-        {
-            var ground = new GameObject("ground");
-            ground.layer = LayerMask.NameToLayer("terrain");
-            ground.transform.position = new Vector3(x, 30f, -50f);
-            ground.AddComponent<BoxCollider>().size = new Vector3(x > 1000f ? 250f : 200f, 2f, 100f);
-            ground.AddComponent<Heightmap>();
-        }
-    }
-
     // The player stands back from the spot and looks at it; the game's camera follows the look.
     static void Aim(Vector3 spot, float back = 2f, float up = 1.6f)
     {

@@ -12,15 +12,6 @@ public class DockEditTests
 {
     static Player Me => Startup.Player;
 
-    // The ground of this stretch of land, as the terrain's collider, its top at 31 m.
-    static DockEditTests()
-    {
-        var ground = new GameObject("ground") { layer = LayerMask.NameToLayer("terrain") };
-        ground.transform.position = new Vector3(2000f, 30f, -300f);
-        ground.AddComponent<BoxCollider>().size = new Vector3(60f, 2f, 600f);
-        ground.AddComponent<Heightmap>();
-    }
-
     static PieceTable Hammer => ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
 
     // Takes the hammer and puts the named piece in hand, as the build menu does.

@@ -9,23 +9,15 @@ namespace Broadside.Tests;
 public class HarbourTests
 {
     static Player Me => Startup.Player;
-    static GameObject land, sea;
+    static GameObject bed;
 
-    /// The shore's ground, a shallow seabed 3 m under the sea and the sea's surface near x = 7000, as colliders the aim can strike.
+    /// A shallow seabed 3 m under the sea near x = 7000, as a collider the aim can strike.
     static void Shore()
     {
-        if (land != null) return;
-        land = new GameObject("harbour_terrain") { layer = LayerMask.NameToLayer("terrain") };
-        land.AddComponent<Heightmap>();
-        var box = land.AddComponent<BoxCollider>();
-        box.size = new Vector3(400f, 20f, 200f);
-        land.transform.position = new Vector3(7000f, 21f, -100f);
-        var bed = new GameObject("harbour_seabed") { layer = land.layer };
+        if (bed != null) return;
+        bed = new GameObject("harbour_seabed") { layer = LayerMask.NameToLayer("terrain") };
         bed.AddComponent<BoxCollider>().size = new Vector3(400f, 20f, 200f);
         bed.transform.position = new Vector3(7000f, 17f, 100f);
-        sea = new GameObject("harbour_sea") { layer = LayerMask.NameToLayer("Water") };
-        sea.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 200f);
-        sea.transform.position = new Vector3(7000f, 29.5f, 100f);
     }
 
     static Vector3 target;

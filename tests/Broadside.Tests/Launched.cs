@@ -33,9 +33,6 @@ public static class Launched
         player.transform.position = at - Vector3.right * 4f;
         Transform eye = GameCamera.instance.transform;
         eye.SetPositionAndRotation(player.m_eye.position, Quaternion.LookRotation(at - player.m_eye.position));
-        var sea = new GameObject("sea surface") { layer = LayerMask.NameToLayer("Water") };
-        sea.transform.position = at - Vector3.up * 0.5f;
-        sea.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
         var before = Object.FindObjectsByType<KwShipBody>(FindObjectsSortMode.None);
         bool free = player.m_noPlacementCost;
         player.m_noPlacementCost = true;
@@ -43,7 +40,6 @@ public static class Launched
         finally
         {
             player.m_noPlacementCost = free;
-            Object.DestroyImmediate(sea);
             // The piece held before goes back in hand, so no ship ghost follows the aim afterwards.
             if (held != null) player.SetSelectedPiece(held);
         }

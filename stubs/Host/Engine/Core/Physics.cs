@@ -81,7 +81,7 @@ internal struct Box
             float po = Vector3.Dot(axes[i], p), dd = Vector3.Dot(axes[i], d);
             if (Math.Abs(dd) < 1e-9f)
             {
-                if (Math.Abs(po) > h[i]) return false;
+                if (Math.Abs(po) > h[i] + 1e-4f) return false; // a ray along a face meets the box
                 continue;
             }
             float t1 = (-h[i] - po) / dd, t2 = (h[i] - po) / dd;

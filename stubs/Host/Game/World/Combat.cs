@@ -229,7 +229,7 @@ public class Projectile : MonoBehaviour, IProjectile
         m_vel -= m_vel * Mathf.Clamp01(m_drag * dt);
         Vector3 step = m_vel * dt;
         if (step.sqrMagnitude > 0f && Physics.Raycast(from, step.normalized, out RaycastHit hit, step.magnitude,
-            Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            Physics.DefaultRaycastLayers & ~LayerMask.GetMask("Water"), QueryTriggerInteraction.Ignore))
         {
             OnHit(hit.collider, hit.point, false, hit.normal);
             if (m_didHit) return;

@@ -167,7 +167,7 @@ public class PlayerController : MonoBehaviour
 /// Starts a world for the start program and the tests: the session objects and a local player holding the hammer.
 public static class GameWorld
 {
-    /// Creates the session objects (game, flat sea and ground, wind, camera, update hub) once.
+    /// Creates the session objects (game, the sea's and the ground's heights and colliders, wind, camera, update hub) once.
     public static GameObject Start()
     {
         if (Game.instance != null) return Game.instance.gameObject;
@@ -177,11 +177,27 @@ public static class GameWorld
         main.AddComponent<MonoUpdaters>();
         main.AddComponent<Game>();
         WorldGenerator.instance = new WorldGenerator();
+        // The world's colliders, matching the zone heights: the shore, the seabed and the sea surface.
+        ZoneSystem zone = ZoneSystem.instance;
+        Flat("shore", "terrain", zone.m_groundHeight, zone.m_groundHeight - zone.m_seabedHeight, false).AddComponent<Heightmap>();
+        Flat("seabed", "terrain", zone.m_seabedHeight, 2f, true).AddComponent<Heightmap>();
+        Flat("sea surface", "Water", zone.m_waterLevel, 1f, true);
         var camera = new GameObject("Main Camera");
         camera.AddComponent<Camera>();
         new GameObject("Listener", typeof(AudioListener)).transform.SetParent(camera.transform, false);
         camera.AddComponent<GameCamera>();
         return main;
+    }
+
+    private const float Reach = 10000f;
+
+    /// A flat box on a layer, its top at a height, over the shore's side (z <= 0) or the sea's (z > 0).
+    private static GameObject Flat(string name, string layer, float top, float depth, bool sea)
+    {
+        var go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
+        go.transform.position = new Vector3(0f, top - depth / 2f, sea ? Reach / 2f : -Reach / 2f);
+        go.AddComponent<BoxCollider>().size = new Vector3(Reach * 2f, depth, Reach);
+        return go;
     }
 
     /// Spawns the local player at a point, holding the hammer when the item database has one.

@@ -1,6 +1,7 @@
 // Stand-in for the game's characters and the local player: plain, written from what the plug-in calls; building and hovering really run.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -164,8 +165,8 @@ public class Player : Humanoid
     public int m_manualSnapPoint = -1;
     public int m_placeRayMask = Physics.DefaultRaycastLayers;
     public int m_placeWaterRayMask = ~0;
-    public int m_removeRayMask = ~0;
-    public int m_interactMask = ~0;
+    public int m_removeRayMask = Physics.DefaultRaycastLayers;
+    public int m_interactMask = Physics.DefaultRaycastLayers;
     public float m_maxPlaceDistance = 5f;
     public float m_maxInteractDistance = 5f;
     public float m_lookPitch;
@@ -213,6 +214,9 @@ public class Player : Humanoid
         if (m_localPlayer != this) return;
         bool take = TakeInput();
         FindHoverObject(out m_hovering, out m_hoveringCreature);
+        // Use takes what is looked at; held with the alternative button, its other use.
+        if (take && ZInput.GetButtonDown("Use") && m_hovering != null)
+            m_hovering.GetComponentInParent<Interactable>()?.Interact(this, false, ZInput.GetButton("AltPlace"));
         UpdateWearNTearHover();
         if (InPlaceMode()) UpdatePlacement(take, Time.deltaTime);
     }
@@ -504,8 +508,11 @@ public class Player : Humanoid
         hover = null;
         hoverCreature = null;
         Transform eye = GameCamera.instance != null ? GameCamera.instance.transform : m_eye;
-        if (eye == null || !Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, 50f, m_interactMask, QueryTriggerInteraction.Ignore)
-            || hit.collider == null) return;
+        if (eye == null) return;
+        // The player's own body, which the camera's ray may pass through, is skipped.
+        RaycastHit hit = Physics.RaycastAll(eye.position, eye.forward, 50f, m_interactMask, QueryTriggerInteraction.Ignore)
+            .FirstOrDefault(h => h.collider.attachedRigidbody == null || h.collider.attachedRigidbody.gameObject != gameObject);
+        if (hit.collider == null) return;
         if (m_eye != null && Vector3.Distance(m_eye.position, hit.point) >= m_maxInteractDistance) return;
         hover = hit.collider.attachedRigidbody != null ? hit.collider.attachedRigidbody.gameObject : hit.collider.gameObject;
         hoverCreature = hit.collider.GetComponentInParent<Character>();
