@@ -40,11 +40,9 @@ public class CannonTests
     static void Give(string item, int amount) =>
         Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount);
 
-    // Selects the piece on the hammer, aims at the spot (on a floor laid there) and places it as the attack button would.
+    // Selects the piece on the hammer, aims at the spot and places it as the attack button would.
     static bool Place(string prefab, Vector3 spot)
     {
-        if (!Physics.Raycast(spot + Vector3.up, Vector3.down, 1.5f))
-            Object.Instantiate(ZNetScene.instance.GetPrefab("wood_floor"), spot - Vector3.up * 0.5f, Quaternion.identity);
         Me.SetPlaceMode(Hammer);
         Assert.True(Me.SetSelectedPiece(ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>()), prefab);
         Aim(spot);

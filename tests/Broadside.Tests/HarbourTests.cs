@@ -12,7 +12,7 @@ public class HarbourTests
     static GameObject bed;
 
     /// A shallow seabed 3 m under the sea near x = 7000, as a collider the aim can strike.
-    static void Shore()
+    static void Seabed()
     {
         if (bed != null) return;
         bed = new GameObject("harbour_seabed") { layer = LayerMask.NameToLayer("terrain") };
@@ -25,7 +25,7 @@ public class HarbourTests
     /// Stands the player at a point looking at a target through the camera at the eye.
     static void Aim(Vector3 stand, Vector3 at)
     {
-        Shore();
+        Seabed();
         Me.transform.position = stand;
         target = at;
         Step();
@@ -201,7 +201,7 @@ public class HarbourTests
     /// A crane as built at start-up, on the shore: its model's boom reaches 3 m out, its hook 2.8 m up.
     static GameObject Crane(Vector3 at)
     {
-        Shore();
+        Seabed();
         var crane = Object.Instantiate(ZNetScene.instance.GetPrefab(KwCargo.CranePrefab), at, Quaternion.identity);
         EngineLoop.Step();
         return crane;
@@ -302,7 +302,7 @@ public class HarbourTests
     [Fact]
     public void HammockHangsBetweenAPostAndAHookInTwoClicks()
     {
-        Shore();
+        Seabed();
         var wall = new GameObject("harbour_wall");
         wall.AddComponent<BoxCollider>().size = new Vector3(0.4f, 3f, 4f);
         wall.transform.position = new Vector3(7123.2f, 32.5f, -8f);
