@@ -190,7 +190,8 @@ public class DamageTests : IDisposable
         Assert.Equal("piece_workbench", recipe.m_craftingStation.name);
         Assert.Equal(new[] { "Wood:4", "Resin:2" }, recipe.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
         GameObject ship = Ship(190f);
-        Broadside(ship, 60f, 0.7f);
+        // The hole is made clear of the boarding ladder amidships, which would stand between it and the eye.
+        Broadside(ship, 60f, 0.7f, 1.5f);
         KwHullHoles holes = ship.GetComponent<KwHullHoles>();
         Vector3 hole = ship.transform.TransformPoint(Assert.Single(holes.Holes).Place);
         Inventory pack = Me.GetInventory();

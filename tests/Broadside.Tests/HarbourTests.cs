@@ -9,23 +9,12 @@ namespace Broadside.Tests;
 public class HarbourTests
 {
     static Player Me => Startup.Player;
-    static GameObject bed;
-
-    /// A shallow seabed 3 m under the sea near x = 7000, as a collider the aim can strike.
-    static void Seabed()
-    {
-        if (bed != null) return;
-        bed = new GameObject("harbour_seabed") { layer = LayerMask.NameToLayer("terrain") };
-        bed.AddComponent<BoxCollider>().size = new Vector3(400f, 20f, 200f);
-        bed.transform.position = new Vector3(7000f, 17f, 100f);
-    }
 
     static Vector3 target;
 
     /// Stands the player at a point looking at a target through the camera at the eye.
     static void Aim(Vector3 stand, Vector3 at)
     {
-        Seabed();
         Me.transform.position = stand;
         target = at;
         Step();
@@ -201,7 +190,6 @@ public class HarbourTests
     /// A crane as built at start-up, on the shore: its model's boom reaches 3 m out, its hook 2.8 m up.
     static GameObject Crane(Vector3 at)
     {
-        Seabed();
         var crane = Object.Instantiate(ZNetScene.instance.GetPrefab(KwCargo.CranePrefab), at, Quaternion.identity);
         EngineLoop.Step();
         return crane;
@@ -302,7 +290,6 @@ public class HarbourTests
     [Fact]
     public void HammockHangsBetweenAPostAndAHookInTwoClicks()
     {
-        Seabed();
         var wall = new GameObject("harbour_wall");
         wall.AddComponent<BoxCollider>().size = new Vector3(0.4f, 3f, 4f);
         wall.transform.position = new Vector3(7123.2f, 32.5f, -8f);
@@ -609,11 +596,11 @@ public class HarbourTests
         Assert.True(Vector3.Distance(brazier.m_igniteCapsuleStart + new Vector3(0f, 4.22f, 0f), fire.m_igniteCapsuleStart) < 0.001f);
         Assert.Equal("Harbour beacon", fire.m_name);
 
-        // Unfed it stands dark; fed a coal, it burns there.
+        // Unfed it stands dark; fed a coal by looking at it and pressing E, it burns there.
         Assert.False(lit.activeSelf);
         Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coal"), 1);
-        Assert.True(fire.Interact(Me, false, false));
-        EngineLoop.Step();
+        Aim(new Vector3(7065f, 31f, -10.5f), beacon.GetComponentInChildren<Collider>().bounds.center);
+        Press(KeyCode.E);
         Assert.True(lit.activeInHierarchy);
         ZNetScene.instance.Destroy(beacon);
     }

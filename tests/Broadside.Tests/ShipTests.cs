@@ -82,12 +82,18 @@ public class ShipTests : System.IDisposable
         return player;
     }
 
-    /// <summary>Takes the helm as the use key does.</summary>
+    /// <summary>Takes the helm as the use key does: looks at it from the deck and presses E.</summary>
     static ShipControlls TakeHelm(GameObject ship)
     {
         Player player = Aboard(ship);
         ShipControlls helm = ship.GetComponentInChildren<ShipControlls>();
-        Assert.True(helm.Interact(player, false, false));
+        Vector3 look = helm.GetComponent<Collider>().bounds.center - player.m_eye.position;
+        player.SetLookDir(look);
+        GameCamera.instance.transform.SetPositionAndRotation(player.m_eye.position, Quaternion.LookRotation(look));
+        Input.SetKey(KeyCode.E, true);
+        EngineLoop.Step();
+        Input.SetKey(KeyCode.E, false);
+        Assert.Same(helm, player.GetDoodadController());
         EngineLoop.Step();
         return helm;
     }
@@ -193,7 +199,7 @@ public class ShipTests : System.IDisposable
     [Fact]
     public void BailingWithBScoopsWaterFromTheFloodedHoldOnly()
     {
-        GameObject ship = Skiff();
+        GameObject ship = Rich();
         KwShipFlood flood = ship.GetComponent<KwShipFlood>();
         for (int k = 0; k < flood.Holds.Holds; k++) flood.Holds.Add(k, 0.3f);
         Player player = Aboard(ship);
@@ -204,8 +210,21 @@ public class ShipTests : System.IDisposable
         Input.SetKey(KeyCode.B, false);
         EngineLoop.Step();
         Assert.Equal("Center: Stand in the flooded hold to bail", MessageHud.Shown.Last());
+        // The hatch is opened with E from the deck, and the player goes down through it to the hold floor under the opening's midship end, below the sea's level.
+        Transform hatch = ship.transform.Find("ship/fittings/hatch0");
+        Vector3 look = hatch.Find("leaf0").GetComponent<Collider>().bounds.center - player.m_eye.position;
+        player.SetLookDir(look);
+        GameCamera.instance.transform.SetPositionAndRotation(player.m_eye.position, Quaternion.LookRotation(look));
+        Input.SetKey(KeyCode.E, true);
+        EngineLoop.Step();
+        Input.SetKey(KeyCode.E, false);
+        EngineLoop.Run(30);
+        Assert.True(hatch.GetComponent<KwShipHatch>().IsOpen);
+        Vector3 opening = hatch.position + ship.transform.forward * (KwHatch.Opening("KW_hatch_small").Value.y / 2f - 0.1f);
+        Assert.True(Physics.Raycast(opening, Vector3.down, out RaycastHit floor, 1f, Physics.DefaultRaycastLayers & ~LayerMask.GetMask("Water")));
+        Assert.True(floor.collider.transform.IsChildOf(ship.transform) && floor.point.y < ZoneSystem.instance.m_waterLevel);
         float before = flood.Volume;
-        player.transform.position = ship.transform.TransformPoint(new Vector3(0f, 0.1f, 1f));
+        player.transform.position = floor.point;
         Input.SetKey(KeyCode.B, true);
         EngineLoop.Run(120);
         Input.SetKey(KeyCode.B, false);

@@ -309,8 +309,9 @@ public static class GameContent
         GameObject helm = Part(Part(prefab.transform, "interactive").transform, "controlls");
         helm.AddComponent<BoxCollider>();
         helm.AddComponent<ShipControlls>().m_attachPoint = Part(helm.transform, "attachpoint").transform;
-        Part(prefab.transform.Find("interactive"), "ladder").AddComponent<Ladder>().m_targetPos =
-            Part(prefab.transform.Find("interactive"), "ladder_TargetPoint").transform;
+        GameObject ladder = Part(prefab.transform.Find("interactive"), "ladder");
+        ladder.AddComponent<BoxCollider>();
+        ladder.AddComponent<Ladder>().m_targetPos = Part(prefab.transform.Find("interactive"), "ladder_TargetPoint").transform;
         Part(prefab.transform, "piece_chest").AddComponent<Container>();
         GameObject onboard = Part(prefab.transform, "OnboardTrigger");
         onboard.AddComponent<BoxCollider>().isTrigger = true;

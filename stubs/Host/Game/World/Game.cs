@@ -177,9 +177,10 @@ public static class GameWorld
         main.AddComponent<MonoUpdaters>();
         main.AddComponent<Game>();
         WorldGenerator.instance = new WorldGenerator();
-        // The world's colliders, matching the zone heights: the shore, the seabed and the sea surface.
+        // The world's colliders, matching the zone heights: the shore, the shallows, the seabed and the sea surface.
         ZoneSystem zone = ZoneSystem.instance;
         Flat("shore", "terrain", zone.m_groundHeight, zone.m_groundHeight - zone.m_seabedHeight, false).AddComponent<Heightmap>();
+        Flat("shallows", "terrain", zone.m_shallowsHeight, zone.m_shallowsHeight - zone.m_seabedHeight, true, zone.m_shallowsReach).AddComponent<Heightmap>();
         Flat("seabed", "terrain", zone.m_seabedHeight, 2f, true).AddComponent<Heightmap>();
         Flat("sea surface", "Water", zone.m_waterLevel, 1f, true);
         var camera = new GameObject("Main Camera");
@@ -191,12 +192,12 @@ public static class GameWorld
 
     private const float Reach = 10000f;
 
-    /// A flat box on a layer, its top at a height, over the shore's side (z <= 0) or the sea's (z > 0).
-    private static GameObject Flat(string name, string layer, float top, float depth, bool sea)
+    /// A flat box on a layer, its top at a height, over the shore's side (z <= 0) or the sea's (z > 0), out to a reach from the shore line.
+    private static GameObject Flat(string name, string layer, float top, float depth, bool sea, float reach = Reach)
     {
         var go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
-        go.transform.position = new Vector3(0f, top - depth / 2f, sea ? Reach / 2f : -Reach / 2f);
-        go.AddComponent<BoxCollider>().size = new Vector3(Reach * 2f, depth, Reach);
+        go.transform.position = new Vector3(0f, top - depth / 2f, sea ? reach / 2f : -reach / 2f);
+        go.AddComponent<BoxCollider>().size = new Vector3(Reach * 2f, depth, reach);
         return go;
     }
 

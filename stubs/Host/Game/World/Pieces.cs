@@ -228,7 +228,7 @@ public class Fish : MonoBehaviour
     public bool IsOutOfWater() => transform.position.y > Floating.GetLiquidLevel(transform.position, 1f, LiquidType.Water);
 }
 
-public class Fireplace : MonoBehaviour
+public class Fireplace : MonoBehaviour, Interactable
 {
     public static readonly List<Fireplace> s_fireplaces = new List<Fireplace>();
     public string m_name = "";
@@ -261,6 +261,8 @@ public class Fireplace : MonoBehaviour
         zdo.Set(ZDOVars.s_fuel, zdo.GetFloat(ZDOVars.s_fuel) + 1f);
         return true;
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     // Burns its fuel down, its lit fire shown while any is left.
     public void Update()

@@ -166,7 +166,7 @@ public class Player : Humanoid
     public int m_placeRayMask = Physics.DefaultRaycastLayers;
     public int m_placeWaterRayMask = ~0;
     public int m_removeRayMask = Physics.DefaultRaycastLayers;
-    public int m_interactMask = Physics.DefaultRaycastLayers;
+    public int m_interactMask = Physics.DefaultRaycastLayers & ~LayerMask.GetMask("Water");
     public float m_maxPlaceDistance = 5f;
     public float m_maxInteractDistance = 5f;
     public float m_lookPitch;
@@ -514,7 +514,9 @@ public class Player : Humanoid
             .FirstOrDefault(h => h.collider.attachedRigidbody == null || h.collider.attachedRigidbody.gameObject != gameObject);
         if (hit.collider == null) return;
         if (m_eye != null && Vector3.Distance(m_eye.position, hit.point) >= m_maxInteractDistance) return;
-        hover = hit.collider.attachedRigidbody != null ? hit.collider.attachedRigidbody.gameObject : hit.collider.gameObject;
+        // A collider whose own object is hoverable is hovered itself; any other, as its body.
+        hover = hit.collider.attachedRigidbody != null && hit.collider.GetComponent<Hoverable>() == null
+            ? hit.collider.attachedRigidbody.gameObject : hit.collider.gameObject;
         hoverCreature = hit.collider.GetComponentInParent<Character>();
     }
 

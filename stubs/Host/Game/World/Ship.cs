@@ -57,7 +57,8 @@ public class Ship : MonoBehaviour
         foreach (Player player in Player.GetAllPlayers())
         {
             Transform at = player.IsAttached() ? player.GetAttachPoint() : null;
-            if (at != null ? at.IsChildOf(transform) : Physics.Raycast(player.transform.position + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 1.5f)
+            if (at != null ? at.IsChildOf(transform) : Physics.Raycast(player.transform.position + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 1.5f,
+                Physics.DefaultRaycastLayers & ~LayerMask.GetMask("Water"))
                 && hit.collider != null && hit.collider.transform.IsChildOf(transform))
                 m_players.Add(player);
         }

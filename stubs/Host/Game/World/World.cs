@@ -62,10 +62,12 @@ public class ZoneSystem : MonoBehaviour
     public const float c_ZoneSize = 64f;
     public static ZoneSystem instance;
     public float m_waterLevel = 30f;
-    // A plain shore along z = 0: land on the side z <= 0, seabed beyond it.
+    // A plain shore along z = 0: land on the side z <= 0, shallows out to z = m_shallowsReach, seabed beyond them.
     public float m_groundHeight = 31f;
+    public float m_shallowsHeight = 27f;
+    public float m_shallowsReach = 20f;
     public float m_seabedHeight = 10f;
-    public float GroundAt(Vector3 p) => p.z <= 0f ? m_groundHeight : m_seabedHeight;
+    public float GroundAt(Vector3 p) => p.z <= 0f ? m_groundHeight : p.z <= m_shallowsReach ? m_shallowsHeight : m_seabedHeight;
     public readonly HashSet<string> m_globalKeys = new HashSet<string>();
 
     public void Awake() => instance = this;
