@@ -82,17 +82,23 @@ public class ShipTests : System.IDisposable
         return player;
     }
 
-    /// <summary>Takes the helm as the use key does: looks at it from the deck and presses E.</summary>
-    static ShipControlls TakeHelm(GameObject ship)
+    /// <summary>Looks at a part from where the player stands and presses E.</summary>
+    static void Use(Player player, Collider part)
     {
-        Player player = Aboard(ship);
-        ShipControlls helm = ship.GetComponentInChildren<ShipControlls>();
-        Vector3 look = helm.GetComponent<Collider>().bounds.center - player.m_eye.position;
+        Vector3 look = part.bounds.center - player.m_eye.position;
         player.SetLookDir(look);
         GameCamera.instance.transform.SetPositionAndRotation(player.m_eye.position, Quaternion.LookRotation(look));
         Input.SetKey(KeyCode.E, true);
         EngineLoop.Step();
         Input.SetKey(KeyCode.E, false);
+    }
+
+    /// <summary>Takes the helm as the use key does: looks at it from the deck and presses E.</summary>
+    static ShipControlls TakeHelm(GameObject ship)
+    {
+        Player player = Aboard(ship);
+        ShipControlls helm = ship.GetComponentInChildren<ShipControlls>();
+        Use(player, helm.GetComponent<Collider>());
         Assert.Same(helm, player.GetDoodadController());
         EngineLoop.Step();
         return helm;
@@ -212,12 +218,7 @@ public class ShipTests : System.IDisposable
         Assert.Equal("Center: Stand in the flooded hold to bail", MessageHud.Shown.Last());
         // The hatch is opened with E from the deck, and the player goes down through it to the hold floor under the opening's midship end, below the sea's level.
         Transform hatch = ship.transform.Find("ship/fittings/hatch0");
-        Vector3 look = hatch.Find("leaf0").GetComponent<Collider>().bounds.center - player.m_eye.position;
-        player.SetLookDir(look);
-        GameCamera.instance.transform.SetPositionAndRotation(player.m_eye.position, Quaternion.LookRotation(look));
-        Input.SetKey(KeyCode.E, true);
-        EngineLoop.Step();
-        Input.SetKey(KeyCode.E, false);
+        Use(player, hatch.Find("leaf0").GetComponent<Collider>());
         EngineLoop.Run(30);
         Assert.True(hatch.GetComponent<KwShipHatch>().IsOpen);
         Vector3 opening = hatch.position + ship.transform.forward * (KwHatch.Opening("KW_hatch_small").Value.y / 2f - 0.1f);
