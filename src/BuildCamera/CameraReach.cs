@@ -57,9 +57,9 @@ internal static class CameraReach
     private static bool InReach(int mask, float reach)
     {
         Transform eye = GameCamera.instance.transform;
-        // The ray stops at 50 m, so a reach above 50 never finds anything further. A hit exactly
+        // The ray runs at least 50 m, and further when the reach is above 50. A hit exactly
         // at the reach does not count.
-        return Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, GameRayLength, mask)
+        return Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, Mathf.Max(GameRayLength, reach), mask)
             && hit.distance < reach;
     }
 }
