@@ -96,10 +96,12 @@ namespace Broadside {
             // between each pair; 3 gives two.
             int between = Mathf.RoundToInt(along.Factor) - 1;
             for (int i = 0; i + 1 < ribs.Count; i++) {
-                KwBpPiece a = ribs[i], b = ribs[i + 1];
-                // Only neighbours with the same saved text and the same x get ribs between them,
-                // so ribs from different sides or shapes are never mixed.
-                if (KwShipParts.Saved(a) != KwShipParts.Saved(b) || Mathf.Abs(a.Position.x - b.Position.x) > 0.01f) { continue; }
+                KwBpPiece a = ribs[i];
+                // Ribs go up to the next rib along the hull with the same saved text and the same
+                // x, so ribs from different sides or shapes are never mixed.
+                int next = ribs.FindIndex(i + 1, r => KwShipParts.Saved(r) == KwShipParts.Saved(a) && Mathf.Abs(r.Position.x - a.Position.x) <= 0.01f);
+                if (next < 0) { continue; }
+                KwBpPiece b = ribs[next];
                 for (int s = 1; s <= between; s++) {
                     // The new ribs are copies of the forward rib, placed at even steps from a to
                     // b.
@@ -121,14 +123,15 @@ namespace Broadside {
                     cuts.Add(piece.Position.z + way * length);
                 }
             }
-            // From the front back, each rib is kept when it is far enough from the last one kept.
+            // From the front back, each rib is kept when it is far enough from the last one kept,
+            // or level with it in another row.
             List<KwBpPiece> ribs = ship.Pieces.FindAll(p => KwBpPartText.Tool(p) == "rib" && along.Within(p.Position.z));
             ribs.Sort((a, b) => a.Position.z.CompareTo(b.Position.z));
             // Starts far below any z, so the first rib is always kept.
             float last = float.MinValue;
             foreach (KwBpPiece rib in ribs) {
                 float z = rib.Position.z;
-                if (z - last >= Closest || cuts.Exists(cut => Mathf.Abs(cut - z) < 0.01f)) {
+                if (z - last >= Closest || Mathf.Abs(z - last) < 0.01f || cuts.Exists(cut => Mathf.Abs(cut - z) < 0.01f)) {
                     last = z;
                 } else {
                     // Removing from ship.Pieces is fine here, since the loop goes over the
