@@ -83,11 +83,13 @@ internal static class KwBpStretch
         int copies = Mathf.RoundToInt(along.Factor) - 1;
         for (int i = 0; i + 1 < ribs.Count; i++)
         {
-            KwBpPiece from = ribs[i], to = ribs[i + 1];
-            // Only neighbours in lengthwise order that have the same saved string and lie within 1
-            // cm sideways get copies.
-            if (KwShipParts.Saved(from) != KwShipParts.Saved(to)
-                || Mathf.Abs(from.Position.x - to.Position.x) > 0.01f) continue;
+            KwBpPiece from = ribs[i];
+            // Copies go up to the next rib in lengthwise order that has the same saved string and
+            // lies within 1 cm sideways.
+            int next = ribs.FindIndex(i + 1, p => KwShipParts.Saved(from) == KwShipParts.Saved(p)
+                && Mathf.Abs(from.Position.x - p.Position.x) <= 0.01f);
+            if (next < 0) continue;
+            KwBpPiece to = ribs[next];
             for (int c = 1; c <= copies; c++)
                 ship.Pieces.Add(KwBpPartText.Moved(from,
                     Vector3.Lerp(from.Position, to.Position, c / (copies + 1f))));
@@ -116,8 +118,9 @@ internal static class KwBpStretch
         {
             float z = rib.Position.z;
             // Distance is measured to the last kept rib, not the last one seen, so a close-packed
-            // run thins to one rib per half metre.
-            if (z - kept >= 0.5f || across.Exists(e => Mathf.Abs(e - z) < 0.01f)) kept = z;
+            // run thins to one rib per half metre; a rib level with the last kept one, in another
+            // row, is kept with it.
+            if (z - kept >= 0.5f || Mathf.Abs(z - kept) < 0.01f || across.Exists(e => Mathf.Abs(e - z) < 0.01f)) kept = z;
             else ship.Pieces.Remove(rib);
         }
     }

@@ -226,6 +226,33 @@ public class BlueprintTests
         }
     }
 
+    // Two rows of ribs on two flat keels: lengthened, each row gets a rib in every gap of its own;
+    // shortened, both rows keep ribs at the same places.
+    [Fact]
+    public void ReshapingLongerOrShorterFillsAndThinsEachRowOfRibsAlike()
+    {
+        var ship = new KwBlueprint("BlueprintTests/Rows");
+        List<KwBpValue> saved(string text) => new List<KwBpValue> { new("kw_span".GetStableHashCode(), text) };
+        string rib = KwRibs.Save("round", new KwFrame(1.6f, 1f));
+        foreach (float x in new[] { -1f, 1f })
+        {
+            ship.Pieces.Add(new KwBpPiece("KW_gen_keel", new Vector3(x, 0.5f, 0f), Quaternion.identity, saved("keel|8|0|f|0|1|0.3|0.35")));
+            for (int i = 0; i <= 10; i++) ship.Pieces.Add(new KwBpPiece("KW_gen_rib", new Vector3(x, 0.6f, 1f + i * 0.6f), Quaternion.identity, saved(rib)));
+        }
+        List<float> row(KwBlueprint blueprint, float x) => blueprint.Pieces
+            .Where(p => p.Prefab == "KW_gen_rib" && Mathf.Approximately(p.Position.x, x)).Select(p => p.Position.z).ToList();
+
+        KwBlueprint longer = KwBpReshape.Apply(ship, new KwBpShape(100f, 0f, 100f), out string error);
+        Assert.Null(error);
+        Assert.Equal(21, row(longer, -1f).Count);
+        Assert.Equal(row(longer, -1f), row(longer, 1f));
+
+        KwBlueprint shorter = KwBpReshape.Apply(ship, new KwBpShape(-50f, 0f, 100f), out error);
+        Assert.Null(error);
+        Assert.Equal(6, row(shorter, -1f).Count);
+        Assert.Equal(row(shorter, -1f), row(shorter, 1f));
+    }
+
     [Fact]
     public void SaveWritesTheDocksShipUnderTheTypedNameInTheBlueprintFolder()
     {
