@@ -27,7 +27,7 @@ namespace Broadside {
     private static bool Floor(Vector3 on, Vector3 way, float mid, float tolerance) {
       var at = on + way * mid;
       RaycastHit ground;
-      return !Physics.Raycast(on + Vector3.up * 0.3f, way, mid, KwDecorSurface.RayMask, QueryTriggerInteraction.Ignore)
+      return !Physics.Raycast(on + Vector3.up * 0.3f, way, way.magnitude * mid, KwDecorSurface.RayMask, QueryTriggerInteraction.Ignore)
         && Physics.Raycast(at + Vector3.up * 0.5f, Vector3.down, out ground, 0.5f + tolerance, KwDecorSurface.RayMask, QueryTriggerInteraction.Ignore)
         && Mathf.Abs(ground.point.y - on.y) <= tolerance;
     }
