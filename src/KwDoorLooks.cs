@@ -46,14 +46,15 @@ public static class KwDoorLooks
     public static Material Wood(KwBiomeTier tier)
     {
         // tier must not be null here, unlike Style, since its Id is read at once.
-        if (made.TryGetValue(tier.Id, out Material cached) && cached != null) { return cached; }
+        string id = tier.Id ?? "meadows";
+        if (made.TryGetValue(id, out Material cached) && cached != null) { return cached; }
         Material wood = Door();
         // Not cached, so a later call can still pick up the door material once the scene is up.
         if (wood == null) { return KwOpeningLooks.Wood(tier); }
         // A copy per tier, reset to whole-texture mapping so the door's own UV layout holds.
-        cached = new Material(wood) { name = "kw_door_" + tier.Id, mainTextureScale = Vector2.one, mainTextureOffset = Vector2.zero };
-        cached.color = Tints.TryGetValue(tier.Id, out Color tint) ? tint : Color.white;
-        made[tier.Id] = cached;
+        cached = new Material(wood) { name = "kw_door_" + id, mainTextureScale = Vector2.one, mainTextureOffset = Vector2.zero };
+        cached.color = Tints.TryGetValue(id, out Color tint) ? tint : Color.white;
+        made[id] = cached;
         return cached;
     }
 
