@@ -59,7 +59,7 @@ namespace Broadside
             var grid = Grid (aimed, line, spacing);
             // The grid is tried first; a span centre must beat it by more than a millimetre to
             // replace it.
-            if (grid != null) {
+            if (grid != null && Mathf.Abs (grid.Value - aimed) <= CentreReach) {
                 gap = Mathf.Abs (grid.Value - aimed); words = string.Format (
                     "Equally spaced, {0:0.0#} m apart", spacing);
                 value = grid.Value;

@@ -595,4 +595,24 @@ public class DockEditTests
         Key(KeyCode.Return);
         Assert.Equal(row - 1, Openings(at).Count(o => !o.IsDoorway));
     }
+
+    [Fact]
+    public void AWindowCutFarFromTheNextFreeSpacingSlotStaysWhereItWasAimed()
+    {
+        var at = new Vector3(2000f, 32f, -510f);
+        Stand(at);
+        Cabin(Build(at));
+        // A second on, the dock's parts have been read again and the new cabin is among them.
+        EngineLoop.Run(50);
+        KwOpeningCurrent.Window.Reset();
+        Hold("KW_tool_window");
+        ClickSide(Parts("KW_gen_cabin", at).Single(), 2.2f, -1.2f, false);
+        Key(KeyCode.Return);
+        // A metre along from the first, the free slot two metres on is out of the centre's reach.
+        ClickSide(Parts("KW_gen_cabin", at).Single(), 2.2f, -0.2f, false);
+        Key(KeyCode.Return);
+        List<float> u = Openings(at).Select(o => o.U).OrderBy(x => x).ToList();
+        Assert.Equal(2, u.Count);
+        Assert.Equal(1f, u[1] - u[0], 1);
+    }
 }
