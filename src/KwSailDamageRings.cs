@@ -56,7 +56,7 @@ public static class KwSailDamageRings
             float y = -s.Width / 2f + (i + 0.5f) * s.Width / n;
             Vector3 at = new Vector3(s.YardX, y, s.At - s.Spar * 0.35f);
 
-            KwRound.Ring(b, at, Vector3.left, s.Spar + 0.035f, 0.013f, 8, 4);
+            KwRound.Ring(b, at, Vector3.up, s.Spar + 0.035f, 0.013f, 8, 4);
         }
     }
 

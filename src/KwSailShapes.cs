@@ -122,7 +122,7 @@ namespace Broadside
                 // Each turn sits at the middle of an equal slice, so none fall at the very ends.
                 float y = -s.Width / 2f + (i + 0.5f) * s.Width / turns;
                 KwRound.Ring(b, new Vector3(s.YardX, y, s.At - s.Spar * 0.35f),
-                    Vector3.left, s.Spar + 0.035f, 0.013f, 8, 4);
+                    Vector3.up, s.Spar + 0.035f, 0.013f, 8, 4);
             }
         }
 

@@ -415,6 +415,19 @@ public class RuleTests
         // A flat board keeps its height on a wider post.
         Assert.Equal(Cap("plain", 0.4f, 1f).bounds.max.y, Cap("plain", 0.8f, 1f).bounds.max.y, 4);
     }
+
+    [Fact]
+    public void SquareSailLashingsWindRoundTheYardWholeAndHurt()
+    {
+        var sails = KwSailLayout.Of(KwMastSpec.Lone(new KwSailSpec(0, 6f, 3f, 3f, "")));
+        var hurt = new MeshBuilder(Vector3.zero);
+        KwSailDamageRings.Bind(hurt, sails[0], new[] { true });
+        // The yard runs across the ship, Unity x: each turn goes round it, as deep fore and aft
+        // (z) as it is high (y).
+        foreach (Mesh lashings in new[] { KwSailShapes.Lashings(sails), hurt.ToMesh("hurt") })
+            Assert.Equal(lashings.bounds.size.y, lashings.bounds.size.z, 3);
+    }
+
     [Fact]
     public void ToolWheelTurnsTheHeldToolNotTheGhostWhicheverToolHadItBefore()
     {
