@@ -64,10 +64,11 @@ public sealed class KwSceneShape
             }
         }
 
-        // With no standing piece the shape is invalid, and Bounds, Front and Back are all zero.
+        // With no standing piece the shape is invalid, and Bounds, Front and Back are all zero;
+        // with no required standing piece Front and Back are zero.
         Valid &= bounds.HasValue;
         Bounds = bounds ?? default;
-        Front = bounds is null ? 0f : front;
-        Back = bounds is null ? 0f : back;
+        Front = bounds is null || front == float.MinValue ? 0f : front;
+        Back = bounds is null || back == float.MaxValue ? 0f : back;
     }
 }
