@@ -66,6 +66,8 @@ public sealed class KwSeaWindow
     // the rows' part as a ghost, or the saved part with the reason the rows do nothing
     private void Changed(KwFormValues form)
     {
+        // A piece list that shrank past the part leaves nothing to preview.
+        if (index >= ship.Blueprint.Pieces.Count) return;
         KwBpPiece preview = Plan(form, out string why);
         KwForm.Say(preview == null ? why : "");
         // Invalid rows still show a ghost, the saved part, so the preview never vanishes while
@@ -112,6 +114,7 @@ public sealed class KwSeaWindow
         shown ??= values;
 
         if (kind.Write(values, saved, out why) is not string arg) return null;
+        if (index >= ship.Blueprint.Pieces.Count) return null;
 
         KwBpPiece part = ship.Blueprint.Pieces[index];
         KwBiomeTier tier = kind.Tier(values);
