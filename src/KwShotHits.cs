@@ -35,7 +35,7 @@ public static class KwShotHits
     }
 
     /// <summary>
-    /// The structure share for the projectile's prefab, or 0 if none was configured.
+    /// The structure share for the projectile's prefab, or 1 if none was configured.
     /// </summary>
     private static float Times(Projectile projectile)
     {
@@ -43,7 +43,7 @@ public static class KwShotHits
         if (zdo == null || Structures.Count <= 0 ||
             !Structures.TryGetValue(zdo.GetPrefab(), out float value))
         {
-            return 0f;
+            return 1f;
         }
 
         return value;
@@ -55,7 +55,7 @@ public static class KwShotHits
         KwShotWater water = projectile.GetComponent<KwShotWater>();
         bool under = water != null && water.Under;
         // Nothing configured and not under water: the hit goes through unchanged.
-        if (times <= 0f && !under)
+        if (Mathf.Approximately(times, 1f) && !under)
         {
             return null;
         }
@@ -65,7 +65,7 @@ public static class KwShotHits
         GameObject hit = Projectile.FindHitObject(collider);
         // The structure share only applies to objects with WearNTear, so creatures and the ground
         // take full damage.
-        float scale = (times > 0f && hit != null && hit.GetComponent<WearNTear>() != null
+        float scale = (hit != null && hit.GetComponent<WearNTear>() != null
             ? times
             : 1f) * (under && !ReadsSpeed(hit) ? water.Share : 1f);
         if (Mathf.Approximately(scale, 1f))
