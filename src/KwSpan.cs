@@ -58,11 +58,11 @@ public sealed class KwSpan
     {
         // Text that does not parse, or already has a seed, comes back unchanged.
         if (!TryParse(text, out KwSpan span) || span.Seed != 0) return text;
-        // Range starts at 1 because 0 means no seed. Only Paint is carried over; Rail and Openings
-        // are not put in the new text.
+        // Range starts at 1 because 0 means no seed. Paint, Rail and Openings are carried over
+        // into the new text.
         return new KwSpan(span.Family, span.FrameA, span.FrameB, span.Length, span.End,
             span.DeckA, span.DeckB, UnityEngine.Random.Range(1, int.MaxValue))
-        { Paint = span.Paint }.ToString();
+        { Paint = span.Paint, Rail = span.Rail, Openings = span.Openings }.ToString();
     }
 
     private static string F(float value) => value.ToString("0.###", CultureInfo.InvariantCulture);
