@@ -106,6 +106,7 @@ public sealed class KwTowHitch {
         KwArmTow.Mine?.Hitch.Release();
         if (tow.OnDeck) tow.Deck.Square();
         puller = player;
+        if (clearing == player) clearing = null;
         walked = player.GetWalk();
         Phase = KwTowPhase.StepIn;
         var at = tow.Arm.transform;

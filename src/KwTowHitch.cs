@@ -70,6 +70,7 @@ public sealed class KwTowHitch
         // One loop, one player: whatever hitch he grabbed first lets go.
         KwArmTow.Mine?.Hitch.Release();
         puller = player;
+        if (clearing == player) clearing = null;
         walked = player.GetWalk();
         Phase = KwTowPhase.StepIn;
         step.Begin(player, Spot, tow.Arm.transform.position, tow.Arm.transform);

@@ -271,6 +271,25 @@ public class CannonTests
         Assert.False(Me.m_walk);
     }
 
+    [Fact]
+    public void TakingTheHaulAgainRightAfterLettingGoKeepsThePlayerPassingThroughTheCannon()
+    {
+        KwArm arm = StandBy(Cannon(6080f));
+        arm.Interact(Me, false, true);
+        for (int i = 0; i < 300 && arm.Tow.Hitch.Phase != KwTowPhase.Holding; i++) EngineLoop.Step();
+        // Let go and take hold again at once, before the body has cleared the carriage.
+        arm.Interact(Me, false, true);
+        arm.Interact(Me, false, true);
+        for (int i = 0; i < 300 && arm.Tow.Hitch.Phase != KwTowPhase.Holding; i++) EngineLoop.Step();
+        // Still holding, the player steps back clear of the carriage.
+        Me.transform.position += (Me.transform.position - arm.transform.position).normalized * 0.8f;
+        EngineLoop.Run(5);
+        Assert.Same(arm.Tow, KwArmTow.Mine);
+        Assert.All(arm.GetComponentsInChildren<Collider>(true), part => Assert.True(Physics.GetIgnoreCollision(Me.m_collider, part)));
+        arm.Interact(Me, false, true);
+        EngineLoop.Step();
+    }
+
     static Projectile Shot(System.Func<bool> fire)
     {
         var before = Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None);
