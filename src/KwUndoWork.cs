@@ -149,8 +149,8 @@ public static class KwUndoWork
         KwUndoPiece took = Kept(piece);
         Transform made = null;
         // The old piece is only built once the current one is really gone, so the two never stand
-        // together.
-        ZDO id = riders.Remove(piece, was) ? Build(player, was, out made) : null;
+        // together; the current one stays when the old one cannot be built again.
+        ZDO id = Buildable(was) && riders.Remove(piece, was) ? Build(player, was, out made) : null;
         if (id == null || made == null)
         {
             return false;
@@ -260,6 +260,13 @@ public static class KwUndoWork
         {
             KwUndo.Made(player, made.gameObject, piece.Prefab, false);
         }
+    }
+
+    // Whether Build can put the piece back: a ship piece the scene knows, where the player has access.
+    private static bool Buildable(KwUndoPiece piece)
+    {
+        ZNetScene scene = ZNetScene.instance;
+        return scene != null && KwBlueprintStation.IsShipPiece(piece.Prefab) && scene.GetPrefab(piece.Prefab) != null && PrivateArea.CheckAccess(piece.Position);
     }
 
     // One instance of a piece this step recorded, back where it was, with its saved data, as the local player's own.
