@@ -88,7 +88,7 @@ namespace Broadside
             KwCapForm form = new KwCapForm(spec.Width, spec.Depth, style.Stem ? 1 : spec.Length, style.Foot, style.Flat);
             // Facing inboard is half a turn about the vertical axis, applied after the form's own
             // mapping.
-            Func<Vector3, Vector3> orient = spec.Inboard ? (Func<Vector3, Vector3>)((p) => Turned(form.Map(p))) : form.Map;
+            Func<Vector3, Vector3> orient = spec.Inboard ? (p) => Turned(form.Map(p)) : form.Map;
             // Lean reaches the pen only for styles that lean; the rest always get zero.
             style.Shape(new KwCapPen(b, orient, style.Stem ? spec.Length : 1f, style.Leans ? spec.Lean : 0f));
 

@@ -430,7 +430,7 @@ namespace Broadside
             loaded.Remove(this);
             // This runs under the guard, so a failure while being destroyed is logged rather than
             // thrown out of OnDestroy.
-            PatchGuard.Guard.Run("Broadside mooring post", (Action<Vector3>)KwPierGaps.TouchLadder, transform.position);
+            PatchGuard.Guard.Run("Broadside mooring post", KwPierGaps.TouchLadder, transform.position);
         }
 
         /// <summary>
@@ -616,7 +616,7 @@ namespace Broadside
         [HarmonyPostfix]
         private static void Postfix(Player __instance)
         {
-            PatchGuard.Guard.Run("Broadside dock placement", (Action<Player>)Fit, __instance);
+            PatchGuard.Guard.Run("Broadside dock placement", Fit, __instance);
         }
 
         /// <summary>The placement work of <see cref="Postfix"/>.</summary>

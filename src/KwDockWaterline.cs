@@ -144,7 +144,7 @@ public sealed class KwDockWaterline : MonoBehaviour
         // The piece hashes are added, so the key does not depend on piece order; overflow wraps.
         // The count is appended so that adding or removing a piece changes the key.
         int key = dock.Frame.position.GetHashCode() * 31 + dock.Frame.rotation.GetHashCode();
-        foreach (Piece piece in ship) key += (int)(piece.m_nview.GetZDO().m_uid.GetHashCode() * 0x01000193);
+        foreach (Piece piece in ship) key += piece.m_nview.GetZDO().m_uid.GetHashCode() * 0x01000193;
         return key * 31 + ship.Count;
     }
 
