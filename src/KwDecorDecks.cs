@@ -47,13 +47,13 @@ namespace Broadside
             bool[] flush = Flush(grid, sizes.Count);
             int cells = grid.Cells.Length;
 
-            int[] accrossX = new int[cells], alongX = new int[cells];
-            int[] accrossZ = new int[cells], alongZ = new int[cells];
+            int[] acrossX = new int[cells], alongX = new int[cells];
+            int[] acrossZ = new int[cells], alongZ = new int[cells];
 
             // Shape reads the first array of each pair as a run length and the second as a
             // position within it.
-            KwDecorRuns.Along(grid, 0, k => grid.Cells[k].Region, accrossX, alongX);
-            KwDecorRuns.Along(grid, 1, k => grid.Cells[k].Region, accrossZ, alongZ);
+            KwDecorRuns.Along(grid, 0, k => grid.Cells[k].Region, acrossX, alongX);
+            KwDecorRuns.Along(grid, 1, k => grid.Cells[k].Region, acrossZ, alongZ);
 
             for (int k = 0; k < cells; k++)
             {
@@ -62,11 +62,11 @@ namespace Broadside
                 if (r >= 0 && flush[r])
                 {
                     // A flush region gets no shaping: long narrow runs become path, the rest open.
-                    grid.Cells[k].Marks |= Boardwalk(accrossX[k], accrossZ[k]) ? KwCellMark.Path : KwCellMark.Open;
+                    grid.Cells[k].Marks |= Boardwalk(acrossX[k], acrossZ[k]) ? KwCellMark.Path : KwCellMark.Open;
                 }
                 else if (r >= 0)
                 {
-                    Shape(grid, k, accrossX[k], alongX[k], accrossZ[k], alongZ[k]);
+                    Shape(grid, k, acrossX[k], alongX[k], acrossZ[k], alongZ[k]);
                 }
             }
 
