@@ -50,9 +50,9 @@ public sealed class KwCrateLid : MonoBehaviour
             return;
         }
         // The owner asks the container directly. Other clients read the in-use flag from the ZDO.
-        bool in_use = view.IsOwner() ? box != null && box.IsInUse()
+        bool inUse = view.IsOwner() ? box != null && box.IsInUse()
             : view.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1;
-        float want = in_use ? 1f : 0f;
+        float want = inUse ? 1f : 0f;
         if (Mathf.Approximately(stage, want))
         {
             return;

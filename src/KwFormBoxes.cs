@@ -79,11 +79,11 @@ namespace Broadside {
             RectTransform root = KwFormCopies.Rect(name, parent);
 
             Image box = root.gameObject.AddComponent<Image>();
-            Image template_box = template.GetComponent<Image>();
-            if (template_box != null) {
-                box.sprite = template_box.sprite;
-                box.type   = template_box.type;
-                box.color  = template_box.color;
+            Image templateBox = template.GetComponent<Image>();
+            if (templateBox != null) {
+                box.sprite = templateBox.sprite;
+                box.type   = templateBox.type;
+                box.color  = templateBox.color;
             } else {
                 // Dark see-through fallback when the template has no Image to borrow from.
                 box.color = new Color(0f, 0f, 0f, 0.55f);

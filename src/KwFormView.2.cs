@@ -237,9 +237,9 @@ internal static class KwFormView
         window = frame.gameObject;
 
         Backdrop(gui.m_crafting, frame);
-        var title_text = Heading(gui.m_crafting, frame, title);
+        var titleText = Heading(gui.m_crafting, frame, title);
 
-        var kit = new KwFormKit(frame, title_text, gui.m_craftButton, template);
+        var kit = new KwFormKit(frame, titleText, gui.m_craftButton, template);
 
         var top = Top;
 
