@@ -20,7 +20,7 @@ public static class KwFloodFaces
         // Turns the three-dimensional plane into a line in this section's plane at position z.
         float value = level - up.z * z;
         float lo = float.MaxValue, hi = float.MinValue;
-        Vector2 plo = Vector2.zero, phi = Vector2.zero;
+        Vector2 loPoint = Vector2.zero, hiPoint = Vector2.zero;
         Vector2 axis = new Vector2(up.y, -up.x).normalized;   // the way the chord stretches across the section
         for (int k = 0; k < shape.Length; k++)
         {
@@ -32,16 +32,16 @@ public static class KwFloodFaces
 
             Vector2 at = Vector2.Lerp(a, b, fa / (fa - fb));
             float along = Vector2.Dot(at, axis);   // the chord's own sense, not the ship's port (the roll may carry `up` to starboard)
-            if (along < lo) { lo = along; plo = at; }
-            if (along > hi) { hi = along; phi = at; }
+            if (along < lo) { lo = along; loPoint = at; }
+            if (along > hi) { hi = along; hiPoint = at; }
         }
         // A chord must leave at least Narrowest after both ends are pulled in by Inset.
         if (hi - lo < 2 * Inset + Narrowest) return false;   // a sliver of section: too narrow to draw
 
         // shrunk a little way toward the section's middle, lifted along the normal
         Vector3 lifted = up * Lift;
-        port = new Vector3(plo.x + axis.x * Inset, plo.y + axis.y * Inset, z) + lifted;
-        starboard = new Vector3(phi.x - axis.x * Inset, phi.y - axis.y * Inset, z) + lifted;
+        port = new Vector3(loPoint.x + axis.x * Inset, loPoint.y + axis.y * Inset, z) + lifted;
+        starboard = new Vector3(hiPoint.x - axis.x * Inset, hiPoint.y - axis.y * Inset, z) + lifted;
         return true;
     }
 
