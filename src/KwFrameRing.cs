@@ -49,7 +49,7 @@ namespace Broadside
     {
       var i = new List<Vector2>();
       var o = new List<Vector2>();
-      var bd = new List<int>();
+      var edge = new List<int>();
       for (int k = 0; k < inner.Count; k++)
       {
         int nx = (k + 1) % inner.Count;
@@ -60,13 +60,13 @@ namespace Broadside
         {
           i.Add(Vector2.Lerp(inner[k], inner[nx], (float)j / steps));
           o.Add(Vector2.Lerp(outer[k], outer[nx], (float)j / steps));
-          bd.Add(k);
+          edge.Add(k);
         }
       }
-      var (board, last) = Boards(inner, bd);
+      var (board, last) = Boards(inner, edge);
       // A step is on the floor only for a doorway, and only when both ends of its source edge lie
       // at or below the sill.
-      var floor = bd.ConvertAll(k => door && inner[k].y <= sill + 1e-4f
+      var floor = edge.ConvertAll(k => door && inner[k].y <= sill + 1e-4f
         && inner[(k + 1) % inner.Count].y <= sill + 1e-4f);
       // Board and floor are indexed by step, and First is a step index, not an outline corner.
       return new KwFrameRing(i, o, board, floor, last);
