@@ -115,8 +115,7 @@ namespace Broadside
 
             if (icon != null)
             {
-                var base_ = piece.GetComponent<Piece>();
-                base_.m_icon = icon;
+                piece.GetComponent<Piece>().m_icon = icon;
             }
 
             return look;

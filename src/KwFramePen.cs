@@ -38,7 +38,7 @@ namespace Broadside
         int nx = (j + 1) % r.Count;
         // The grain run restarts at every new board, so each board's texture begins at its own
         // edge rather than carrying on from its neighbour.
-        if (r.Board[j] != board) { int bd = r.Board[j]; along = 0f; board = bd; }
+        if (r.Board[j] != board) { along = 0f; board = r.Board[j]; }
         var g = Grain(r.Inner[j], r.Inner[nx], depth, along, Shift(board, kind, perMetre), perMetre);
         // Added before the floor skip, so a doorway's floor steps still move the grain along and
         // the boards after them stay lined up.
@@ -60,7 +60,7 @@ namespace Broadside
       foreach (int j in r.Steps())
       {
         int nx = (j + 1) % r.Count;
-        if (r.Board[j] != board) { int bd = r.Board[j]; along = 0f; board = bd; }
+        if (r.Board[j] != board) { along = 0f; board = r.Board[j]; }
         // The lining always uses grain kind 2 at the usual scale, whatever the face's kind.
         var g = Grain(r.Inner[j], r.Inner[nx], front, along, KwPlankGrain.Shift(board, 2), 0.5f);
         along += g.Length;
