@@ -155,8 +155,7 @@ public static class KwDoorIron
         // The loop runs to RingSides so the last section meets the first and closes the ring.
         for (int i = 0; i <= RingSides; i++)
         {
-            // Built with 14 directly; this only agrees with RingSides while that stays 14.
-            float a = i * 2.0f * Mathf.PI / 14.0f;
+            float a = i * 2.0f * Mathf.PI / RingSides;
             Vector3 out1 = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0.0f);
             Vector3 edge = centre + out1 * Ring;
             Vector3 way = new Vector3(0.0f, 0.0f, Iron);
