@@ -151,12 +151,12 @@ namespace Broadside
             var ignore = LayerMask.NameToLayer(NonSolid);
 
             // Any other solid collider of the model's own means the place box is left as it came.
-            foreach (var placement in look.GetComponentsInChildren<Collider>(true))
+            foreach (var collider in look.GetComponentsInChildren<Collider>(true))
             {
                 // Every part was moved to the piece's layer in Wear. So any non-trigger collider
                 // that is not the socket and not on the non-solid layer counts as the model's own
                 // solid, and the place box keeps its layer. Inactive parts count too.
-                if (placement.transform != socket && !placement.isTrigger && placement.gameObject.layer != ignore)
+                if (collider.transform != socket && !collider.isTrigger && collider.gameObject.layer != ignore)
                 {
                     return;
                 }
