@@ -175,8 +175,7 @@ namespace Broadside
             if (delta.sqrMagnitude < 0.000001f && Time.time - checkedAt < Recheck) return checkedCapped;
             checkedTop = top;
             checkedAt = Time.time;
-            bool capped = CapAt(top) != null;
-            checkedCapped = capped;
+            checkedCapped = CapAt(top) != null;
             return checkedCapped;
         }
 
