@@ -91,12 +91,12 @@ public sealed class KwGirth
     /// stands at its height above the level.</summary>
     public static float[] Measure(Vector2[] half, float level)
     {
-        var tipped = new float[half.Length];
-        tipped[half.Length - 1] = half[half.Length - 1].y - level;
+        var girth = new float[half.Length];
+        girth[half.Length - 1] = half[half.Length - 1].y - level;
         // Walked down from the sheer, so the values fall toward the keel and the array rises with
         // its index, which Segment relies on.
-        for (var i = half.Length - 1; i > 0; i--) tipped[i - 1] = tipped[i] - Step(half[i] - half[i - 1]);
-        return tipped;
+        for (var i = half.Length - 1; i > 0; i--) girth[i - 1] = girth[i] - Step(half[i] - half[i - 1]);
+        return girth;
     }
 
     /// <summary>One step along the half: only its rise where it climbs steeply, its full length
