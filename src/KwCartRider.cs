@@ -92,11 +92,8 @@ public sealed class KwCartRider : MonoBehaviour
 
     private void Begin()
     {
-        var owner = GetComponent<ZNetView>();
-        var item = GetComponent<KwCrate>();
-
-        view = owner;
-        crate = item;
+        view = GetComponent<ZNetView>();
+        crate = GetComponent<KwCrate>();
 
         var zdo = view != null ? view.GetZDO() : null;
 
@@ -174,9 +171,7 @@ public sealed class KwCartRider : MonoBehaviour
         if (bed == null || crate == null) return;
 
         // The place comes from the mark, not from where the crate now stands.
-        var (position, rotation) = KwCartLoad.Pose(bed.Shape, new KwCartPlace(Mask, Yaw), crate.BoxCentre, crate.Half);
-
-        (local, turn) = (position, rotation);
+        (local, turn) = KwCartLoad.Pose(bed.Shape, new KwCartPlace(Mask, Yaw), crate.BoxCentre, crate.Half);
         (on, missing, gone) = (bed, Time.time, false);
 
         bed.Take(this);
@@ -201,11 +196,8 @@ public sealed class KwCartRider : MonoBehaviour
         }
 
         var drop = Mathf.Max(0f, position.y - local.y);
-        var said = position;
-        var angle = transform.localRotation;
-
-        from = said;
-        fromTurn = angle;
+        from = position;
+        fromTurn = transform.localRotation;
         began = Time.time;
         // Fall time sqrt(2h/g): a 1 m drop takes about 0.45 s; held between 0.12 and 0.6 s, so no
         // drop still takes 0.12 s.
@@ -326,10 +318,7 @@ public sealed class KwCartRider : MonoBehaviour
     public void Leave(bool destroyed)
     {
         var bed = on;
-        var since = Time.time;
-        var eased = -1f;
-
-        (on, missing, began) = (null, since, eased);
+        (on, missing, began) = (null, Time.time, -1f);
 
         if (bed != null) bed.Drop(this);
 
