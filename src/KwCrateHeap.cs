@@ -40,10 +40,8 @@ namespace Broadside
 
         private void Start()
         {
-            var item = GetComponent<ItemDrop>();
-            var network = GetComponent<ZNetView>();
-            drop = item;
-            view = network;
+            drop = GetComponent<ItemDrop>();
+            view = GetComponent<ZNetView>();
             if (drop == null || view == null || !KwCargoModel.Screens) { enabled = false; }
         }
 

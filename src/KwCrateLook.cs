@@ -121,10 +121,9 @@ namespace Broadside
             if (crane == null) { sling?.Hide(); return; }
             if (sling is null && screens && !tried)
             {
-                KwCrateSling made = KwCrateSling.Make(crate);
+                sling = KwCrateSling.Make(crate);
                 // tried is set even when Make returns null, so a failed build is not retried.
                 tried = true;
-                sling = made;
             }
             sling?.Show(crate.HangYaw);
         }

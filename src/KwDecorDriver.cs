@@ -171,9 +171,8 @@ namespace Broadside
             // ghosts.
             if (version != -1)
             {
-                List<KwDecorPlan> none = new List<KwDecorPlan>();
                 version = -1;
-                shown = none;
+                shown = new List<KwDecorPlan>();
             }
 
             KwDecorGhosts.Hide();
