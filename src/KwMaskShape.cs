@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Broadside
 {
     /// The outline the mask is cut from: the hull outline moved inboard by the inset, then cut to a band around the sea
-    /// and below the waterline, and lofted into a closed mesh.
+    /// and above the water line inside, and lofted into a closed mesh.
     public static class KwMaskShape
     {
         public const float Inset = 0.12f;            // how far the outline is moved inboard
@@ -40,8 +40,8 @@ namespace Broadside
             return null;
         }
 
-        /// One section of the mask: the inset outline cut to the band around the sea, and below the waterline
-        /// when it is wet, then resampled.
+        /// One section of the mask: the inset outline cut to the band around the sea, and to the part above the
+        /// water line inside when it is wet, then resampled.
         public static bool Band(Vector2[] inner, Vector2 seaUp, float sea, bool wet, Vector2 waterUp, float water, Vector2[] into)
         {
             Work.Clear(); Work.AddRange(inner);
