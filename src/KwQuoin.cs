@@ -76,7 +76,7 @@ namespace Broadside
 		/// Moves along x by the washer's height over the bed divided by the slope; 0.09 above at
 		/// slope 0.9 gives 0.1.
 		/// </summary>
-		private float Bound(Vector3 p) => p.x + (p.z - ship.BedTop - 0.03f) / ship.Slope;
+		private float Bound(Vector3 p) => p.x + (p.z - ship.BedTop - KwShipSpec.Tip) / ship.Slope;
 		private Vector3 Point(Transform t) => KwMesh.ToKit(carriage.InverseTransformPoint(t.position));
 	}
 }
