@@ -59,7 +59,7 @@ namespace Broadside
 		/// just behind it within the wedge's length, clamped to the wedge's travel.
 		/// </summary>
 		private float Front() {
-			// Where the leading washer's slope line meets the bed, plus 0.03 clearance.
+			// Where the front must stand for the wedge's top to reach the leading washer.
 			var low = Bound(Point(bears[0]));
 			var front = low;
 			for (var i = 1; i < bears.Length; i++) {
@@ -73,8 +73,8 @@ namespace Broadside
 		}
 
 		/// <summary>
-		/// Moves along x by the washer's height over the bed divided by the slope; 0.09 above at
-		/// slope 0.9 gives 0.1.
+		/// Moves along x by the washer's height over the wedge's nose (Tip above the bed) divided by
+		/// the slope; 0.09 above the bed at slope 0.6 gives 0.1.
 		/// </summary>
 		private float Bound(Vector3 p) => p.x + (p.z - ship.BedTop - KwShipSpec.Tip) / ship.Slope;
 		private Vector3 Point(Transform t) => KwMesh.ToKit(carriage.InverseTransformPoint(t.position));
