@@ -15,18 +15,12 @@ namespace Broadside
             float t,
             Vector2[] inner)
         {
-            float zCopy = z;
-            float atCopy = at;
-            int aCopy = a;
-            int bCopy = b;
-            float tCopy = t;
-            Vector2[] innerCopy = inner;
-            Z = zCopy;
-            At = atCopy;
-            A = aCopy;
-            B = bCopy;
-            T = tCopy;
-            Inner = innerCopy;
+            Z = z;
+            At = at;
+            A = a;
+            B = b;
+            T = t;
+            Inner = inner;
         }
 
         /// <summary>
