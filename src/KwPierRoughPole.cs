@@ -32,7 +32,7 @@ namespace Broadside
             bool lashed = random.NextDouble() < LashShare;
 
             // Depth below the deck top on this side: x serves side -1, y serves side 1.
-            float dunno = side < 0f ? spec.Depths[station].x : spec.Depths[station].y;
+            float depth = side < 0f ? spec.Depths[station].x : spec.Depths[station].y;
             // Half the kind's post times the 0.8–1.3 factor, e.g. a post of 0.3 gives 0.12 to
             // 0.195 m.
             float overall = kind.Post * 0.5f * radius;
@@ -40,7 +40,7 @@ namespace Broadside
             // Clamped so the pole never sticks out past either end of the deck.
             top.z = Mathf.Clamp(KwPierShape.PostZ(spec, kind, station) + along, overall, spec.Length - overall);
 
-            float above = top.y + dunno;                            // from the head down to the ground.
+            float above = top.y + depth;                            // from the head down to the ground.
             if (above < 0.09f)                                      // nothing worth a pile
             { return; }
 
