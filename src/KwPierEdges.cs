@@ -19,24 +19,24 @@ namespace Broadside
             // Reads the first and last station, so the spec needs at least one.
             var first = spec.Depths[0];
             var last = spec.Depths[spec.Stations - 1];
-            var js = gaps.On(KwPierGaps.Start);
-            var jr = gaps.On(KwPierGaps.Right);
-            var je = gaps.On(KwPierGaps.End);
-            var jt = gaps.On(KwPierGaps.Left);
+            var startShared = gaps.On(KwPierGaps.Start);
+            var rightShared = gaps.On(KwPierGaps.Right);
+            var endShared = gaps.On(KwPierGaps.End);
+            var leftShared = gaps.On(KwPierGaps.Left);
             // An end is open only when no strip continues it and no neighbour shares it.
-            bool gained = !deck.ContinuedAtEnd() && je.Count == 0;
-            bool grown = !deck.ContinuedAtStart() && js.Count == 0;
+            bool gained = !deck.ContinuedAtEnd() && endShared.Count == 0;
+            bool grown = !deck.ContinuedAtStart() && startShared.Count == 0;
             // The order left, right, start, end matches KwPierGaps' edge numbers.
             return new[]
             {
                 new KwPierEdge("left", start - across, end - across, -deck.Right,
-                    Share(spec, deck.Top, sea, false) >= 0.5f, jt.Count == 0, jt),
+                    Share(spec, deck.Top, sea, false) >= 0.5f, leftShared.Count == 0, leftShared),
                 new KwPierEdge("right", start + across, end + across, deck.Right,
-                    Share(spec, deck.Top, sea, true) >= 0.5f, jr.Count == 0, jr),
+                    Share(spec, deck.Top, sea, true) >= 0.5f, rightShared.Count == 0, rightShared),
                 new KwPierEdge("start", start - across, start + across, -deck.Forward,
-                    grown && Wet(first, deck.Top, sea), grown, js),
+                    grown && Wet(first, deck.Top, sea), grown, startShared),
                 new KwPierEdge("end", end - across, end + across, deck.Forward,
-                    gained && Wet(last, deck.Top, sea), gained, je),
+                    gained && Wet(last, deck.Top, sea), gained, endShared),
             };
         }
 
