@@ -24,8 +24,8 @@ namespace Broadside
             var endShared = gaps.On(KwPierGaps.End);
             var leftShared = gaps.On(KwPierGaps.Left);
             // An end is open only when no strip continues it and no neighbour shares it.
-            bool gained = !deck.ContinuedAtEnd() && endShared.Count == 0;
-            bool grown = !deck.ContinuedAtStart() && startShared.Count == 0;
+            bool endOpen = !deck.ContinuedAtEnd() && endShared.Count == 0;
+            bool startOpen = !deck.ContinuedAtStart() && startShared.Count == 0;
             // The order left, right, start, end matches KwPierGaps' edge numbers.
             return new[]
             {
@@ -34,9 +34,9 @@ namespace Broadside
                 new KwPierEdge("right", start + across, end + across, deck.Right,
                     Share(spec, deck.Top, sea, true) >= 0.5f, rightShared.Count == 0, rightShared),
                 new KwPierEdge("start", start - across, start + across, -deck.Forward,
-                    grown && Wet(first, deck.Top, sea), grown, startShared),
+                    startOpen && Wet(first, deck.Top, sea), startOpen, startShared),
                 new KwPierEdge("end", end - across, end + across, deck.Forward,
-                    gained && Wet(last, deck.Top, sea), gained, endShared),
+                    endOpen && Wet(last, deck.Top, sea), endOpen, endShared),
             };
         }
 
