@@ -123,12 +123,12 @@ namespace Broadside
             float overLeast = Draw(random, OverLeast, OverMost), overMost = Draw(random, OverLeast, OverMost);
 
             // Beside an opening the row ends flush with the deck's edge.
-            bool atioOpen = KwPierRough.Flush(gaps, 0, span.x, span.y), aftOpen = KwPierRough.Flush(gaps, 1, span.x, span.y);
+            bool leftOpen = KwPierRough.Flush(gaps, 0, span.x, span.y), rightOpen = KwPierRough.Flush(gaps, 1, span.x, span.y);
             // Cuts run past each side by its overhang, which ranges from 3 cm short of the edge to
             // 5 cm beyond it.
             List<float> cuts = Cuts(-half - overLeast, half + overMost, random); // ends at the overlaps
             // No broken end on the first and last rows, nor on an end beside an opening.
-            broken &= !square && !(atInside ? atioOpen : aftOpen);
+            broken &= !square && !(atInside ? leftOpen : rightOpen);
 
             // Broken ends appear only on inner rows, and not on a side that is beside an opening.
             for (int i = 0; i + 1 < cuts.Count; i++)
@@ -141,8 +141,8 @@ namespace Broadside
                 var ends = new Vector2(from, to);
                 var notch = Vector2.zero;
                 // Beside an opening the board stops at the deck's edge with no overhang.
-                if (i == 0 && atioOpen) from = -half;
-                if (i + 2 == cuts.Count && aftOpen) to = half;
+                if (i == 0 && leftOpen) from = -half;
+                if (i + 2 == cuts.Count && rightOpen) to = half;
                 if (broken && atInside && i == 0)
                 {
                     // A broken end is set back, but at least 0.15 m of the board is always left.
