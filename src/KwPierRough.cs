@@ -123,7 +123,7 @@ namespace Broadside
             float overLeast = Draw(random, OverLeast, OverMost), overMost = Draw(random, OverLeast, OverMost);
 
             // Beside an opening the row ends flush with the deck's edge.
-            bool leftOpen = KwPierRough.Flush(gaps, 0, span.x, span.y), rightOpen = KwPierRough.Flush(gaps, 1, span.x, span.y);
+            bool leftOpen = KwPierRough.Flush(gaps, KwPierGaps.Left, span.x, span.y), rightOpen = KwPierRough.Flush(gaps, KwPierGaps.Right, span.x, span.y);
             // Cuts run past each side by its overhang, which ranges from 3 cm short of the edge to
             // 5 cm beyond it.
             List<float> cuts = Cuts(-half - overLeast, half + overMost, random); // ends at the overlaps
