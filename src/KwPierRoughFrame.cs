@@ -79,7 +79,7 @@ namespace Broadside
 
             // The flush test looks a full depth either side of the middle, twice the bearer's own
             // depth.
-            float ledgeL = -half - (KwPierRough.Flush(gaps, 0, z - depth, z + depth) ? 0f : outLeast), ledgeR = half + (KwPierRough.Flush(gaps, 1, z - depth, z + depth) ? 0f : outMost);
+            float ledgeL = -half - (KwPierRough.Flush(gaps, KwPierGaps.Left, z - depth, z + depth) ? 0f : outLeast), ledgeR = half + (KwPierRough.Flush(gaps, KwPierGaps.Right, z - depth, z + depth) ? 0f : outMost);
 
             var corners = new Vector3[8];
             for (int corner = 0; corner < 4; corner++)
