@@ -27,8 +27,7 @@ public static class KwHoleCut
             }
             else
             {
-                var near1 = index.Near(s, holes);
-                pick = near1;
+                pick = index.Near(s, holes);
             }
             foreach (var t in pick)
                 if (Triangle(mesh, patch.Added, s, t, holes, touched))
