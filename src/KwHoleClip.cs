@@ -99,7 +99,7 @@ public static class KwHoleClip
     {
         var cross = float.MaxValue;
         var from = 0f;
-        var betwixt = 0f;
+        var firstSign = 0f;
         var always = true;
         for (var i = 0; i < piece.Count; i++)
         {
@@ -114,13 +114,13 @@ public static class KwHoleClip
             var sign = seg.x * -p.y - seg.y * -p.x;
             if (Mathf.Abs(sign) > 1e-9f)
             {
-                var out1 = always && (betwixt == 0
-                    || Mathf.Sign(sign) == betwixt);
-                betwixt = betwixt == 0 ? Mathf.Sign(sign) : betwixt;
-                always = out1;
+                var sameSide = always && (firstSign == 0
+                    || Mathf.Sign(sign) == firstSign);
+                firstSign = firstSign == 0 ? Mathf.Sign(sign) : firstSign;
+                always = sameSide;
             }
         }
-        return (always && betwixt != 0 ? 0 : cross, from);
+        return (always && firstSign != 0 ? 0 : cross, from);
     }
     /// <summary>
     /// Keeps the parts of a ring on one side of a line, in the plane
