@@ -120,11 +120,11 @@ public sealed class KwHullPartMap
         float x = Mathf.Clamp(kit.x, fore + 0.01f, aft - 0.01f);
         (float bottom, float top) = face.Range(x);
         float z = Mathf.Clamp(kit.z, bottom, top);
-        Vector3 face_ = face.Out(x, z);
-        if (face_.sqrMagnitude < 0.5f)
+        Vector3 outward = face.Out(x, z);
+        if (outward.sqrMagnitude < 0.5f)
             return false;
         place = point.Position + point.Rotation * KwMesh.ToUnity(face.Point(x, z, 0f));
-        normal = (point.Rotation * KwMesh.ToUnity(face_)).normalized;
+        normal = (point.Rotation * KwMesh.ToUnity(outward)).normalized;
         // A skin point further than Moved from the reach is refused, so the hole falls back to
         // sliding on the reach.
         return (place - point.At).magnitude <= Moved;
@@ -168,9 +168,9 @@ public sealed class KwHullPartMap
             int parts = Mathf.Max(1, Mathf.CeilToInt(chord.magnitude / Step));
             for (int k = 0; k <= parts; k++)
             {
-                Vector2 at_ = at + chord * ((float)k / parts);
+                Vector2 p = at + chord * ((float)k / parts);
                 for (int side = 0; side < 2; side++)
-                    Put(index, piece, new Vector3(x, Sides[side] * at_.x, at_.y),
+                    Put(index, piece, new Vector3(x, Sides[side] * p.x, p.y),
                         new Vector3(0f, Sides[side] * across.x, across.y), faces[side]);
             }
         }
