@@ -95,12 +95,12 @@ namespace Broadside
             var plan = new KwPierPlan(start, way.sqrMagnitude > 1e-6f ? way : Vector3.forward, width, kind);
             // With a fixed way, length is the end's projection on it and may be negative.
             // Otherwise it is the flat distance.
-            float long_ = start.Way != null ? Vector3.Dot(end - start.At, plan.Way) : new Vector2(end.x - start.At.x, end.z - start.At.z).magnitude;
+            float length = start.Way != null ? Vector3.Dot(end - start.At, plan.Way) : new Vector2(end.x - start.At.x, end.z - start.At.z).magnitude;
 
             // Searched up to Reach past the clamped end, so a dock just beyond the end is found
             // and can be met.
-            var crossed = KwPierMeet.Crossings(start, plan.Way, width, Mathf.Min(long_, MaxLength) + KwPierMeet.Reach);
-            plan.Measure(long_, crossed);
+            var crossed = KwPierMeet.Crossings(start, plan.Way, width, Mathf.Min(length, MaxLength) + KwPierMeet.Reach);
+            plan.Measure(length, crossed);
             // Runs after Measure, so a too-short or too-low reason takes precedence over the
             // start's own.
             if (start.Why != null) plan.Refuse(start.Why);
