@@ -114,8 +114,8 @@ namespace Broadside
                 // The usable run of the cabin's own wall across the band.
                 var (open0, open1) = Within (z0, z1);
                 // Cabin walls use the larger 0.24 clearance at both ends, not EndClear.
-                float clear2 = clear ? 0.24f : 0f;
-                return (open0 + clear2 + frame, open1 - clear2 - frame);
+                float clearance = clear ? 0.24f : 0f;
+                return (open0 + clearance + frame, open1 - clearance - frame);
             }
             var (start, end) = Surface.Reach;
             // With clear off, only the frame keeps the centre back from the reach.
