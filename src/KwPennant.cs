@@ -122,10 +122,10 @@ namespace Broadside
             var wind = Air();
             // The time is wrapped to an hour so it keeps its precision as a float. Time.time is
             // used when there is no ZNet.
-            float who = (ZNet.instance != null ? (float)(ZNet.instance.GetTimeSeconds() % 3600.0) : Time.time);
+            float now = (ZNet.instance != null ? (float)(ZNet.instance.GetTimeSeconds() % 3600.0) : Time.time);
             // Wind and world up are taken into the pennant's local frame, where Shape works.
             Shape(vertices, hoist, transform.InverseTransformDirection(wind.Dir),
-                transform.InverseTransformDirection(Vector3.up), wind.Strength, who);
+                transform.InverseTransformDirection(Vector3.up), wind.Strength, now);
             mesh.vertices = vertices;
             // Normals, tangents and bounds follow the moved verts. The bounds also decide the
             // isVisible check in Update.
