@@ -450,10 +450,10 @@ namespace Broadside
             // Each dye is made once from linen and reused. One that has since been destroyed
             // compares equal to null and is made again.
             if (Dyed.TryGetValue(key, out made) && made != null) return made;
-            Material raft = KwSailCloth.Of("linen");
+            Material linen = KwSailCloth.Of("linen");
             // Without linen nothing is made or cached.
-            if (raft == null) return null;
-            made = new Material(raft) { name = "broadside_pennant_" + key, color = Colours[i].Value };
+            if (linen == null) return null;
+            made = new Material(linen) { name = "broadside_pennant_" + key, color = Colours[i].Value };
             Dyed[key] = made;
             return made;
         }
