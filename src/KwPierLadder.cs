@@ -117,13 +117,13 @@ namespace Broadside
         private void Draw(KwPierLadderSpec spec, KwPierKind kind)
         {
             // Without a "model" child, the prefab's own mesh stays in place.
-            Transform schematic = transform.Find("model");
-            if (schematic == null) return;
+            Transform model = transform.Find("model");
+            if (model == null) return;
             // Each ladder gets its own mesh, which OnDestroy destroys.
             mesh = KwPierLadderShape.Mesh(kind, spec.Length, spec.Seed, "bs_pier_ladder_" + kind.Id);
-            schematic.GetComponent<MeshFilter>().sharedMesh = mesh;
+            model.GetComponent<MeshFilter>().sharedMesh = mesh;
             Material wood = KwPierLooks.Of(kind);
-            if (wood != null) schematic.GetComponent<MeshRenderer>().sharedMaterial = wood;
+            if (wood != null) model.GetComponent<MeshRenderer>().sharedMaterial = wood;
         }
 
         // Whether the ladder's top rests within a loaded dock's footprint at
