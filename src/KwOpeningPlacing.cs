@@ -28,8 +28,8 @@ public sealed class KwOpeningPlacing
         get
         {
             // The first part with anything shown; parts showing nothing are passed over.
-            var man = Plan.Parts.Find(p => p.Shown.Count > 0);
-            return man == null ? null : ((KwOpeningSite Site, KwOpening Opening)?)man.Shown[0];
+            var part = Plan.Parts.Find(p => p.Shown.Count > 0);
+            return part == null ? null : ((KwOpeningSite Site, KwOpening Opening)?)part.Shown[0];
         }
     }
 
