@@ -51,9 +51,9 @@ namespace Broadside {
             // Points inward toward the centre, with a sideways bias toward the Along axis.
             var axis = at.sqrMagnitude > 1e-8f ? -at.normalized : Vector2.right;
             var left = (axis * 0.55f + new Vector2(axis.x >= 0 ? 0.45f : -0.45f, 0)).normalized;
-            var cock = (20f + 30f * noise) * Mathf.Deg2Rad;
+            var tilt = (20f + 30f * noise) * Mathf.Deg2Rad;
             // Tilted against the normal, so the chip leans inward from the outer face.
-            return ((hole.Along * left.x + hole.Up * left.y) * Mathf.Cos(cock) - hole.Normal * Mathf.Sin(cock)).normalized;
+            return ((hole.Along * left.x + hole.Up * left.y) * Mathf.Cos(tilt) - hole.Normal * Mathf.Sin(tilt)).normalized;
         }
     }
 }
