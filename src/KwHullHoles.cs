@@ -311,8 +311,7 @@ public sealed class KwHullHoles : MonoBehaviour
         // only when that count rises.
         int below = Below(Holes);
         text = loaded;
-        List<KwHullHole> changed = KwHullHoleText.Read(loaded);
-        Holes = changed;
+        Holes = KwHullHoleText.Read(loaded);
         Version++;
         Player player = Player.m_localPlayer;
         // Only crew aboard this ship are warned, and on every client whose copy sees the new hole.
