@@ -29,8 +29,7 @@ namespace Broadside
             {
                 return;
             }
-            int version = patches.Version;
-            drawn = version;
+            drawn = patches.Version;
             broken = true;
             PatchGuard.Guard.Run("Broadside hull patches look", Show);
             // The first draw is the ship as loaded: no hammer and no fall for boards already
