@@ -87,7 +87,7 @@ namespace Broadside
                     continue;
                 // Rigs over 30 m away are skipped before the search, so index always matches both
                 // lists.
-                if ((r.transform.position - at).sqrMagnitude > 30f * 30f)
+                if ((r.transform.position - at).sqrMagnitude > Reach * Reach)
                     continue;
                 loaded.Add(r);
                 masts.Add((r.transform.position, r.Spec));
