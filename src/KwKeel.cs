@@ -6,7 +6,7 @@ namespace Broadside;
 
 public static class KwKeel
 {
-  public static readonly KwKeelBody Standard = new(0.15f, 0.35f);
+  public static readonly KwKeelBody Standard = new(HalfWidth, Depth);
 
   public const float Depth = 0.35f;
 
