@@ -128,7 +128,7 @@ namespace Broadside
         private static void Curb(KwPierMesh mesh, KwPierSpec spec, KwPierUv uv, float side, Vector2 span, Vector4 size, float skew)
         {
             // Pieces shorter than 0.1 m, empty clips among them, are skipped.
-            if (span.y - span.x < 0.1f) return;
+            if (span.y - span.x < CurbShortest) return;
             float outer = side * (spec.Width * 0.5f - size.x * 0.5f - size.z), mid = (span.x + span.y) * 0.5f;
             var corners = new Vector3[8];
             for (int corner = 0; corner < 4; corner++)
