@@ -177,9 +177,9 @@ public static class KwRailBroken
             // A break past the end of the run is clamped to its length.
             int i = run.Segment(Mathf.Min(at, run.Length));
             Vector2 end = run.At(i, Mathf.Min(at, run.Length)) + run.Inward(i) * 0.06f;
-            Vector2 out1 = run.Way(i) * direction, across = run.Inward(i);
+            Vector2 outward = run.Way(i) * direction, across = run.Inward(i);
             Vector3 tip = V(end, 0.74f);
-            Splintered(b, tip, new Vector3(out1.x, out1.y, 0f), new Vector3(across.x, across.y, 0f), 0.06f, 0.04f);
+            Splintered(b, tip, new Vector3(outward.x, outward.y, 0f), new Vector3(across.x, across.y, 0f), 0.06f, 0.04f);
         }
     }
 
@@ -302,12 +302,12 @@ public static class KwRailBroken
         return left;
     }
 
-    private static void Splintered(MeshBuilder b, Vector3 end, Vector3 out1, Vector3 across, float halfAcross, float halfUp)
+    private static void Splintered(MeshBuilder b, Vector3 end, Vector3 outward, Vector3 across, float halfAcross, float halfUp)
     {
-        Vector3 up = Vector3.Cross(out1, across).normalized;
+        Vector3 up = Vector3.Cross(outward, across).normalized;
         // Tapers to a quarter of the width and 15% of the height, over the splinter's reach,
         // lifted a little above the middle.
-        Vector3 tip = end + out1.normalized * Splinter + up * (halfUp * 0.4f);
+        Vector3 tip = end + outward.normalized * Splinter + up * (halfUp * 0.4f);
         Vector3 w = across.normalized * halfAcross, u = up * halfUp;
         Vector3 w0 = w * 0.25f, u0 = u * 0.15f;
         Solid.Hexa(b, new[] { end - w - u, tip - w0 - u0, tip + w0 - u0, end + w - u, end - w + u, tip - w0 + u0, tip + w0 + u0, end + w + u });
