@@ -128,7 +128,7 @@ namespace Broadside
             foreach (float t in Gudgeons)
             {
                 float z = t * k.Top;
-                // The nails sit at the band's mid-height, drop / 2 below z, and stand proud by the
+                // The nails sit at the band's mid-height, drop / 2 above z, and stand proud by the
                 // band's own thickness so they show on top of it.
                 KwRudderShapes.Gudgeon(iron, k, z, drop, proud, 8);
                 foreach (float at in PostNails)
