@@ -127,7 +127,7 @@ namespace Broadside
     /// </summary>
     public static long Key(int piece, int part)
     {
-      return ((long)piece << 20) ^ (long)(part + 1000);
+      return ((long)piece << 20) ^ (part + 1000);
     }
 
     public List<KwRigMark> Notches(int piece, int part)
