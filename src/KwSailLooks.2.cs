@@ -81,8 +81,7 @@ namespace Broadside
                 // The second true makes the texture unreadable after upload, so its pixels cannot
                 // be read back.
                 texture.Apply(true, true);
-                Material painted = new Material(plain) { name = plain.name + " (" + pattern.ToString() + ")", mainTexture = texture };
-                return painted;
+                return new Material(plain) { name = plain.name + " (" + pattern.ToString() + ")", mainTexture = texture };
             }
             catch (System.Exception exception)
             {
