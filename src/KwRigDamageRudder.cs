@@ -63,8 +63,7 @@ namespace Broadside
         Destroy(old);
 
       float before = left;
-      float now = KwRigBlade.Left(piece, chunks);
-      left = now;
+      left = KwRigBlade.Left(piece, chunks);
 
       // Grows only when the blade has just become whole after losing more than 1% of its length; a
       // blade already whole keeps before at or near 1 and does not grow again.
