@@ -67,9 +67,9 @@ namespace Broadside
             // A 0.05 margin on every side lets a point on the cabin's outline still count as over
             // it.
             if (kit.x < cabin.X0 - 0.05f || kit.x > cabin.X1 + 0.05f) return null;
-            float top = KwCabinOutline.Reach(cabin, cabin.Left, kit.x, cabin.Top);
-            float bottom = KwCabinOutline.Reach(cabin, cabin.Right, kit.x, cabin.Top);
-            if (kit.y > top + 0.05f || kit.y < -bottom - 0.05f) return null;
+            float left = KwCabinOutline.Reach(cabin, cabin.Left, kit.x, cabin.Top);
+            float right = KwCabinOutline.Reach(cabin, cabin.Right, kit.x, cabin.Top);
+            if (kit.y > left + 0.05f || kit.y < -right - 0.05f) return null;
             return part.Ship(new Vector3(kit.x, kit.y, cabin.Top)).y;
         }
 
