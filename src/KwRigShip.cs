@@ -75,11 +75,11 @@ namespace Broadside
         public (float X, float Side) Place(Vector3 from, Vector3 aim)
         {
             Vector3 spot = Frame.Local(aim);
-            Vector3 up = Frame.Local(from);
+            Vector3 start = Frame.Local(from);
             // An aim within 0.3 of the centreline takes its side from where it lies relative to
             // the start: with the start at y 0.5 and the aim at 0.1, the line goes to the right.
-            float height = Mathf.Abs(spot.y) > 0.3f ? spot.y : spot.y - up.y;
-            return (spot.x, height >= 0f ? 1f : -1f);
+            float off = Mathf.Abs(spot.y) > 0.3f ? spot.y : spot.y - start.y;
+            return (spot.x, off >= 0f ? 1f : -1f);
         }
 
         // The highest deck or cabin top at the point that is still below
