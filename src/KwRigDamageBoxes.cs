@@ -140,7 +140,7 @@ public static class KwRigBlade
         float kept = 0f;
         for (int i = 0; i < Steps; i++)
         {
-            // Midpoint sampling: with 48 steps over a 2.4 span each station sits 0.05 into its
+            // Midpoint sampling: with 48 steps over a 2.4 span each station sits 0.025 into its
             // 0.05 slice.
             float z = span.Foot + (i + 0.5f) * step;
             float aft = -span.AftAt(z);
