@@ -130,7 +130,7 @@ namespace Broadside
       for (int side = 0; side < ring.Length; side++)
       {
         // Even sides sit mostly outward and odd ones mostly inward: with hash 0.5, even pushes
-        // 0.035 and odd pulls back 0.0225.
+        // 0.0315 and odd pulls back 0.0225.
         float span = Splinter * (KwWearNoise.Hash(side, seed) - ((side % 2 == 0) ? 0.15f : 0.75f));
         edge[side] = ring[side] + spar.Axis * (way * span);
       }
