@@ -53,7 +53,7 @@ namespace Broadside
 
             float rod = 0.08f * k.T;
             float off = 0.016f;
-            float z0 = 0.05f * k.T;
+            float halfWidth = 0.05f * k.T;
             foreach (float g in Gudgeons)
             {
                 float center = g * k.Top;
@@ -65,9 +65,9 @@ namespace Broadside
                 }
             }
             // A thin plate, 0.008 deep, runs from the lowest gudgeon to the top of the highest. It
-            // has a half-width of z0, which is 0.05·T.
-            Solid.Box(metal, new Vector3(-0.008f, -z0, Gudgeons[0] * k.Top),
-                      new Vector3(0f, z0, Gudgeons[Gudgeons.Length - 1] * k.Top + rod));
+            // has a half-width of halfWidth, which is 0.05·T.
+            Solid.Box(metal, new Vector3(-0.008f, -halfWidth, Gudgeons[0] * k.Top),
+                      new Vector3(0f, halfWidth, Gudgeons[Gudgeons.Length - 1] * k.Top + rod));
         }
 
         private static void Blade(KwRudderKit k)
