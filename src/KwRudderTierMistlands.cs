@@ -51,18 +51,18 @@ namespace Broadside
 
             float rod = 0.09f * k.T;
             float off = 0.030f;
-            float z = 0.012f * k.T;
+            float band = 0.012f * k.T;
             foreach (float g in Gudgeons)
             {
                 float center = g * k.Top;
-                // This centres the eitr band in the gudgeon. At T = 1, rod is 0.09 and z is 0.012,
+                // This centres the eitr band in the gudgeon. At T = 1, rod is 0.09 and band is 0.012,
                 // so z0 is center + 0.039 and the band ends at center + 0.051.
-                float z0 = center + (rod - z) / 2f;
+                float z0 = center + (rod - band) / 2f;
 
                 KwRudderShapes.Gudgeon(wood, k, center, rod, off, 12);
-                KwRudderShapes.PostBand(glow, k.Fit, z0, z, off + 0.004f);
+                KwRudderShapes.PostBand(glow, k.Fit, z0, band, off + 0.004f);
                 Solid.Log(glow, k.Pivot + new Vector3(0f, 0f, z0),
-                          k.Pivot + new Vector3(0f, 0f, z0 + z), k.Stock + off + 0.004f, 12);
+                          k.Pivot + new Vector3(0f, 0f, z0 + band), k.Stock + off + 0.004f, 12);
             }
         }
 
