@@ -174,10 +174,10 @@ public static class KwSailDrape
     // Six to nine columns to every bag.
     private static int Columns(KwSailLayout s)
     {
-        int width = Bags(s);
+        int bags = Bags(s);
 
         // Aims for columns about 0.4 m wide within that range.
-        return width * Mathf.Clamp(Mathf.CeilToInt(s.Width / width / 0.4f), 6, 9);
+        return bags * Mathf.Clamp(Mathf.CeilToInt(s.Width / bags / 0.4f), 6, 9);
     }
 
     // The same sail always draws the same bags.
