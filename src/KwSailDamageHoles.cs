@@ -34,10 +34,10 @@ public static class KwSailDamageHoles
     /// A copy of a sail texture's pixels with every hole torn into it.
     public static Color32[] Cut(Color32[] pixels, int size, KwSailFrame frame, float height, List<KwRigMark> holes)
     {
-        float i = Mathf.Max(height, 0.1f);
+        float sailHeight = Mathf.Max(height, 0.1f);
         // Hole size is taken in fractions of the sail's height so it scales with the texture; the
         // seed sets both a turn under 180 and the tear's shape.
-        List<KwWearHole> writings = holes.ConvertAll(h => new KwWearHole(frame.On(h.A, h.B), h.C / i, 1.15f, h.Seed % 180, h.Seed));
+        List<KwWearHole> wearHoles = holes.ConvertAll(h => new KwWearHole(frame.On(h.A, h.B), h.C / sailHeight, 1.15f, h.Seed % 180, h.Seed));
         Color32[] copy = (Color32[])pixels.Clone();
         for (int y = 0; y < size; y++)
             for (int x = 0; x < size; x++)
@@ -45,7 +45,7 @@ public static class KwSailDamageHoles
                 // Neighbour samples come from the untouched pixels, so holes already cut do not
                 // spread into one another.
                 KwWearTexel t = new KwWearTexel(pixels, size, x, y, frame.On((x + 0.5f) / size, (y + 0.5f) / size));
-                copy[y * size + x] = Texel(copy[y * size + x], t, writings);
+                copy[y * size + x] = Texel(copy[y * size + x], t, wearHoles);
             }
         return copy;
     }
