@@ -41,11 +41,11 @@ public static class KwSeaLadderEdges
   => KwLadderEdges.Ends(def).Select(end =>
   {
     var outward = KwLadderEdges.Flat(deck.Rotation * KwMesh.ToUnity(end.Normal)).normalized;
-    var o = KwSeaLadderShip.Out(deck, end.From);
-    var i = KwSeaLadderShip.Out(deck, end.To);
+    var from = KwSeaLadderShip.Out(deck, end.From);
+    var to = KwSeaLadderShip.Out(deck, end.To);
     // Whether another deck carries on past the middle of the line.
-    var clear = !Carried(ship, index, (o + i) / 2f + outward * Past);
-    return new KwLadderEdge([o, i], [outward], null, clear, "hull side", "hull side", index);
+    var clear = !Carried(ship, index, (from + to) / 2f + outward * Past);
+    return new KwLadderEdge([from, to], [outward], null, clear, "hull side", "hull side", index);
   }).ToList();
 
   static bool Carried(KwSeaLadderShip ship, int index, Vector3 point) => ship.Decks.Exists(d => d.Index != index && KwLadderEdges.Carries(d.Def, KwSeaLadderShip.In(d.Piece, point)));
