@@ -88,8 +88,8 @@ namespace Broadside
         }
 
         // The spar a part index names - where a notch cut in it is kept.
-        // -1 is the main spar (mast or bowsprit), N the Nth sail's yard or
-        // boom, N + 100 that sail's gaff.  Null names a sail no longer there.
+        // -1 is the main spar (mast or bowsprit), N the Nth sail's yard,
+        // N + 100 its boom, N + 200 its gaff.  Null names a sail no longer there.
         public KwRigSpar? Spar(int part)
         {
             if (part == -1)
