@@ -76,7 +76,7 @@ namespace Broadside
             Vector3 origin = KwSeaApply.OnShip(piece, new Vector3(0f, 0f, spec.Top));
             // The origin keeps the piece's x and z but takes the roof's height.
             Vector3 fixedAt = new Vector3(piece.Position.x, origin.y, piece.Position.z);
-            Quaternion yawn = KwSeaApply.Yaw(piece.Rotation);
+            Quaternion yaw = KwSeaApply.Yaw(piece.Rotation);
             List<KwRoofSegment> segments = new List<KwRoofSegment>();
             foreach ((Vector3 a, Vector3 b, string from) in KwCabinRoofs.KitEdges(spec))
             {
@@ -85,12 +85,12 @@ namespace Broadside
                 if (letter == '?') continue;
                 Vector2 Flat(Vector3 point)
                 {
-                    Vector3 kit = KwRoofFrame.ToKit(KwSeaApply.OnShip(piece, point), fixedAt, yawn);
+                    Vector3 kit = KwRoofFrame.ToKit(KwSeaApply.OnShip(piece, point), fixedAt, yaw);
                     return new Vector2(kit.x, kit.y);
                 }
                 segments.Add(new KwRoofSegment(letter, Flat(a), Flat(b)));
             }
-            return new KwSeaRoofSite(index, fixedAt, yawn, segments);
+            return new KwSeaRoofSite(index, fixedAt, yaw, segments);
         }
 
         // The cabin's rail on its edges, with a gap at each ladder standing here.
