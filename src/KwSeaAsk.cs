@@ -29,8 +29,8 @@ namespace Broadside
             {
                 // Checked against the same count the answer is charged by, so a change the player
                 // can't pay for is never sent.
-                string shy = KwBpCost.Missing(player, KwSeaCost.Paid(Tried(ship, edit)));
-                why = shy != null ? "That needs " + shy : null;
+                string missing = KwBpCost.Missing(player, KwSeaCost.Paid(Tried(ship, edit)));
+                why = missing != null ? "That needs " + missing : null;
             }
             if (why != null) return Say(player, why);
 
