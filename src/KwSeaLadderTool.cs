@@ -93,11 +93,11 @@ namespace Broadside
     {
       var railing = Gaps(seen, plan.Top);
       // Rail changes counted before the ladder is added decide whether the message mentions a gap.
-      int priors = railing.Count;
+      int railChanges = railing.Count;
       railing.Add(KwSeaPart.Add(KwSeaPiece.Make(KwSeaLadders.Made, plan.Top, plan.Turn, KwLadder.Save(plan.Length), null)));
       // The note is appended after a comma with its first letter lowered.
       string note = plan.Note.Length > 0 ? ", " + char.ToLowerInvariant(plan.Note[0]) + plan.Note.Substring(1) : "";
-      string made = $"Ladder built ({plan.Length:0.0} m){note}" + (priors > 0 ? "; the railing above it has a gap for it" : "");
+      string made = $"Ladder built ({plan.Length:0.0} m){note}" + (railChanges > 0 ? "; the railing above it has a gap for it" : "");
       return new KwSeaEdit(KwSeaLadders.Kind, revision, made, railing);
     }
 
