@@ -98,11 +98,11 @@ internal sealed class KwRigHitSet
 		return box;
 	}
 
-	/// <summary>The hull's own blade box where the hull has one (the stock ones in KwPieceWrap);
+	/// <summary>The hull's own blade box where the hull has one (the stock ones in KwRudder);
 	/// otherwise a box is drawn over the rudder's pivot.</summary>
 	private void Rudder(Transform blade)
 	{
-		// Exactly the size KwPieceWrap gave it, read rather than restated
+		// Exactly the size KwRudder gave it, read rather than restated
 		if (blade != null && blade.TryGetComponent(out BoxCollider stock))
 		{
 			// The stock blade box is tagged and reused rather than given a second box beside it.
