@@ -17,7 +17,7 @@ namespace Broadside
         };
 
         /// <summary>Points a built mesh's uvs at one of the windows above; a kind with
-        /// none keeps what <see cref="KwMesh.Prepare"/> gave it.</summary>
+        /// none keeps what <see cref="MeshBuilder.ToMesh"/> gave it.</summary>
         public static void Fit(Mesh mesh, KwLook look)
         {
             // Looks with no window keep their mesh's own uvs untouched.
