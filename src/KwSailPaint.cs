@@ -144,16 +144,16 @@ namespace Broadside
             var v = (off.y / vertical + 1f) * 0.5f;
             if (u < 0f || u >= 1f || v < 0f || v >= 1f) return texel;
 
-            var art2 = art.At(u, v);
-            var blend = art2.a / 255f;
+            var pixel = art.At(u, v);
+            var blend = pixel.a / 255f;
             // Pixels at almost no coverage are skipped, so a faint fringe leaves the cloth
             // untouched.
             if (blend <= 0.01f) return texel;
 
             // the figure takes the cloth's shading like the dye does
             var stamped = new Color32(
-                Mix(art2.r * shade, own.r, 0.09f), Mix(art2.g * shade, own.g, 0.09f),
-                Mix(art2.b * shade, own.b, 0.09f), own.a);
+                Mix(pixel.r * shade, own.r, 0.09f), Mix(pixel.g * shade, own.g, 0.09f),
+                Mix(pixel.b * shade, own.b, 0.09f), own.a);
             return Color32.Lerp(texel, stamped, blend);
         }
 
