@@ -93,11 +93,9 @@ public struct KwSideCount
         else if (left == 0f) Ready++;
         else
         {
-            var reloading = Reloading + 1;
+            Reloading++;
             // Rounding up means 0.01 s left still shows as 0.1, never as none.
-            var tenths = Mathf.Max(Tenths, Mathf.CeilToInt(left * 10f));
-            Reloading = reloading;
-            Tenths = tenths;
+            Tenths = Mathf.Max(Tenths, Mathf.CeilToInt(left * 10f));
         }
     }
 }
