@@ -94,12 +94,12 @@ public static class KwRepairKitLook {
 
         // When the model has no measurable bounds, a 0.3 m cube around the origin stands in for
         // it.
-        Bounds ground = KwHullPatchBoard.Measure(part) ?? new Bounds(Vector3.zero, Vector3.one * 0.3f);
-        BoxCollider ready = kit.AddComponent<BoxCollider>();
-        ready.center = ground.center;
+        Bounds bounds = KwHullPatchBoard.Measure(part) ?? new Bounds(Vector3.zero, Vector3.one * 0.3f);
+        BoxCollider box = kit.AddComponent<BoxCollider>();
+        box.center = bounds.center;
         // Each side is at least 5 cm, so a flat or empty model still gets a collider that can be
         // picked up.
-        ready.size = Vector3.Max(ground.size, Vector3.one * 0.05f);
+        box.size = Vector3.Max(bounds.size, Vector3.one * 0.05f);
 
         if (look != null && KwShipBody.Drawn) Dress(part, look);
     }
