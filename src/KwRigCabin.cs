@@ -24,11 +24,11 @@ namespace Broadside
 
             // The widest the walls run anywhere along the cabin, so the box
             // covers all of it.
-            float Position = KwAnchorHull.Widest(spec.Stations) + Wall;
+            float half = KwAnchorHull.Widest(spec.Stations) + Wall;
             Round(
                 pose,
-                new Vector3(spec.X0 - Wall, -Position, spec.Floor - Floor),
-                new Vector3(spec.X1 + Wall, Position, spec.Top + Slab)
+                new Vector3(spec.X0 - Wall, -half, spec.Floor - Floor),
+                new Vector3(spec.X1 + Wall, half, spec.Top + Slab)
             );
         }
 
@@ -55,8 +55,8 @@ namespace Broadside
 
                 // Corners closer than 0.0001 apart take the first corner's widths, avoiding a
                 // divide by zero.
-                float Apex = x1 - x0 < 0.0001f ? 0f : Mathf.Clamp01((x - x0) / (x1 - x0));
-                return (Mathf.Lerp(l0, l1, Apex), Mathf.Lerp(r0, r1, Apex));
+                float t = x1 - x0 < 0.0001f ? 0f : Mathf.Clamp01((x - x0) / (x1 - x0));
+                return (Mathf.Lerp(l0, l1, t), Mathf.Lerp(r0, r1, t));
             }
 
             return null;
@@ -65,9 +65,9 @@ namespace Broadside
         // Whether the point sits on this cabin's roof.
         public bool Carries(Vector3 p)
         {
-            Vector3 Here = Pose.Local(p);
+            Vector3 here = Pose.Local(p);
             // On the roof means within 0.12 of its height and within 0.05 past the eaves.
-            return Mathf.Abs(Here.z - Spec.Top) < 0.12f && Over(Here, 0.05f);
+            return Mathf.Abs(here.z - Spec.Top) < 0.12f && Over(here, 0.05f);
         }
 
         // The height of the roof straight above or below the point, if the
@@ -76,8 +76,8 @@ namespace Broadside
         {
             // The point's height is set to 0 before it is brought into the cabin's frame, so only
             // where it lies across the ship is read.
-            Vector3 Spot = Pose.Local(new Vector3(p.x, p.y, 0f));
-            return !Over(Spot, 0f) ? (float?)null : Pose.Out(new Vector3(Spot.x, Spot.y, Spec.Top)).z;
+            Vector3 spot = Pose.Local(new Vector3(p.x, p.y, 0f));
+            return !Over(spot, 0f) ? (float?)null : Pose.Out(new Vector3(spot.x, spot.y, Spec.Top)).z;
         }
 
         private bool Over(Vector3 k, float margin)
@@ -102,12 +102,12 @@ namespace Broadside
 
             // How far out the wall stands is read at the point's own height.
             KwCabinSide side = local.y >= 0f ? Spec.Left : Spec.Right;
-            float K = Mathf.Clamp(local.x, Spec.X0, Spec.X1);
+            float x = Mathf.Clamp(local.x, Spec.X0, Spec.X1);
             // A wall that comes down from the hull takes its width from the hull's shape at that
             // height; any other wall takes its own reach.
             float wall = side.AtHull
-                ? KwShapes.WidthAt(KwCabinOutline.Up(Spec, K).Half, local.z) + 0.025f
-                : KwCabinOutline.Reach(Spec, side, K, local.z);
+                ? KwShapes.WidthAt(KwCabinOutline.Up(Spec, x).Half, local.z) + 0.025f
+                : KwCabinOutline.Reach(Spec, side, x, local.z);
             return Mathf.Abs(local.y) < wall + r;
         }
     }
