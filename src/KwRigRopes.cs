@@ -198,20 +198,20 @@ namespace Broadside
                 return ropes;
             }
 
-            (Vector3 Peak, Vector3 Tack) Raised = KwSailCanvas.Top(s, f);
-            Vector3 Peak = Raised.Peak;
-            Vector3 Tack = Raised.Tack;
-            Vector3 Stay = new Vector3(s.Block.x, s.Spar + 0.05f, 0f);
+            (Vector3 Peak, Vector3 Tack) raised = KwSailCanvas.Top(s, f);
+            Vector3 peak = raised.Peak;
+            Vector3 tack = raised.Tack;
+            Vector3 stay = new Vector3(s.Block.x, s.Spar + 0.05f, 0f);
             ropes.Add(
                 Belayed(
                     plan,
                     "halyard" + i,
                     new List<Vector3>
                     {
-                        origin + Peak,
+                        origin + peak,
                         s.Block,
-                        Stay + new Vector3(0f, 0f, s.Block.z),
-                        Stay + new Vector3(0f, 0f, 0.3f),
+                        stay + new Vector3(0f, 0f, s.Block.z),
+                        stay + new Vector3(0f, 0f, 0.3f),
                     },
                     s.Radius
                 )
@@ -224,7 +224,7 @@ namespace Broadside
                         0.028f,
                         new List<Vector3>
                         {
-                            origin + Tack + new Vector3(-0.1f, 0f, 0.04f),
+                            origin + tack + new Vector3(-0.1f, 0f, 0.04f),
                             new Vector3(-s.Radius, 0f, s.Block.z + 0.1f),
                         },
                         null
