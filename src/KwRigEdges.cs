@@ -156,10 +156,10 @@ namespace Broadside
             }
 
             Vector2[] up = KwCabinOutline.Up(spec, Mathf.Clamp(x, spec.X0, spec.X1)).Half;
-            float Write = KwShapes.WidthAt(up, spec.Top) + 0.025f;
-            float Low = KwShapes.WidthAt(up, depth) + 0.025f;
+            float top = KwShapes.WidthAt(up, spec.Top) + 0.025f;
+            float low = KwShapes.WidthAt(up, depth) + 0.025f;
             // Over is never negative: eaves that reach past the wall leave no overhang.
-            return (Mathf.Max(0f, Write - reach), new Vector3(x, side * Low, depth));
+            return (Mathf.Max(0f, top - reach), new Vector3(x, side * low, depth));
         }
 
         // Whether another cabin stands just above the spot, or another hull's
