@@ -15,10 +15,10 @@ namespace Broadside
         /// <summary>The rope's thickness kept clear of the solids.</summary>
         public const float Rope = 0.03f;
 
-        /// <summary>How far from the rope's top the checks begin.</summary>
+        /// <summary>How far from the rope's end the checks begin.</summary>
         public const float Foot = 0.25f;
 
-        /// <summary>How far short of the rope's end the checks stop.</summary>
+        /// <summary>How far short of the rope's top the checks stop.</summary>
         public const float Head = 0.35f;
 
         public static bool Clear(KwRigShip ship, Vector3 top, Vector3 end)
@@ -33,7 +33,7 @@ namespace Broadside
             System.Collections.Generic.List<KwAnchorSolid> near = ship.Near(top, end, KwRigClear.Rope + sag);
             for (float along = KwRigClear.Foot; along < reach - KwRigClear.Head; along += KwRigClear.Step)
             {
-                // The parameter runs from near 1 at the top down toward the end; for a reach of 2
+                // The parameter runs from near 1 at the end down toward the top; for a reach of 2
                 // the first point is at 0.875.
                 Vector3 p = KwSailRigging.Hanging(top, end, 1f - (along / reach), sag);
                 foreach (KwAnchorSolid solid in near)
