@@ -51,7 +51,7 @@ public sealed class KwRigDamage : MonoBehaviour
     private bool read;
 
     /// <summary>True while a read is running, so it does not start again.</summary>
-    private bool broken;
+    private bool reading;
 
     /// <summary>How many times the damage has been read off; the steering keeps time off it.</summary>
     public int Version { get; private set; }
@@ -135,18 +135,18 @@ public sealed class KwRigDamage : MonoBehaviour
     /// <summary>Keeps an eye on the ship's saved damage.</summary>
     private void Update()
     {
-        // The broken flag keeps a nested read off while one is running; the first read ignores the
+        // The reading flag keeps a nested read off while one is running; the first read ignores the
         // poll interval.
-        if (broken || (read && Time.time - polled < Poll))
+        if (reading || (read && Time.time - polled < Poll))
         {
             return;
         }
         polled = Time.time;
-        broken = true;
+        reading = true;
         // The flag is only cleared after Run returns, so this relies on the guard catching a
         // throwing read.
         PatchGuard.Guard.Run("Broadside rig damage", Read);
-        broken = false;
+        reading = false;
     }
 
     /// <summary>Reads the saved damage and shows it.</summary>
