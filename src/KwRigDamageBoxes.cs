@@ -284,12 +284,12 @@ public static class KwRigDamageBoxes
     /// <summary>A square sail's hit box at one set share, in rigging space: its drop and belly.</summary>
     public static (Vector3 middle, Vector3 size) Square(KwSailLayout s, float f = 1f)
     {
-        // Height is never below 0.35 and the drop is measured at no less than 0.1 of height, so a
+        // Height is never below 0.35 and the belly is measured at no less than 0.1 of height, so a
         // furled sail still has a box.
         float height = Mathf.Max(f * s.Height + 0.6f * s.Bags(f), 0.35f);
-        float drop = s.BellyAt(Mathf.Max(f * s.Height, 0.1f)) + 0.2f;
-        return (s.ClothOrigin + new Vector3(drop / 2f - 0.1f, 0f, -height / 2f),
-            new Vector3(drop, s.Width, height));
+        float belly = s.BellyAt(Mathf.Max(f * s.Height, 0.1f)) + 0.2f;
+        return (s.ClothOrigin + new Vector3(belly / 2f - 0.1f, 0f, -height / 2f),
+            new Vector3(belly, s.Width, height));
     }
 
     /// <summary>A fore-and-aft sail's hit box at one set share, in rigging space: its length and belly.</summary>
