@@ -81,9 +81,9 @@ namespace Broadside
    */
   sealed class KwRigSteering
   {
-    float push = 1f;
-    float row = 1f;
-    float helm = 1f;
+    float velocityFactor = 1f;
+    float force = 1f;
+    float speed = 1f;
     bool known;
     float share = 1f;
 
@@ -92,19 +92,19 @@ namespace Broadside
       // If another party has set these values since our last scaling, they are read again as the
       // new base.
       if (!known || !Mathf.Approximately(ship.m_stearVelForceFactor,
-          push * share) || !Mathf.Approximately(ship.m_stearForce,
-          row * share))
+          velocityFactor * share) || !Mathf.Approximately(ship.m_stearForce,
+          force * share))
       {
-        push = ship.m_stearVelForceFactor;
-        row = ship.m_stearForce;
+        velocityFactor = ship.m_stearVelForceFactor;
+        force = ship.m_stearForce;
         // Rudder speed is not part of the check, so it is reread only when the other two change.
-        helm = ship.m_rudderSpeed;
+        speed = ship.m_rudderSpeed;
         known = true;
       }
       share = now;
-      ship.m_stearVelForceFactor = push * share;
-      ship.m_stearForce = row * share;
-      ship.m_rudderSpeed = helm * share;
+      ship.m_stearVelForceFactor = velocityFactor * share;
+      ship.m_stearForce = force * share;
+      ship.m_rudderSpeed = speed * share;
     }
   }
 
