@@ -52,9 +52,9 @@ namespace Broadside
     void Update()
     {
       // Swinging happens every frame; only the speed check is throttled.
-      foreach (var hits in sets)
+      foreach (var set in sets)
       {
-        hits.Swing();
+        set.Swing();
       }
       // The speed setting is checked at most every Every seconds.
       if (ship == null || Time.time - looked < Every)
