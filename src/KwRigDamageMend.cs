@@ -27,8 +27,8 @@ public static class KwRigDamageMend
     {
         // This runs only for the local player while placing.
         if (__instance != Player.m_localPlayer || !__instance.InPlaceMode() || GameCamera.instance == null) return;
-        Collider was = Aimed(__instance, out _, out bool rig);
-        KwRigDamage damage = rig && was != null ? was.GetComponentInParent<KwRigDamage>() : null;
+        Collider aimed = Aimed(__instance, out _, out bool rig);
+        KwRigDamage damage = rig && aimed != null ? aimed.GetComponentInParent<KwRigDamage>() : null;
         Piece part = damage != null ? damage.GetComponent<Piece>() : null;
         // Anything already hovered keeps the hover.
         if (part == null || __instance.m_hoveringPiece != null) return;
@@ -58,11 +58,11 @@ public static class KwRigDamageMend
     public static void Raised(KwRigDamage damage, int piece)
     {
         Player me = Player.m_localPlayer;
-        KwRigPiece std = damage.Parts.Get(piece);
+        KwRigPiece rigPiece = damage.Parts.Get(piece);
         // Nothing is taken when there is no local player or the index names no piece.
-        if (me == null || std == null) return;
+        if (me == null || rigPiece == null) return;
 
-        KwBpCost.Take(me, std.Cost);
-        me.Message(MessageHud.MessageType.Center, std.Called + " is put back (" + KwBpCost.Words(std.Cost) + ")");
+        KwBpCost.Take(me, rigPiece.Cost);
+        me.Message(MessageHud.MessageType.Center, rigPiece.Called + " is put back (" + KwBpCost.Words(rigPiece.Cost) + ")");
     }
 }
