@@ -206,10 +206,10 @@ namespace Broadside
 
       // Strips start on a Board multiple at or below the foot; with Foot 0.3 the first strip spans
       // 0.24–0.36, trimmed by lo and hi to 0.3–0.36.
-      for (float x = Mathf.Floor(span.Foot / Board) * Board; x < span.Tip; x += Board)
+      for (float start = Mathf.Floor(span.Foot / Board) * Board; start < span.Tip; start += Board)
       {
-        float lo = Mathf.Max(x, span.Foot);
-        float hi = Mathf.Min(x + Board, span.Tip);
+        float lo = Mathf.Max(start, span.Foot);
+        float hi = Mathf.Min(start + Board, span.Tip);
 
         float? limit = KwRigBlade.BrokenAt(rudder, chunks, (lo + hi) / 2);
 
@@ -271,12 +271,12 @@ namespace Broadside
 
     /// <summary>A cap over the broken end of one strip, wound both ways so that it shows
     /// from either side.</summary>
-    private void End(List<int> wood, float x, float lo, float hi, float half)
+    private void End(List<int> wood, float z, float lo, float hi, float half)
     {
-      int keep = Points.Count;
+      int first = Points.Count;
 
-      foreach (Vector3 corner in new[] { new Vector3(-half, lo, x), new Vector3(half, lo, x),
-          new Vector3(half, hi, x), new Vector3(-half, hi, x) })
+      foreach (Vector3 corner in new[] { new Vector3(-half, lo, z), new Vector3(half, lo, z),
+          new Vector3(half, hi, z), new Vector3(-half, hi, z) })
       {
         Points.Add(corner);
         Normals.Add(Vector3.back);
@@ -285,8 +285,8 @@ namespace Broadside
       }
 
       // Both windings are added so that the cap shows from either face.
-      wood.AddRange(new[] { keep, keep + 2, keep + 1, keep, keep + 3, keep + 2 });
-      wood.AddRange(new[] { keep, keep + 1, keep + 2, keep, keep + 2, keep + 3 });
+      wood.AddRange(new[] { first, first + 2, first + 1, first, first + 3, first + 2 });
+      wood.AddRange(new[] { first, first + 1, first + 2, first, first + 2, first + 3 });
     }
   }
 }
