@@ -58,19 +58,19 @@ namespace Broadside
       // Deepest.
       var cut = Mathf.Min(new[] {
         KwRigSection.Band(corner, bite, outer),
-        hit.Energy / (area * 1190f),
+        hit.Energy / (area * KwRigDamageTakers.Wood),
         Deepest });
       if (cut < Graze)
       {
         // A graze still takes up to 5 energy.
-        return Mathf.Min(hit.Energy, 5f);
+        return Mathf.Min(hit.Energy, KwRigDamageTakers.GrazeTakes);
       }
       var heading = Heading(damage, hit.Direction);
       var notch = new KwRigMark('n', piece.Index, spar.Part, along * stretch,
         angle, cut, bite * stretch, Seed());
       damage.Edit(marks => Cut(marks, piece, notch, heading));
       // What the cut used, capped at the hit's energy.
-      return Mathf.Min(hit.Energy, cut * area * 1190f);
+      return Mathf.Min(hit.Energy, cut * area * KwRigDamageTakers.Wood);
     }
 
     static bool Cut(
@@ -198,7 +198,7 @@ namespace Broadside
       // only a hit within Base of the column's start cuts into it
       var cut = along <= Base(cap) ? Mathf.Min(new[] {
         KwRigSection.Band(corner, bite, outer),
-        hit.Energy / (area * 1190f),
+        hit.Energy / (area * KwRigDamageTakers.Wood),
         Deepest }) : 0f;
       var notch = new KwRigMark(
         'n', cap.Index, KwRigSpar.Column, along, angle, cut, bite, Seed());
@@ -215,7 +215,7 @@ namespace Broadside
         return true;
       });
       // Unlike Notch, this is not capped at the hit's energy.
-      return cut * area * 1190f;
+      return cut * area * KwRigDamageTakers.Wood;
     }
 
     /** Where a bottom bite stops, by the cap's own run -- along the column */

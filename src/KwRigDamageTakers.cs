@@ -15,7 +15,7 @@ namespace Broadside
   public static class KwRigDamageTakers
   {
     /// <summary>
-    /// Public value not used in the code shown.
+    /// The energy a notch takes per unit of cut cross-section.
     /// </summary>
     public const float Wood = 1190f;
 
