@@ -10,7 +10,7 @@ namespace Broadside
   public static class KwRigDamageSpar
   {
     /// <summary>
-    /// This constant is not used in the code shown; Rings hard-codes the nine stations per notch.
+    /// The stations cut across each notch; Rings spells the nine out itself and does not read this.
     /// </summary>
     const int Through = 9;
     const float Splinter = 0.09f;
