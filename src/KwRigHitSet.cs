@@ -13,7 +13,7 @@ internal sealed class KwRigHitSet
 	private KwRigPiece piece;
 	private Transform frame;
 	/// <summary>
-	/// Part numbers in this list are decoded by mark % 100, so any part code must keep the sail's
+	/// Part numbers in this list are decoded by part % 100, so any part code must keep the sail's
 	/// index below 100.
 	/// </summary>
 	private readonly List<(Collider box, int part)> parts = new();// part<100 sail or yard, 100+a boom a, 200+a gaff
@@ -132,22 +132,22 @@ internal sealed class KwRigHitSet
 	public void Hoist(Ship ship)
 	{
 		if (!piece.IsMast || down) return;
-		foreach (var (k, mark) in parts)
+		foreach (var (collider, part) in parts)
 		{
-			// Boom (100+) and gaff (200+) marks map back to their sail with the remainder, so both
+			// Boom (100+) and gaff (200+) parts map back to their sail with the remainder, so both
 			// share the sail's fraction.
-			var part = mark % 100;
+			var sail = part % 100;
 			// Called once per entry, so a sail with a yard or boom is asked several times in one
 			// pass.
-			var fraction = KwRigDamageHits.Set(ship, piece, part);
-			var s = piece.Sails[part];
-			switch (k)
+			var fraction = KwRigDamageHits.Set(ship, piece, sail);
+			var s = piece.Sails[sail];
+			switch (collider)
 			{
 				// Only box colliders are sail cloth here; capsule spars other than a gaff keep
 				// their size.
 				case BoxCollider box: Placed(box, s.Square ? KwRigDamageBoxes.Square(s, fraction) : KwRigDamageBoxes.Along(s, fraction)); break;
 				// A gaff with nothing but its stump is still a gaff
-				case var cap when mark >= 200 && cap is CapsuleCollider cap2: KwRigDamageBoxes.Size(cap2, KwRigPiece.GaffOf(s, part, Mathf.Max(fraction, 0.05f))); break;
+				case var any when part >= 200 && any is CapsuleCollider gaff: KwRigDamageBoxes.Size(gaff, KwRigPiece.GaffOf(s, sail, Mathf.Max(fraction, 0.05f))); break;
 			}
 		}
 	}
@@ -172,10 +172,10 @@ internal sealed class KwRigHitSet
 		var fall = condition.FallOf(piece.Index);
 		// A piece counts as down whenever the condition records any fall for it.
 		down = fall is not null;
-		foreach (var (k, mark) in parts)
-			k.enabled = !down || !condition.SailDown(piece.Index, mark % 100);
-		foreach (var (k, top) in tops)
-			k.enabled = !down || top < fall.Value.A;
+		foreach (var (collider, part) in parts)
+			collider.enabled = !down || !condition.SailDown(piece.Index, part % 100);
+		foreach (var (box, top) in tops)
+			box.enabled = !down || top < fall.Value.A;
 		if (main is CapsuleCollider shaft)
 			KwRigDamageBoxes.Size(shaft, !down ? piece.Main : KwRigHitFind.Stump(piece.Main, fall.Value.A));
 		else if (main is BoxCollider cap && piece.Kind == "cap")// the lid is gone, no plate to hit now
