@@ -79,10 +79,10 @@ public sealed class KwRigLook : MonoBehaviour
 	/// <summary>Cuts the part again when its condition key changed; false when it did not.</summary>
 	public bool Show(KwRigCondition condition)
 	{
-		var mark = KwRigLookKey.Of(condition, Piece);
+		var key = KwRigLookKey.Of(condition, Piece);
 		// The empty starting key makes the first Show always cut.
-		if (mark == shown) return false;
-		shown = mark;
+		if (key == shown) return false;
+		shown = key;
 		Cut(KwRigLookPlan.Of(Piece, condition), condition.Chips(Piece.Index));
 		return true;
 	}
@@ -114,10 +114,10 @@ public sealed class KwRigLook : MonoBehaviour
 			(a, b, c) => plan.Keeps(a, b, c) && plan.High(a, b, c) == high, "KW_rig_cut");
 		var subs = new List<(Mesh, Matrix4x4)> { (kept, Matrix4x4.identity) };
 		// Notched spars are added to the first material only, so they are not drawn twice.
-		foreach (var joist in k == 0 ? plan.Spars : [])
-			if (joist.High == high)
-				subs.Add((KwRigDamageSpar.Notched(joist.Spar, joist.Notches, joist.From, joist.To,
-					joist.RaggedFrom, joist.RaggedTo, joist.Seed), Piece.Matrix));
+		foreach (var draw in k == 0 ? plan.Spars : [])
+			if (draw.High == high)
+				subs.Add((KwRigDamageSpar.Notched(draw.Spar, draw.Notches, draw.From, draw.To,
+					draw.RaggedFrom, draw.RaggedTo, draw.Seed), Piece.Matrix));
 		var mesh = KwRigDamageMesh.Joined(subs, "KW_rig_damaged");
 		KwRigDamageMesh.Chipped(mesh, Piece.Matrix, chips);
 		return mesh;
