@@ -198,9 +198,9 @@ namespace Broadside
                 return ropes;
             }
 
-            (Vector3 Peak, Vector3 Tack) raised = KwSailCanvas.Top(s, f);
-            Vector3 peak = raised.Peak;
-            Vector3 tack = raised.Tack;
+            (Vector3 Head, Vector3 Inner) raised = KwSailCanvas.Top(s, f);
+            Vector3 head = raised.Head;
+            Vector3 peak = raised.Inner;
             Vector3 stay = new Vector3(s.Block.x, s.Spar + 0.05f, 0f);
             ropes.Add(
                 Belayed(
@@ -208,7 +208,7 @@ namespace Broadside
                     "halyard" + i,
                     new List<Vector3>
                     {
-                        origin + peak,
+                        origin + head,
                         s.Block,
                         stay + new Vector3(0f, 0f, s.Block.z),
                         stay + new Vector3(0f, 0f, 0.3f),
@@ -224,7 +224,7 @@ namespace Broadside
                         0.028f,
                         new List<Vector3>
                         {
-                            origin + tack + new Vector3(-0.1f, 0f, 0.04f),
+                            origin + peak + new Vector3(-0.1f, 0f, 0.04f),
                             new Vector3(-s.Radius, 0f, s.Block.z + 0.1f),
                         },
                         null
