@@ -181,13 +181,13 @@ namespace Broadside
         // The lacings along a boom - outboard of the mast, outward from it.
         public static List<float> Lacing(KwSailLayout s)
         {
-            List<float> out_ = new List<float>();
+            List<float> ats = new List<float>();
             // Every 0.5 from 0.45 out until the sail's width, each offset by the mast radius.
             for (float along = -0.45f; along > -s.Width; along -= 0.5f)
             {
-                out_.Add(-along - s.Radius);
+                ats.Add(-along - s.Radius);
             }
-            return out_;
+            return ats;
         }
 
         public string Called
