@@ -76,12 +76,12 @@ public static class KwRigMarks
 	// Everything else is what drops.
 	private static void Trim(List<KwRigMark> marks)
 	{
-		var lost = 0;
+		var falls = 0;
 		// Stops once every remaining mark is a fall, so the store can still hold more than Most
 		// marks when they are all falls.
-		while (marks.Count > Most && lost < marks.Count)
-			if (marks[lost].Type == KwRigMark.Fall) lost++;
-			else marks.RemoveAt(lost);
+		while (marks.Count > Most && falls < marks.Count)
+			if (marks[falls].Type == KwRigMark.Fall) falls++;
+			else marks.RemoveAt(falls);
 	}
 
 	private static bool TryRead(string text, out KwRigMark mark)
