@@ -47,14 +47,14 @@ namespace Broadside
             // The mast spar starts 0.1 below the piece's origin.
             KwRigSpar spar = new KwRigSpar(-1, new Vector3(0f, 0f, -0.1f),
                 new Vector3(0f, 0f, spec.Mast), radius, radius * 0.72f, 0f, 8);
-            KwRigPiece piece_ = new KwRigPiece(index, KwRigPiece.MastKind, piece, spar)
+            KwRigPiece made = new KwRigPiece(index, KwRigPiece.MastKind, piece, spar)
             {
                 Mast = spec,
                 Cost = KwRigCost.Mast(data),
                 Way = Way(piece)
             };
-            piece_.Sails.AddRange(KwSailLayout.Of(spec));
-            return piece_;
+            made.Sails.AddRange(KwSailLayout.Of(spec));
+            return made;
         }
 
         private static KwRigPiece Sprit(KwBlueprint blueprint, int index, KwBpPiece piece)
@@ -65,7 +65,7 @@ namespace Broadside
             }
             KwRigSpar spar = new KwRigSpar(-1, spec.Along(-0.35f), spec.Tip,
                 spec.Radius, spec.Radius * 0.7f, 0f, 10);
-            KwRigPiece piece_ = new KwRigPiece(index, KwRigPiece.SpritKind, piece, spar)
+            KwRigPiece made = new KwRigPiece(index, KwRigPiece.SpritKind, piece, spar)
             {
                 Cost = KwRigCost.Bowsprit(blueprint, piece),
                 Foremast = Foremast(blueprint, piece)
@@ -74,11 +74,11 @@ namespace Broadside
             if (KwJibStay.InBlueprint(blueprint, piece) is KwJibStay stay && spec.Jibs != 0)
             {
                 float area = KwJibPlan.Area(spec, stay);
-                piece_.Way = Way(piece);
-                piece_.JibPower = area * KwSailCloth.Drive(spec.Cloth);
-                piece_.JibHalf = KwShipSail.Share(stay.Mast, 0, Ship.Speed.Half);
+                made.Way = Way(piece);
+                made.JibPower = area * KwSailCloth.Drive(spec.Cloth);
+                made.JibHalf = KwShipSail.Share(stay.Mast, 0, Ship.Speed.Half);
             }
-            return piece_;
+            return made;
         }
 
         private static float Way(KwBpPiece piece)
@@ -147,10 +147,10 @@ namespace Broadside
                 masts.Add((p.Position, spec));
                 indexes.Add(i);
             }
-            KwJibStay.Of(sprit.Position, sprit.Rotation, masts, out int inBoard);
+            KwJibStay.Of(sprit.Position, sprit.Rotation, masts, out int chosen);
             // Maps the chosen mast back from its place among masts to its blueprint index; -1 when
             // no mast fits.
-            return inBoard < 0 ? -1 : indexes[inBoard];
+            return chosen < 0 ? -1 : indexes[chosen];
         }
     }
 }
