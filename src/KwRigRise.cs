@@ -41,7 +41,7 @@ namespace Broadside
 
       // Clamped to From…1, so a nearly gone blade still starts visibly and the rise never shrinks
       // it.
-      rise.from = Mathf.Clamp(left, KwRigRise.From, KwRigRise.Seconds);
+      rise.from = Mathf.Clamp(left, KwRigRise.From, 1f);
       KwRigSound.Play("sfx_build_hammer_wood", blade.position);
       rise.Show(rise.from);
     }
@@ -55,7 +55,7 @@ namespace Broadside
       // A rise already under way snaps to full size first, so the new rise starts from a settled
       // pose.
       if (rise != null)
-        rise.Show(KwRigRise.Seconds);
+        rise.Show(1f);
       else
       {
         rise = on.AddComponent<KwRigRise>();
@@ -76,14 +76,14 @@ namespace Broadside
       // Done – or the piece has started to fall.
       if (f >= 1f || look != null && look.GetComponent<KwMastFall>() != null)
       {
-        Show(KwRigRise.Seconds);
+        Show(1f);
         Destroy(this);
         return;
       }
 
       // Cubic ease-out: fast at first and slowing to full size; halfway in time it reaches 87.5%.
       float e = 1f - (1f - f) * (1f - f) * (1f - f);
-      Show(Mathf.Lerp(from, KwRigRise.Seconds, e));
+      Show(Mathf.Lerp(from, 1f, e));
     }
 
     void Show(float scale)
