@@ -16,7 +16,7 @@ public static class KwRigSection
 	public static float Left(float x)
 	{
 		x = Mathf.Clamp(x, -1, 1);
-		// Twice the area of the unit circle left of x: 0 at x=-1, π at x=1, π/2 at x=0; the result
+		// The area of the unit circle left of x: 0 at x=-1, π at x=1, π/2 at x=0; the result
 		// is divided by π when used.
 		return Mathf.Acos(-x) + x * Mathf.Sqrt(1 - x * x);
 	}
