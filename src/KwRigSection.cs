@@ -75,15 +75,15 @@ public static class KwRigSection
 	/// midpoint between two, and what is lost there.</summary>
 	public static (float, float) Worst(List<KwRigMark> notches)
 	{
-		float atY = 0, lostY = 0;
+		float at = 0, most = 0;
 		for (var i = 0; i < notches.Count; i++)
 		for (var j = i; j < notches.Count; j++)// j==i: that notch's own center
 		{
 			var s = (notches[i].A + notches[j].A) / 2;
 			var v = Lost(notches, s);
 			// Strictly greater, so ties keep the first point found and no notches returns (0, 0).
-			if (v > lostY) (atY, lostY) = (s, v);
+			if (v > most) (at, most) = (s, v);
 		}
-		return (atY, lostY);
+		return (at, most);
 	}
 }
