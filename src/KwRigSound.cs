@@ -85,9 +85,9 @@ namespace Broadside
 
       GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
 
-      foreach ((string door, string sound) in KwRigSound.InDoors)
-        if (prefab == null && name == door)
-          prefab = InDoor(sound, name);
+      foreach ((string sound, string piece) in KwRigSound.InDoors)
+        if (prefab == null && name == sound)
+          prefab = InDoor(piece, name);
 
       // Only found prefabs are cached, so a failed lookup retries next time.
       if (prefab != null)
