@@ -65,16 +65,16 @@ namespace Broadside
             }
 
             // Without a fittings child the mast is posed in the body's own frame.
-            Transform rings = body.transform.Find("ship/fittings");
-            if (rings == null)
+            Transform fittings = body.transform.Find("ship/fittings");
+            if (fittings == null)
             {
-                rings = body.transform;
+                fittings = body.transform;
             }
 
-            Vector3 local = rings.InverseTransformPoint(piece.position);
+            Vector3 local = fittings.InverseTransformPoint(piece.position);
             // The mast's pose in the fittings frame, the frame the blueprint's piece positions are
             // compared in.
-            Quaternion localTurn = Quaternion.Inverse(rings.rotation) * piece.rotation;
+            Quaternion localTurn = Quaternion.Inverse(fittings.rotation) * piece.rotation;
             return new KwRigShip(blueprint.Pieces, Self(blueprint.Pieces, local, localTurn));
         }
 
