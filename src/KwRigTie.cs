@@ -98,12 +98,12 @@ namespace Broadside
             }
 
             // On the open deck the cleat sits just inside the edge, its tip 5cm up.
-            Vector3 eave = edge.At - (edge.Out * 0.0275f);
+            Vector3 seat = edge.At - (edge.Out * 0.0275f);
             return new KwRigTie(
                 KwTieKind.Cleat,
-                eave,
+                seat,
                 edge.Out,
-                eave + new Vector3(0f, 0f, 0.05f),
+                seat + new Vector3(0f, 0f, 0.05f),
                 edge.Tier);
         }
 
