@@ -46,7 +46,7 @@ namespace Broadside
             // A null Taken list means nothing is taken yet; the 25cm distance equals
             // KwRigTies.Spacing.
             return this.Taken == null
-                   || !this.Taken.Exists(p => (p - end).sqrMagnitude < 0.25f * 0.25f);
+                   || !this.Taken.Exists(p => (p - end).sqrMagnitude < KwRigTies.Spacing * KwRigTies.Spacing);
         }
 
         public bool Clear(KwRigTie tie)
