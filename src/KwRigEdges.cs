@@ -60,15 +60,15 @@ namespace Broadside
                     continue;
                 }
 
-                // The inward direction leans against the hull's slope at x, so it stays square to
+                // The outward direction leans against the hull's slope at x, so it stays square to
                 // the sheer where the hull narrows, and is then flattened to the horizontal.
-                Vector3 inboard = Level(
+                Vector3 outward = Level(
                     hull.Pose.Way(new Vector3(-hull.Slope(x), side, 0f))
                 );
                 // The hull's outside a little below the sheer, or just past the
                 // sheer itself where the hull is too narrow there.
                 float ground = hull.Outside(x, spot.y - Drop);
-                Vector3 outboard = hull.Pose.Out(
+                Vector3 below = hull.Pose.Out(
                     new Vector3(
                         x,
                         side * (ground > Step ? ground : spot.x + 0.025f),
@@ -81,7 +81,7 @@ namespace Broadside
                     rail.Covers(at, out float _, out float _)
                 );
                 edges.Add(
-                    new KwRigEdge(at, inboard, outboard, railed ? RailReach : DeckReach, railed, null, tier)
+                    new KwRigEdge(at, outward, below, railed ? RailReach : DeckReach, railed, null, tier)
                 );
             }
         }
@@ -107,9 +107,9 @@ namespace Broadside
                 }
 
                 // The roof's slope at x, read as a central difference one Step wide; it tilts the
-                // inward direction the way the sheer's slope does on a hull.
+                // outward direction the way the sheer's slope does on a hull.
                 float climb = (Reach(cabin, x + Step / 2f, side) - Reach(cabin, x - Step / 2f, side)) / Step;
-                Vector3 inboard = Level(
+                Vector3 outward = Level(
                     cabin.Pose.Way(new Vector3(-climb, side, 0f))
                 );
                 (float over, Vector3 below) = Face(cabin, x, side, reach);
@@ -117,7 +117,7 @@ namespace Broadside
                 edges.Add(
                     new KwRigEdge(
                         at,
-                        inboard,
+                        outward,
                         cabin.Pose.Out(below),
                         over,
                         railed,
