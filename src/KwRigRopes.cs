@@ -47,8 +47,8 @@ namespace Broadside
             }
 
             // Only a rig with no square sail gets a forestay.
-            int barques = sails.FindAll(s => s.Square).Count;
-            if (barques == 0)
+            int squares = sails.FindAll(s => s.Square).Count;
+            if (squares == 0)
             {
                 ropes.Add(
                     ToDeck(
@@ -69,9 +69,9 @@ namespace Broadside
                     continue;
                 }
 
-                // The square sail at index barques - 1 carries the halyard. That index is the
+                // The square sail at index squares - 1 carries the halyard. That index is the
                 // highest square only while all the squares come first in sails.
-                Square(plan, ropes, sails[i], i, i == barques - 1, barques > 1);
+                Square(plan, ropes, sails[i], i, i == squares - 1, squares > 1);
             }
 
             return ropes;
