@@ -252,13 +252,13 @@ namespace Broadside
             // the sail below rather than to the ship's side.
             if (s.Spec.Tier != 0 && i > 0)
             {
-                KwSailLayout after = sails[i - 1];
+                KwSailLayout below = sails[i - 1];
                 return new KwRigRope(
                     name,
                     0.028f,
                     KwSailRigging.Sag(
                         clew,
-                        new Vector3(after.YardX, side * after.Width / 2f, after.At + after.Spar * 0.8f)
+                        new Vector3(below.YardX, side * below.Width / 2f, below.At + below.Spar * 0.8f)
                     ),
                     null
                 );
