@@ -156,7 +156,7 @@ namespace Broadside
     public const string Tag = "roofrail";
 
     /// <summary>
-    /// Never referred to in these files.
+    /// Not read anywhere.
     /// </summary>
     public const float Gap = 1.2f;
 
