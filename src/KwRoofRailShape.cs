@@ -60,9 +60,9 @@ namespace Broadside
         bool same = (left[i].A - end).magnitude < Join, flip = (left[i].B - end).magnitude < Join;
         if (!same && !flip) continue;
         // A segment touching by its B end is taken reversed, so runs need no consistent winding.
-        Vector2 then = same ? left[i].B : left[i].A;
+        Vector2 next = same ? left[i].B : left[i].A;
         left.RemoveAt(i);
-        if (atEnd) run.Add(then); else run.Insert(0, then);
+        if (atEnd) run.Add(next); else run.Insert(0, next);
         return true;
       }
       return false;
