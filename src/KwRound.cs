@@ -58,9 +58,8 @@ public static class KwRound
         float ra, float rc, int sides = 8)
     {
         Vector3 axis = (c - a).normalized;
-        Vector3 aim = axis;
         // The same near-z guard as the ring, keeping u well defined.
-        var u = Vector3.Cross(aim, Mathf.Abs(aim.z) < 0.9f
+        var u = Vector3.Cross(axis, Mathf.Abs(axis.z) < 0.9f
             ? Vector3.forward : Vector3.right).normalized;
         var v = Vector3.Cross(axis, u);
         // The texture u runs to half the tube's length, not the full length.
