@@ -61,10 +61,10 @@ public sealed class KwRoofRun
             // The letter is not read here; the segment is used only for its nearest point.
             var span = new KwRoofSegment('f', Points[i], Points[i + 1]);
             var closest = span.Nearest(point);
-            float gap = (closest - point).magnitude;
-            if (gap > reach)
+            float distance = (closest - point).magnitude;
+            if (distance > reach)
                 continue;
-            reach = gap;
+            reach = distance;
             // Distance to the span's start plus the way along it, e.g. Along[i] = 3 and 0.4 m in
             // gives 3.4.
             best = Along[i] + (closest - Points[i]).magnitude;
