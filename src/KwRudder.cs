@@ -198,11 +198,11 @@ namespace Broadside
         /// <summary>Measures once the docked signature holds steady across two reads.</summary>
         private void Watch(ZDO zdo)
         {
-            int shown = KwRudderGearDock.Signature(transform);
+            int signature = KwRudderGearDock.Signature(transform);
             // A signature is measured only once it matches the previous read and differs from the
             // last one measured; a failed measure resets to 0 so it is tried again.
-            if (shown != measured && shown == seen) measured = Measure(zdo) ? shown : 0;
-            seen = shown;
+            if (signature != measured && signature == seen) measured = Measure(zdo) ? signature : 0;
+            seen = signature;
         }
 
         private bool Measure(ZDO zdo)
@@ -212,8 +212,8 @@ namespace Broadside
             KwRudderLay made = gear != null && gear.Linked ? found : KwRudderLayFind.Find(transform, tier, fit);
             // A lost gear where the saved layout was steered or geared is doubted once: the first
             // such read is refused, and a second in a row is saved.
-            bool answer = gear == null && KwRudderLay.Of(zdo) is KwRudderLay was && (was.Steered || was.Geared);
-            doubted = answer && !made.Steered && !made.Geared && !doubted;
+            bool lost = gear == null && KwRudderLay.Of(zdo) is KwRudderLay was && (was.Steered || was.Geared);
+            doubted = lost && !made.Steered && !made.Geared && !doubted;
             if (doubted) return false;
             made.Save(zdo);
             KwRudderGear.Save(zdo, gear);
