@@ -244,8 +244,7 @@ namespace Broadside
         {
             Steer();
             if (Time.time < next) return;
-            float now = Time.time;
-            next = now + Every;
+            next = Time.time + Every;
             if (!fitted) Fit();
             else Lay();
         }
