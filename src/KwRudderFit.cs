@@ -57,7 +57,7 @@ namespace Broadside
         // stands within a metre across or it stands less than 0.3 m above the point.
         public static KwRudderFit? Of(Piece keel, Vector3 point)
         {
-            Transform tiller = null;
+            Transform post = null;
             // Only post tops strictly under one metre across from the point qualify; the first one
             // found wins a tie.
             var nearest = 1f;
@@ -69,19 +69,19 @@ namespace Broadside
                 {
                     continue;
                 }
-                tiller = snapPoint;
+                post = snapPoint;
                 nearest = reach;
             }
 
             // A post top less than 0.3 m above the point gives no usable height, so no fit is
             // returned.
-            if (tiller == null || tiller.position.y - point.y < 0.3f)
+            if (post == null || post.position.y - point.y < 0.3f)
             {
                 return null;
             }
 
-            var keel_ = KwKeel.BodyOf(keel);
-            return new KwRudderFit(tiller.position.y - point.y, keel_.PostHalf, keel_.PostDepth,
+            var body = KwKeel.BodyOf(keel);
+            return new KwRudderFit(post.position.y - point.y, body.PostHalf, body.PostDepth,
                 KwRudderDrop.Of(point.y, KwRudderDrop.Bottom(keel, point)));
         }
 
