@@ -102,13 +102,13 @@ namespace Broadside
             }
 
             // The deck has to reach back over the stern post too.
-            var posts = ship.TopNear(fit.PostDepth + StemGap, KwGearTrain.Offset(tier, fit), level,
+            var stern = ship.TopNear(fit.PostDepth + StemGap, KwGearTrain.Offset(tier, fit), level,
                 Level);
-            if (posts == null)
+            if (stern == null)
             {
                 return KwGearWhy.Stern;
             }
-            made = new KwRudderLay(KwRudderHelm.Gear, 0.02f, 0f, posts.Value, 0f);
+            made = new KwRudderLay(KwRudderHelm.Gear, 0.02f, 0f, stern.Value, 0f);
             var span = tier.Span(fit, float.MaxValue);
             // Low when the quadrant's ceiling stands over the blade's foot by less than 0.6 of the
             // blade's height.
