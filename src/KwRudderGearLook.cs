@@ -133,7 +133,7 @@ namespace Broadside
                 return;
             }
             // The ship's rudder value is scaled to degrees with 35 as the full deflection.
-            var degrees = ship != null ? 35f * ship.GetRudderValue() : Angle(blade.localRotation);
+            var degrees = ship != null ? KwRudder.MaxAngle * ship.GetRudderValue() : Angle(blade.localRotation);
             if (ship != null)
             {
                 blade.localRotation = Quaternion.Euler(0f, -degrees, 0f);
