@@ -94,9 +94,9 @@ namespace Broadside
                 return; // the deck tiller stays
             }
             var tier = KwRudderTiers.Of(gameObject) ?? KwRudderTiers.All[0];
-            var mesh = new GameObject(Name);
-            mesh.layer = gameObject.layer;
-            var part = mesh.transform;
+            var holder = new GameObject(Name);
+            holder.layer = gameObject.layer;
+            var part = holder.transform;
             part.SetParent(transform, false);
             KwRudderKit.Part(part, "fixed", KwGearParts.Fixed(gear, tier), "kw_gear_fixed");
             var runs = KwGearParts.Runs(gear, tier);
