@@ -418,7 +418,7 @@ namespace Broadside
 
         private const float Man = 0.22f;
 
-        static readonly float[] Angles = { -35f, 0f, 35f };
+        static readonly float[] Angles = { -KwRudder.MaxAngle, 0f, KwRudder.MaxAngle };
 
         private readonly IKwRudderStern sweep;
         private readonly Vector3 stock;
