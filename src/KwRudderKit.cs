@@ -294,16 +294,16 @@ namespace Broadside
         {
             var tests = new KwRudderLayTests(sweep, tier, fit);
             // A capped post means a yoke can sit on it; otherwise only a tiller can.
-            bool open = sweep.Capped(new Vector3(fit.PostDepth / 2f, 0f, fit.Height));
+            bool capped = sweep.Capped(new Vector3(fit.PostDepth / 2f, 0f, fit.Height));
             float? start = Start(sweep, fit);
             // With no level deck aft there is nowhere for a helm to stand.
-            if (start == null) return open ? Yoke(tests, fit) : KwRudderLay.Plain;
+            if (start == null) return capped ? Yoke(tests, fit) : KwRudderLay.Plain;
             var best = new Best();
 
-            if (!open) Tillers(sweep, tests, fit, start.Value, best);
+            if (!capped) Tillers(sweep, tests, fit, start.Value, best);
             // Line-steered helms are tried only when no tiller came out fully clear.
             if (best.Score > 0f) Lines(sweep, tests, fit, start.Value, best);
-            return best.Lay ?? (open ? Yoke(tests, fit) : KwRudderLay.Plain);
+            return best.Lay ?? (capped ? Yoke(tests, fit) : KwRudderLay.Plain);
         }
 
         /// The first station aft of the post whose deck is level across.
@@ -330,9 +330,9 @@ namespace Broadside
                 float? deck = Deck(sweep, fit, x, x);
                 // The riser that brings the grip to hand height at the station; lifts below 0.02
                 // or above LongestLift are skipped.
-                float shaft = deck == null ? -1f : deck.Value + 1f - 0.1f * fit.Thick - fit.Height;
-                if (shaft < 0.02f || shaft > LongestLift) continue;
-                var lay = new KwRudderLay(KwRudderHelm.Tiller, shaft, x, deck.Value, 0f);
+                float lift = deck == null ? -1f : deck.Value + 1f - 0.1f * fit.Thick - fit.Height;
+                if (lift < 0.02f || lift > LongestLift) continue;
+                var lay = new KwRudderLay(KwRudderHelm.Tiller, lift, x, deck.Value, 0f);
                 best.Offer(lay, tests.Tiller(lay, best.Limit));
             }
         }
@@ -340,14 +340,14 @@ namespace Broadside
         private static void Lines(IKwRudderStern sweep, KwRudderLayTests tests,
             KwRudderFit fit, float start, Best best)
         {
-            float riser = Mathf.Max(0.42f, fit.PostHalf + 0.1f);
+            float halfSpan = Mathf.Max(0.42f, fit.PostHalf + 0.1f);
             foreach (float station in Stations)
             {
                 float x = start + station;
                 float? deck = Deck(sweep, fit, x, x + 0.6f);
                 if (deck == null) continue;
                 foreach (float lift in Lifts)
-                    foreach (float half in new[] { riser, riser + 0.13f })
+                    foreach (float half in new[] { halfSpan, halfSpan + 0.13f })
                     {
                         var lay = new KwRudderLay(KwRudderHelm.Lines, lift, x, deck.Value, half);
                         float penalty = tests.Slope(lay) > Steep ? 0.5f : 0f;
