@@ -36,7 +36,7 @@ namespace Broadside
         /// <summary>
         /// 0.12 down from the grip height, where the hand holds.
         /// </summary>
-        private static Vector3 Drop => new Vector3(0f, 0f, KwRudderLay.GripHeight - 0.88f);
+        private static Vector3 Drop => new Vector3(0f, 0f, KwRudderLay.GripHeight - KwRudderLay.Hand);
 
         private static void Clear(Transform piece)
         {
@@ -63,7 +63,7 @@ namespace Broadside
             KwRudderLay lay = kit.Lay;
             parts.Helm = Helm(link, kit);
             // A handle's length forward of the helm's pivot, lowered by Drop.
-            parts.Hand = KwMesh.ToUnity(new Vector3(0.6f, 0f, 0f) - Drop);
+            parts.Hand = KwMesh.ToUnity(new Vector3(KwRudderLay.Handle, 0f, 0f) - Drop);
             for (int side = 0; side < 2; side++)
             {
                 Vector3 arm = new Vector3(0f, side == 0 ? lay.Half : -lay.Half, 0f);
