@@ -149,7 +149,7 @@ namespace Broadside
                 Solid.Log(fitting, new Vector3(0f, s * (half - 0.07f), 0f), new Vector3(0f, s * (half - 0.035f), 0f), 0.036f, 8);
                 End(fitting, new Vector3(0f, s * half, 0f), rods);
             }
-            Vector3 tip = new Vector3(0.6f, 0f, 0f);
+            Vector3 tip = new Vector3(KwRudderLay.Handle, 0f, 0f);
             // The arm starts 0.04 out, clear of the hub, and passes the tip by one Bar so it meets
             // the peg.
             KwRound.Taper(wood, new Vector3(0.04f, 0f, 0f), tip + new Vector3(Bar, 0f, 0f), 0.034f, 0.027f, 8); // The tiller arm.

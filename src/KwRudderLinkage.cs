@@ -17,7 +17,7 @@ namespace Broadside
         // Where the hand stands with the blade at its current turn.
         public Vector3 HandLocal => HandAt(Turn);
         // A fixed step from the hand, where the one steering stands.
-        public Vector3 FeetLocal => HandLocal + KwMesh.ToUnity(new Vector3(0f, 0.3f, -0.88f));
+        public Vector3 FeetLocal => HandLocal + KwMesh.ToUnity(new Vector3(0f, KwRudderLay.Side, -KwRudderLay.Hand));
         public Quaternion Turn => blade ? blade.localRotation : Quaternion.identity;
 
         /// <summary>
