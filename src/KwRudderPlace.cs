@@ -41,16 +41,16 @@ namespace Broadside
                 return;
             }
             // Face along the keel, toward its middle.
-            Vector3 aft = keel.transform.forward;
+            Vector3 facing = keel.transform.forward;
             // Flattened so the rudder stands upright on a sloped keel.
-            aft.y = 0f;
+            facing.y = 0f;
             // The keel's forward may point either way along it; flip it so the rudder faces the
             // keel's middle.
-            if (Vector3.Dot(KwShapeSites.Middle(keel) - point.position, aft) < 0f)
+            if (Vector3.Dot(KwShapeSites.Middle(keel) - point.position, facing) < 0f)
             {
-                aft = -aft;
+                facing = -facing;
             }
-            ghost.transform.SetPositionAndRotation(point.position, Quaternion.LookRotation(aft.normalized));
+            ghost.transform.SetPositionAndRotation(point.position, Quaternion.LookRotation(facing.normalized));
             Size(ghost, keel, point);
         }
 
