@@ -30,13 +30,13 @@ namespace Broadside
         public static (int, int) Redraw(KwSeaShip ship, int index, KwBpPiece piece)
         {
             Transform holder = ship.Colliders;
-            KwSeaOpeningBoxes kept_ = Of(holder);
+            KwSeaOpeningBoxes boxes = Of(holder);
             List<GameObject> before;
-            List<GameObject> old = kept_.kept.TryGetValue(index, out before) ? before : new List<GameObject>();
+            List<GameObject> old = boxes.kept.TryGetValue(index, out before) ? before : new List<GameObject>();
             List<GameObject> made = piece != null ? Made(ship, holder, piece) : new List<GameObject>();
             // The new boxes are recorded before the old are destroyed, so the map never points at
             // boxes about to go.
-            kept_.kept[index] = made;
+            boxes.kept[index] = made;
             KwHoleBoxes.Rebox(
                 ((Component)ship).transform, Colliders(old), Colliders(made));
             // And the boxes the cuts left on this hull, where it carries any.
