@@ -91,12 +91,12 @@ public sealed class KwSeat
         // The last point is taken as the top and the first as the foot.
         float depth = half[half.Length - 1].y;
         float floor = half[0].y;
-        var out_ = new Vector2[half.Length];
+        var reseated = new Vector2[half.Length];
         for (int i = 0; i < half.Length; i++)
-            out_[i] = new Vector2(half[i].x,
+            reseated[i] = new Vector2(half[i].x,
                 keel + (half[i].y - floor) * (sheer - keel)
                     / Mathf.Max(depth - floor, Bend));
-        return out_;
+        return reseated;
     }
 
     /// A designed keel line thinned to the points the curve needs: those
