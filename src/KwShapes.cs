@@ -181,13 +181,13 @@ public static class KwShapes
         var list = new List<Station>();
         int steps = TransomSteps(rise, length);
         // The taffrail climbs at least 0.3 m, plus any transom rise beyond 0.5 m.
-        float rise_ = TransomSheer + Mathf.Max(0f, rise - TransomRise);
+        float climb = TransomSheer + Mathf.Max(0f, rise - TransomRise);
         for (int i = 0; i <= steps; i++)
         {
             float u = (float)i / steps;
             float level = rise * KwKeel.Curve(KwKeelCurve.Flat, u);
             // The sheer climbs with u squared, so the stern's last step takes the steepest rise.
-            float bulwark = frame.Height - low + rise_ * u * u;
+            float bulwark = frame.Height - low + climb * u * u;
             var half = KwJoints.Shape(family, frame,
                 1f - 0.22f * u * u, level, bulwark);
             // u = 0 lies at x = length, so stations are built stern-first and sorted afterward.
