@@ -35,13 +35,10 @@ public sealed class KwShipBail : MonoBehaviour
         var ship = GetComponent<Ship>();
         // The parameter flood is captured by the RPC handler below, so bailing goes to the flood
         // given here.
-        var flood_ = flood;
-        var deckLow_ = hull.DeckLow;
-
         this.view = view;
         this.ship = ship;
-        this.flood = flood_;
-        deckLow = deckLow_;
+        this.flood = flood;
+        deckLow = hull.DeckLow;
 
         if (view != null && view.IsValid())
         {
