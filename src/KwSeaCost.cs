@@ -70,10 +70,10 @@ namespace Broadside
         {
             foreach (var (prefab, amount) in items)
             {
-                GameObject prefab0 = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
-                var drop = prefab0 != null ? prefab0.GetComponent<ItemDrop>() : null;
+                GameObject itemPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
+                var drop = itemPrefab != null ? itemPrefab.GetComponent<ItemDrop>() : null;
                 // Names with no item prefab are skipped, and nothing is given for them.
-                if (drop != null) Give(player, prefab0, drop, amount);
+                if (drop != null) Give(player, itemPrefab, drop, amount);
             }
         }
 
