@@ -52,9 +52,9 @@ public static class KwSeaOpeningPick
         // at.
         if (opening == null || part.Wall(opening.Wall) == null)
             return null;
-        Vector3 ship2 = part.Ship(part.Wall(opening.Wall).Surface.Point(
+        Vector3 onShip = part.Ship(part.Wall(opening.Wall).Surface.Point(
             opening.U, opening.Sill + (opening.Height / 2), 0));
-        return new KwSeaPick(kind, index, id, off, opening.IsDoorway ? "doorway" : "window", ship2);
+        return new KwSeaPick(kind, index, id, off, opening.IsDoorway ? "doorway" : "window", onShip);
     }
 
     private static (KwOpening, float) Nearest(KwOpeningSite site)
