@@ -43,9 +43,9 @@ namespace Broadside
         {
             var dir = down.normalized;
             // The floor of 0.3 stops the lean blowing up when the pull is nearly sideways.
-            float down1 = Mathf.Max(-dir.y, 0.3f);
+            float drop = Mathf.Max(-dir.y, 0.3f);
             // Only a square sail swings fore and aft.
-            return Vector3.ClampMagnitude(new Vector3(dir.x / down1, 0f, square ? dir.z / down1 : 0f), 0.3f);
+            return Vector3.ClampMagnitude(new Vector3(dir.x / drop, 0f, square ? dir.z / drop : 0f), 0.3f);
         }
 
         private void Spring(Vector3 target, float length, float dt)
