@@ -7,8 +7,6 @@ using Material = UnityEngine.Material;
 using Shader = UnityEngine.Shader;
 using MF = UnityEngine.MeshFilter;
 using MR = UnityEngine.MeshRenderer;
-using MC = UnityEngine.MeshCollider;
-using MeshCol = UnityEngine.Collider;
 
 namespace Broadside;
 
@@ -52,7 +50,7 @@ public static class KwShipParts {
   static void Plain(GO copy) {
     // DestroyImmediate strips the copy before it is first used, so no collider or script of the
     // prefab ever runs on it.
-    foreach (var mesh in copy.GetComponentsInChildren<MC>(true)) Object.DestroyImmediate(mesh);
+    foreach (var collider in copy.GetComponentsInChildren<MeshCollider>(true)) Object.DestroyImmediate(collider);
     foreach (var behaviour in copy.GetComponentsInChildren<MonoBehaviour>(true)) Object.DestroyImmediate(behaviour);
     copy.SetActive(true);
   }
