@@ -64,15 +64,15 @@ public static class KwShipHouses
     /// </summary>
     static void Wall(Transform holder, KwBpPiece piece, KwCabinWall wall, List<GameObject> made)
     {
-        foreach ((float keel, float bow, float mast, float speak, int face) in wall.Boxes())
+        foreach ((float start, float end, float bottom, float top, int leg) in wall.Boxes())
         {
-            (Vector2 normal, _) = wall.Way(face);
+            (Vector2 along, _) = wall.Way(leg);
             // The slab is set 0.03 off the wall face, half its 0.06 thickness, so its face lies on
             // the wall.
-            Vector3 at = wall.At((keel + bow) / 2f, (mast + speak) / 2f, 0.03f);
-            Quaternion turn = Quaternion.LookRotation(KwMesh.ToUnity(new Vector3(normal.x, normal.y, 0f)), Vector3.up);
+            Vector3 at = wall.At((start + end) / 2f, (bottom + top) / 2f, 0.03f);
+            Quaternion turn = Quaternion.LookRotation(KwMesh.ToUnity(new Vector3(along.x, along.y, 0f)), Vector3.up);
             made.Add(Box(holder, piece, KwShipHitRouter.Deck, at,
-                new Vector3(0.06f, speak - mast, bow - keel),
+                new Vector3(0.06f, top - bottom, end - start),
                 turn));
         }
     }
