@@ -72,7 +72,7 @@ public static class KwShipHouses
             Vector3 at = wall.At((start + end) / 2f, (bottom + top) / 2f, 0.03f);
             Quaternion turn = Quaternion.LookRotation(KwMesh.ToUnity(new Vector3(along.x, along.y, 0f)), Vector3.up);
             made.Add(Box(holder, piece, KwShipHitRouter.Deck, at,
-                new Vector3(0.06f, top - bottom, end - start),
+                new Vector3(KwCabinWall.Thick, top - bottom, end - start),
                 turn));
         }
     }
