@@ -31,16 +31,16 @@ public static class KwShipHouses
 
     static void Cabin(Transform holder, int index, KwBpPiece piece, KwCabinSpec spec)
     {
-        foreach ((float left, float right, Vector2 normal, Vector2 reach) in
+        foreach ((float start, float end, Vector2 startSpan, Vector2 endSpan) in
             KwCabinRoof.Pieces(KwCabinOutline.Roof(spec)))
         {
             // The roof span is the overlap of two ranges; an empty overlap gives a negative length
             // and is skipped below.
-            float front = Mathf.Max(normal.x, reach.x), aft = Mathf.Min(normal.y, reach.y);
+            float starboard = Mathf.Max(startSpan.x, endSpan.x), port = Mathf.Min(startSpan.y, endSpan.y);
             // Slivers narrower than 0.05 or shorter than 0.2 get no box.
-            if (right - left >= 0.05f && aft - front >= 0.2f)
-                Box(holder, piece, RoofBox, new Vector3((left + right) / 2f, (front + aft) / 2f, spec.Top - Slab / 2f),
-                    new Vector3(aft - front, Slab, right - left), Quaternion.identity);
+            if (end - start >= 0.05f && port - starboard >= 0.2f)
+                Box(holder, piece, RoofBox, new Vector3((start + end) / 2f, (starboard + port) / 2f, spec.Top - Slab / 2f),
+                    new Vector3(port - starboard, Slab, end - start), Quaternion.identity);
         }
 
         // Cabin skins are named as deck, so a shot meeting them is charged as a deck.
