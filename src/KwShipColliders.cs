@@ -132,8 +132,8 @@ public static class KwShipColliders
     private static void Keel(Transform holder, KwBpPiece piece)
     {
         if (!KwShipParts.Keel(piece, out var length, out var shape)) return;
-        // The box starts at the keel's own origin and runs its length forward, hanging half the
-        // depth down.
+        // The box starts at the keel's own origin, its bottom, and runs its length forward, rising
+        // the keel's depth up from there.
         Box(holder, piece, new Vector3(length / 2f, 0f, shape.Depth / 2f),
             new Vector3(2f * shape.Half, shape.Depth, length), Quaternion.identity);
     }
