@@ -111,18 +111,18 @@ public static class KwShipColliders
     private static void Slabs(Transform holder, KwBpPiece piece, List<Vector2> edge,
         Func<float, float> z, List<Rect> holes)
     {
-        foreach (var (from, to, lo, hi) in KwDeckHoles.Pieces(edge, holes))
+        foreach (var (from, to, fromSpan, toSpan) in KwDeckHoles.Pieces(edge, holes))
         {
             var run = (from + to) / 2f;
-            // Across is the wider of the two inner bounds and height the narrower outer one, so
-            // the slab fits the whole run.
-            var across = Mathf.Max(lo.x, hi.x);
-            var height = Mathf.Min(lo.y, hi.y);
+            // Starboard is the inner of the two starboard bounds and port the inner of the two port
+            // ones, so the slab fits the whole run.
+            var starboard = Mathf.Max(fromSpan.x, toSpan.x);
+            var port = Mathf.Min(fromSpan.y, toSpan.y);
             // Runs under 5 cm long or 20 cm wide are skipped.
-            if (to - from < 0.05f || height - across < 0.2f) continue;
+            if (to - from < 0.05f || port - starboard < 0.2f) continue;
             // The slab's top sits at the deck height, since its centre is half a thickness lower.
-            Box(holder, piece, new Vector3(run, (across + height) / 2f, z(run) - Thick / 2f),
-                new Vector3(height - across, Thick, to - from), Quaternion.identity);
+            Box(holder, piece, new Vector3(run, (starboard + port) / 2f, z(run) - Thick / 2f),
+                new Vector3(port - starboard, Thick, to - from), Quaternion.identity);
         }
     }
 
