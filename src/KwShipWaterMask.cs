@@ -150,9 +150,9 @@ namespace Broadside
 		}
 
 		/// <summary>
-		/// One hold's strip: every section between its ends gets a band under the hold's
-		/// lean-corrected water line where it is wet, and the strip is lofted through the
-		/// bands, broken wherever a section has none.
+		/// One hold's strip: every section between its ends gets a band around the sea, cut
+		/// to start just above the hold's lean-corrected water line where it is wet, and the
+		/// strip is lofted through the bands, broken wherever a section has none.
 		/// </summary>
 		private void Run(KwShipSeaInside inside, KwFloodHolds holds, int k, float aft, float fore)
 		{
