@@ -93,10 +93,11 @@ public static class KwSkinOpenings {
     return low < Near && high > -Near;
   }
 
-  // A narrow piece that abuts the face's edge is widened away from that edge to a minimum span.
+  // A narrow piece that abuts the face's edge keeps its far end and is widened toward and past
+  // that edge to a minimum span.
   private static Rect Widened(Rect r, Rect face) {
     var span = .12f;
-    // Only a narrow piece touching an edge grows, inward from that edge; e.g. width .05 at xMin
+    // Only a narrow piece touching an edge grows, out across that edge; e.g. width .05 at xMin
     // becomes .12 wide, ending where it ended.
     if (r.width < span && r.xMin <= face.xMin + .0001f) r.xMin = r.xMax - span;
     else if (r.width < span && r.xMax >= face.xMax - .0001f) r.xMax = r.xMin + span;
