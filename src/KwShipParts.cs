@@ -1,12 +1,8 @@
 using UnityEngine;
-using GO = UnityEngine.GameObject;
-using T = UnityEngine.Transform;
 using Color = UnityEngine.Color;
 using Mesh = UnityEngine.Mesh;
 using Material = UnityEngine.Material;
 using Shader = UnityEngine.Shader;
-using MF = UnityEngine.MeshFilter;
-using MR = UnityEngine.MeshRenderer;
 
 namespace Broadside;
 
@@ -30,16 +26,16 @@ public static class KwShipParts {
 
   // A copy of the prefab's visible children, snap points left out, set where
   // the piece sits under the holder.
-  public static T Copy(T holder, KwBpPiece piece, string name) {
-    var copy = new GO(name) { layer = holder.gameObject.layer }.transform;
+  public static Transform Copy(Transform holder, KwBpPiece piece, string name) {
+    var copy = new GameObject(name) { layer = holder.gameObject.layer }.transform;
     copy.SetParent(holder, false);
     copy.SetLocalPositionAndRotation(piece.Position, piece.Rotation);
     var prefab = ZNetScene.instance.GetPrefab(piece.Prefab);
     if (prefab == null) return copy;
-    foreach (T child in prefab.transform) {
+    foreach (Transform child in prefab.transform) {
       // Snap points and children with no renderer anywhere below them are not copied.
       if (child.CompareTag("snappoint") || child.GetComponentInChildren<Renderer>(true) == null) continue;
-      var inst = GO.Instantiate(child.gameObject, copy, false);
+      var inst = GameObject.Instantiate(child.gameObject, copy, false);
       inst.name = child.name;
       Plain(inst);
     }
@@ -47,7 +43,7 @@ public static class KwShipParts {
   }
 
   // Mesh colliders and every behaviour go at once, so a copy only shows.
-  static void Plain(GO copy) {
+  static void Plain(GameObject copy) {
     // DestroyImmediate strips the copy before it is first used, so no collider or script of the
     // prefab ever runs on it.
     foreach (var collider in copy.GetComponentsInChildren<MeshCollider>(true)) Object.DestroyImmediate(collider);
