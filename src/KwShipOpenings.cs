@@ -1,10 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Vec3 = UnityEngine.Vector3;
-using Quat = UnityEngine.Quaternion;
-using GO = UnityEngine.GameObject;
-using T = UnityEngine.Transform;
-using C = UnityEngine.Collider;
 
 namespace Broadside;
 
@@ -16,7 +11,7 @@ public sealed class KwShipOpenings : MonoBehaviour {
   public const string Rpc = "KW_ShipOpeningUse";
   const float Poll = 0.1f; // How soon another viewer sees a use — they watch for it.
 
-  readonly Dictionary<int, T> parts = new();
+  readonly Dictionary<int, Transform> parts = new();
   readonly KwShipOpeningCache cache = new();
   public KwShipOpeningCache Cache => cache;
   public List<KwHullHole> Leaks { get; } = new(48);
@@ -25,7 +20,7 @@ public sealed class KwShipOpenings : MonoBehaviour {
   int[] states = new int[0];
   KwShipOpeningPlan plan;
   float polled = -99;
-  T holder;
+  Transform holder;
   int revision;
   bool registered;
 
@@ -39,7 +34,7 @@ public sealed class KwShipOpenings : MonoBehaviour {
 
   /// <summary>Hang every leaf of a ship, from its plan and the live
   /// build.</summary>
-  public static void Add(T ship, T holder, KwBlueprint blueprint, KwBpHull hull) {
+  public static void Add(Transform ship, Transform holder, KwBlueprint blueprint, KwBpHull hull) {
     KwShipOpenings watch = ship.gameObject.AddComponent<KwShipOpenings>();
     watch.holder = holder;
     var v = ship.GetComponent<ZNetView>();
@@ -61,7 +56,7 @@ public sealed class KwShipOpenings : MonoBehaviour {
     // Maps old leaf indices to their new ones. With no earlier plan the map is empty.
     var map = plan != null ? KwShipOpeningPlan.Renumber(plan, made) : new Dictionary<int, int>();
     foreach (int part in changed) {
-      if (parts.TryGetValue(part, out T stale)) {
+      if (parts.TryGetValue(part, out Transform stale)) {
         parts.Remove(part);
         // Destroy only takes effect at the end of the frame, so the stale part is hidden now.
         stale.gameObject.SetActive(false);
@@ -70,7 +65,7 @@ public sealed class KwShipOpenings : MonoBehaviour {
     }
     // Surviving parts take their new indices before Set, so their leaves line up with the new keys
     // and states.
-    foreach (T part in parts.Values)
+    foreach (Transform part in parts.Values)
       foreach (var leaf in part.GetComponentsInChildren<KwShipOpeningLeaf>(true))
         leaf.Renumber(map);
     Set(made, rev);
@@ -83,14 +78,14 @@ public sealed class KwShipOpenings : MonoBehaviour {
     foreach (var (index, at, piece, shape) in plan.Leaves) {
       if (only != null && !only.Contains(index)) continue;
       var item = blueprint.Pieces[index];
-      if (!parts.TryGetValue(index, out T part))
+      if (!parts.TryGetValue(index, out Transform part))
         parts[index] = part = Part(holder, item, index);
       KwShipOpeningLeaf.Hang(part, at, this, piece, shape, KwBiomeTiers.Of(item.Data));
     }
   }
 
-  static T Part(T holder, KwBpPiece piece, int index) {
-    var part = new GO("openings" + index) {
+  static Transform Part(Transform holder, KwBpPiece piece, int index) {
+    var part = new GameObject("openings" + index) {
       layer = LayerMask.NameToLayer("vehicle") }.transform;
     part.SetParent(holder, false);
     part.SetLocalPositionAndRotation(piece.Position, piece.Rotation);
