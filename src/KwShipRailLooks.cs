@@ -1,28 +1,23 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Vec3 = UnityEngine.Vector3;
-using Quat = UnityEngine.Quaternion;
-using Mat4 = UnityEngine.Matrix4x4;
 using Mesh = UnityEngine.Mesh;
 using Color = UnityEngine.Color;
 using Material = UnityEngine.Material;
 using Renderer = UnityEngine.Renderer;
 using Light = UnityEngine.Light;
 using Transform = UnityEngine.Transform;
-using MF = UnityEngine.MeshFilter;
-using MR = UnityEngine.MeshRenderer;
 
 namespace Broadside;
 
 public sealed class KwShipRailLooks : MonoBehaviour {
-  readonly List<(KwBpPiece, MF, Mesh)> looks = new();
-  readonly Dictionary<MF, string> drawn = new();
+  readonly List<(KwBpPiece, MeshFilter, Mesh)> looks = new();
+  readonly Dictionary<MeshFilter, string> drawn = new();
   readonly List<Mesh> made = new();
   KwShipRails rails;
   int version = -1;
 
   public static void Keep(Transform holder,
-      List<(KwBpPiece, Material, Mesh, Mat4)> railings) {
+      List<(KwBpPiece, Material, Mesh, Matrix4x4)> railings) {
     var watch = holder.gameObject.AddComponent<KwShipRailLooks>();
     foreach (var (piece, material, mesh, at) in railings)
       watch.looks.Add((piece, Look(holder, material, mesh, at), mesh));
@@ -34,14 +29,14 @@ public sealed class KwShipRailLooks : MonoBehaviour {
     if (watch != null) watch.rails = rails;
   }
 
-  static MF Look(Transform holder, Material material, Mesh mesh, Mat4 at) {
+  static MeshFilter Look(Transform holder, Material material, Mesh mesh, Matrix4x4 at) {
     var look = new global::UnityEngine.GameObject("look_rail") {
       layer = holder.gameObject.layer }.transform;
     look.SetParent(holder, false);
     look.SetLocalPositionAndRotation(at.GetColumn(3), at.rotation);
-    var mf = look.gameObject.AddComponent<MF>();
+    var mf = look.gameObject.AddComponent<MeshFilter>();
     mf.sharedMesh = mesh;
-    look.gameObject.AddComponent<MR>().sharedMaterial = material;
+    look.gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
     return mf;
   }
 
@@ -76,7 +71,7 @@ public sealed class KwShipRailLooks : MonoBehaviour {
 
   // Replace one piece's look: the old look and its meshes go, and the new
   // piece gets a dressed look of its own.
-  public void Swap(KwBpPiece old, KwBpPiece now, Material material, Mesh mesh, Mat4 at) {
+  public void Swap(KwBpPiece old, KwBpPiece now, Material material, Mesh mesh, Matrix4x4 at) {
     int dead = old is not null ? looks.FindIndex(l => l.Item1 == old) : -1;
     if (dead >= 0) {
       var gone = looks[dead].Item2;
@@ -95,9 +90,9 @@ public sealed class KwShipRailLooks : MonoBehaviour {
   }
 
   // A look swapped in later gets the ship's materials and casts no shadow.
-  static MF Dressed(MF look) {
+  static MeshFilter Dressed(MeshFilter look) {
     KwShipMaterials.Apply(look.transform);
-    look.GetComponent<MR>().shadowCastingMode = global::UnityEngine.Rendering.ShadowCastingMode.Off;
+    look.GetComponent<MeshRenderer>().shadowCastingMode = global::UnityEngine.Rendering.ShadowCastingMode.Off;
     return look;
   }
 
