@@ -7,8 +7,8 @@ public static class KwShipRig
     public static void Fit(Transform root, KwShipSpec ship)
     {
         var yaw = root.Find("yaw");
-        foreach ((string at, Vector3 hub, float radius) in ship.Trucks())
-            Truck(yaw, at, hub, radius, ship);
+        foreach ((string name, Vector3 hub, float radius) in ship.Trucks())
+            Truck(yaw, name, hub, radius, ship);
         // The ropes and quoin nodes must exist before the final Place and Lay calls look them up.
         var quoin = KwCannonBody.Node(yaw, "quoin", Vector3.zero);
         KwArmMeshes.Child(quoin, $"quoin_{Look(ship.Wood)}", b => KwShipCarriage.Quoin(b, ship), ship.Wood);
