@@ -190,8 +190,8 @@ public sealed class KwShipFlood : MonoBehaviour
     {
         // Below half full the timer resets, so only a swamped boat can sink.
         if (wear == null || Share < 0.5f) { under = 0f; return; }
-        Vector3 keel = transform.TransformPoint(new Vector3(0f, deck, middle));
-        under = Sea(seas.Length - 1, keel) > keel.y ? under + dt : 0f;
+        Vector3 top = transform.TransformPoint(new Vector3(0f, deck, middle));
+        under = Sea(seas.Length - 1, top) > top.y ? under + dt : 0f;
         // After Settle seconds with the deck under the sea, a fifth of the current health is taken
         // at most once a second, so the damage shrinks each time.
         if (under < Settle || Time.time - sunkAt < 1f) return;
