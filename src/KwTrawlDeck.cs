@@ -111,10 +111,10 @@ public sealed class KwTrawlDeck : MonoBehaviour
         {
             // Any move the fish made since it was last put, beyond 1 mm, is folded into its place
             // on the deck so it persists.
-            var moved = (Vector3)(transform.position - put);
+            var moved = transform.position - put;
             if (moved.sqrMagnitude > 1e-6f)
                 local += KwShipRiderPose.Inverse(KwShipRiderPose.Unit(at.rotation)) *
-                         (Vector3)(transform.position - put);
+                         (transform.position - put);
         }
 
         var (position, rotation) = KwShipRiderPose.World(
