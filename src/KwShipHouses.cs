@@ -37,7 +37,7 @@ public static class KwShipHouses
             // The roof span is the overlap of two ranges; an empty overlap gives a negative length
             // and is skipped below.
             float starboard = Mathf.Max(startSpan.x, endSpan.x), port = Mathf.Min(startSpan.y, endSpan.y);
-            // Slivers narrower than 0.05 or shorter than 0.2 get no box.
+            // Slivers shorter than 0.05 or narrower than 0.2 get no box.
             if (end - start >= 0.05f && port - starboard >= 0.2f)
                 Box(holder, piece, RoofBox, new Vector3((start + end) / 2f, (starboard + port) / 2f, spec.Top - Slab / 2f),
                     new Vector3(port - starboard, Slab, end - start), Quaternion.identity);
