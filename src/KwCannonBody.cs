@@ -63,17 +63,17 @@ namespace Broadside
             return node;
         }
 
-        /// <summary>A sphere over each wheel, three quarters of its diameter across.</summary>
+        /// <summary>A sphere over each wheel, its radius three quarters of the wheel's.</summary>
         private static void Contacts(Transform root, KwShipSpec ship)
         {
-            foreach ((string name, Vector3 at, float diameter) in ship.Trucks())
+            foreach ((string name, Vector3 at, float wheelRadius) in ship.Trucks())
             {
                 SphereCollider wheel = root.gameObject.AddComponent<SphereCollider>();
-                float across = diameter * 0.75f;
+                float radius = wheelRadius * 0.75f;
                 // The centre is raised by the same amount as the radius, so the sphere rests on
                 // the floor beneath the wheel.
-                wheel.center = KwMesh.ToUnity(new Vector3(at.x, at.y, across));
-                wheel.radius = across;
+                wheel.center = KwMesh.ToUnity(new Vector3(at.x, at.y, radius));
+                wheel.radius = radius;
             }
         }
 
