@@ -79,11 +79,11 @@ public readonly struct KwCabinAt
             return false;
         // Points in the length margin are measured against the roof width at the nearest end.
         float x = Mathf.Clamp(kit.x, spec.X0, spec.X1);
-        float half = KwCabinOutline.Reach(spec, spec.Left, x, spec.Top);
-        float half2 = KwCabinOutline.Reach(spec, spec.Right, x, spec.Top);
+        float left = KwCabinOutline.Reach(spec, spec.Left, x, spec.Top);
+        float right = KwCabinOutline.Reach(spec, spec.Right, x, spec.Top);
         // Positive y is the Left side, so the left reach bounds y from above and the right reach
         // bounds it from below.
-        return kit.y < half + margin && kit.y > -half2 - margin;
+        return kit.y < left + margin && kit.y > -right - margin;
     }
 
     /// <summary>
