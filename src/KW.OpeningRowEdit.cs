@@ -21,8 +21,8 @@ namespace Broadside
             string title = $"Change a row of {set.Count} {many}";
             Func<KwOpeningAsk, KwFormValues, List<KwField>> fields = (a, form) =>
                 Numbered(rows(a), a, form == null ? set.Count : KwOpeningForm.Count(form) ?? set.Count, set.Most(a));
-            KwOpeningWorld was2d0 = KwOpeningSession.World(site);
-            KwOpeningSession.Start(player, title, fields(ask, null), site, was2d0, Planner(set, ask, ctx),
+            KwOpeningWorld world = KwOpeningSession.World(site);
+            KwOpeningSession.Start(player, title, fields(ask, null), site, world, Planner(set, ask, ctx),
                 form => Lead(set, many, KwOpeningForm.Read(form, ask)), (one, many),
                 form => Keep(tool, KwOpeningForm.Read(form, ask)),
                 KwOpeningForm.Reshaper(title, ask, fields, a => $" {set.Most(a)}"),
