@@ -389,8 +389,8 @@ namespace Broadside
             {
                 return $"It would cross the end of the planking, where a rib stands: keep its frame {Clear:0.0} m clear of it";
             }
-            (float expandedLo, float hi2) = site.Allowed(o.Width / 2f, wide, ground, sky, false);
-            return o.U >= expandedLo - 0.001f && o.U <= hi2 + 0.001f
+            (float expandedLo, float expandedHi) = site.Allowed(o.Width / 2f, wide, ground, sky, false);
+            return o.U >= expandedLo - 0.001f && o.U <= expandedHi + 0.001f
                 ? $"It would stand over a corner post: keep its frame {PostClear:0.00} m from the wall's end"
                 : "It would run off the end of the wall";
         }
