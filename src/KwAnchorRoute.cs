@@ -126,12 +126,12 @@ namespace Broadside
             const float Rd = 0.2135f;
             const float Rs = 0.29500002f;
 
-            var west = new Vector2(toward.x, toward.z - KwAnchorShapes.Axle);
-            float D = west.magnitude;
-            float west2 = Mathf.Sqrt(Mathf.Max(0f, D * D - Rd * Rd));
+            var vec = new Vector2(toward.x, toward.z - KwAnchorShapes.Axle);
+            float D = vec.magnitude;
+            float tangent = Mathf.Sqrt(Mathf.Max(0f, D * D - Rd * Rd));
             // For example, with k = 0.5 and aim = 0.4, leave is (0.28 − 0.2) / 0.5 = 0.16. When k
             // ≥ 1 the target lies close, and the line leaves at the middle.
-            float k = Mathf.Sqrt(Rs * Rs - Rd * Rd) / Mathf.Max(west2, 0.001f);
+            float k = Mathf.Sqrt(Rs * Rs - Rd * Rd) / Mathf.Max(tangent, 0.001f);
             float leave = k >= 1f
                 ? 0f
                 : (CoilEnd - aim * k) / (1f - k);
