@@ -4,7 +4,7 @@ namespace Broadside;
 
 /// <summary>Where a windlass in a housing paints its cable: out past the rail and below it, to where an anchor
 /// could really be, not a guess at the topsides. A windlass set inboard of a cabin rides the cabin's roof,
-/// because that is where the rope can be led (LED-12).</summary>
+/// because that is where the rope can be led.</summary>
 public static class KwAnchorAbeam
 {
     /// <summary>
@@ -23,7 +23,7 @@ public static class KwAnchorAbeam
         float side = Side(hull, local);
         Vector3 away = hull.Pose.Way(new Vector3(0f, side, 0f));
 
-        // The cabin roof when the ship has one; otherwise the rail at the windlass's own station (LED-12).
+        // The cabin roof when the ship has one; otherwise the rail at the windlass's own station.
         KwAnchorSpot over = OnRoof(ship, away);
         KwAnchorSpot spot = over ?? Spot(ship, hull, side, Mathf.Clamp(local.x, hull.From + EndRoom, hull.To - EndRoom));
 
@@ -60,7 +60,7 @@ public static class KwAnchorAbeam
         return a.y - k.y < 0f ? -1f : 1f;
     }
 
-    /// <summary>The spot on the cabin roof, on the side facing away from the ship's centre (LED-12). Null where
+    /// <summary>The spot on the cabin roof, on the side facing away from the ship's centre. Null where
     /// the ship has no roof.</summary>
     private static KwAnchorSpot OnRoof(KwAnchorShip ship, Vector3 away)
     {
@@ -76,7 +76,7 @@ public static class KwAnchorAbeam
 
     private static KwAnchorSpot Spot(KwAnchorShip ship, KwAnchorHull hull, float side, float x)
     {
-        // A housed ship's cable is piped where it can be (LED-13); where no pipe is found it falls back to the
+        // A housed ship's cable is piped where it can be; where no pipe is found it falls back to the
         // rail like any housing.
         if (ship.Housed)
         {

@@ -4,11 +4,11 @@ using UnityEngine;
 namespace Broadside;
 
 /// <summary>A cabin as the chain sees it: a rectangle that fattens with the hull from the keel up (so its sides are
-/// vertical, standing on the keel there, where the hull parts either side of it; mounting one midship is LED-11),
+/// vertical, standing on the keel there, where the hull parts either side of it),
 /// facing the bow and the stern and resting where the hull's topmost deck is flat (so the alleyway's inner
-/// windows stop where its roof dips), with what tables and benches it (KW-101), and, while it blocks a cable,
-/// the board that turns a detour round it into a run under its edge rather than a long loop in (LED-09). Built
-/// every time the ship changes, from its slots and frames: touching none of the rope's findings (FIT-09).</summary>
+/// windows stop where its roof dips), with what tables and benches it, and, while it blocks a cable,
+/// the board that turns a detour round it into a run under its edge rather than a long loop in. Built
+/// every time the ship changes, from its slots and frames: touching none of the rope's findings.</summary>
 public sealed class KwAnchorCabin : KwAnchorSolid
 {
     /// <summary>
@@ -25,16 +25,15 @@ public sealed class KwAnchorCabin : KwAnchorSolid
     public KwCabinSpec Spec { get; }
     public KwAnchorPose Pose => pose;
 
-    /// <summary>That a cable could be led in through the middle door (LED-09): the board the mesh built, where
+    /// <summary>That a cable could be led in through the middle door: the board the mesh built, where
     /// the centreline door stands.</summary>
     public bool Holds { get; set; }
 
-    /// <summary>That the roof is deck the way a deck cabin's is (LED-12): built of planks with its own edge,
+    /// <summary>That the roof is deck the way a deck cabin's is: built of planks with its own edge,
     /// leaned on, swung and fallen from like any deck station's, where a conn or navigator cabin's is not.</summary>
     public bool Carries { get; set; }
 
-    /// <summary>Whether a point is on this roof, shod and above its camber, for a boarding to stand a bow on
-    /// (ALL-02).</summary>
+    /// <summary>Whether a point is on this roof, shod and above its camber, for a boarding to stand a bow on.</summary>
     public bool OnRoof(Vector3 p)
     {
         Vector3 k = pose.Local(p);
@@ -46,7 +45,7 @@ public sealed class KwAnchorCabin : KwAnchorSolid
         return reach.HasValue && k.y < reach.Value.top + 0.05f && k.y > -reach.Value.sheer - 0.05f;
     }
 
-    /// <summary>The ship-space height of this cabin's roof above a point (SNW-02, CSC-02): null off the ends of
+    /// <summary>The ship-space height of this cabin's roof above a point: null off the ends of
     /// the crown and anywhere outside the roof's reach.</summary>
     public float? RoofTop(float x, float y)
     {
@@ -58,8 +57,8 @@ public sealed class KwAnchorCabin : KwAnchorSolid
         return pose.Out(new Vector3(k.x, k.y, Spec.Top)).z;
     }
 
-    /// <summary>Where this cabin's roof reaches at a station (LED-12), interpolated between the outline's
-    /// defining points (LED-05); null off its ends.</summary>
+    /// <summary>Where this cabin's roof reaches at a station, interpolated between the outline's
+    /// defining points; null off its ends.</summary>
     public (float top, float sheer)? RoofReach(float x)
     {
         // The outline is built once, on first use, and kept for this cabin's life.
@@ -84,7 +83,7 @@ public sealed class KwAnchorCabin : KwAnchorSolid
         this.pose = pose;
         Spec = spec;
         // The block spans the walls' overhang past the widest station and the roof's thickness above, so a
-        // glance down at a guard rail or a spar is stopped by the house's edge (LED-06).
+        // glance down at a guard rail or a spar is stopped by the house's edge.
         float bulk = KwAnchorHull.Widest(spec.Stations) + Wall;
         Round(pose, new Vector3(spec.X0 - Wall, -bulk, spec.Floor - Floor),
             new Vector3(spec.X1 + Wall, bulk, spec.Top + Roof));
@@ -96,8 +95,7 @@ public sealed class KwAnchorCabin : KwAnchorSolid
         // The room is shrunk by the wall and r at both ends and below the roof, but lets a point
         // sit 0.05 under the floor.
         if (k.x < Spec.X0 + Wall + r || k.x > Spec.X1 - Wall - r || k.z < Spec.Floor - 0.05f || k.z > Spec.Top - Wall - r) return false;
-        // The standing width of this side, kept a little back inside the room where the side is not at the hull
-        // (LED-03, ALL-06).
+        // The standing width of this side, kept a little back inside the room where the side is not at the hull.
         KwCabinSide side = k.y >= 0f ? Spec.Left : Spec.Right;
         // A side not at the hull is held 0.06 inside its reach: a reach of 1.0 stands 0.94 wide.
         float width = KwCabinOutline.Reach(Spec, side, k.x, k.z) - (side.AtHull ? 0f : 0.06f);
@@ -106,7 +104,7 @@ public sealed class KwAnchorCabin : KwAnchorSolid
 
     /// <summary>Whether a point is within this cabin's solid, the walls' and roof's thickness out from its
     /// faces (a cable plied past its rail must not run through one, so the shared outboard test is this and not
-    /// <see cref="Inside"/> alone, LED-09). A roof that is deck adds no thickness above its top.</summary>
+    /// <see cref="Inside"/> alone). A roof that is deck adds no thickness above its top.</summary>
     public bool Within(Vector3 p, float r)
     {
         Vector3 k = pose.Local(p);
@@ -123,7 +121,7 @@ public sealed class KwAnchorCabin : KwAnchorSolid
         return Mathf.Abs(k.y) < width + r;
     }
 
-    /// <summary>Whether a cable rising past this point meets this cabin (LED-08): only on a side at the hull,
+    /// <summary>Whether a cable rising past this point meets this cabin: only on a side at the hull,
     /// within the cabin's length and below its roof.</summary>
     public bool Raises(Vector3 sheer)
     {
@@ -136,11 +134,11 @@ public sealed class KwAnchorCabin : KwAnchorSolid
 
     public float Top => Spec.Top;
 
-    /// <summary>The local height of a point within that over the hull (ALL-06, LED-12).</summary>
+    /// <summary>The local height of a point within that over the hull.</summary>
     public float Height(Vector3 p) => pose.Local(p).z;
 
     /// <summary>The inside and outside of this side's house wall at its station: the two faces a tether tucks
-    /// between when it shakes free of the wall on this side (ALL-06): only at a side wall, within the
+    /// between when it shakes free of the wall on this side: only at a side wall, within the
     /// cabin's depth and between its floor and roof.</summary>
     public (Vector3 inner, Vector3 outer)? Faces(Vector3 near)
     {

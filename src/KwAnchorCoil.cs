@@ -29,7 +29,7 @@ public static class KwAnchorCoil
     const int Sides = 6;                  // the cable's cross-section points
     const int PerTurn = 12;               // the centreline's points to a turn
     const int CoreSides = 16;             // the core band's points around
-    public const float RidersFrom = 0.1082f; // where along the drum the ride begins (LED-15)
+    public const float RidersFrom = 0.1082f; // where along the drum the ride begins
 
     // The centreline's knots: (turn, along the drum, radius).
     static readonly (float y, float x, float z)[] Knots =

@@ -28,12 +28,12 @@ public sealed class KwAnchorDeck : KwAnchorSolid
         foreach (Vector2 p in edge) bulk = Mathf.Max(bulk, p.y);
         // The block's floor is a slab below the lower end; its top is at the higher end.
         float fastener = Mathf.Min(z(x0), z(x1)) - Slab, top = Mathf.Max(z(x0), z(x1));
-        // The block spans the deck's edge and a slab below its lower end (LED-06).
+        // The block spans the deck's edge and a slab below its lower end.
         Round(pose, new Vector3(Mathf.Min(x0, x1), -bulk, fastener), new Vector3(Mathf.Max(x0, x1), bulk, top));
     }
 
     /// <summary>The deck's top at a point, ship space: null over a hatch or off the planking (past either end,
-    /// outside the edge), so that nothing stops a cable aimed at the hatch (LED-17).</summary>
+    /// outside the edge), so that nothing stops a cable aimed at the hatch.</summary>
     public float? Top(float x, float y)
     {
         Vector3 k = pose.Local(new Vector3(x, y, 0f));
@@ -48,7 +48,7 @@ public sealed class KwAnchorDeck : KwAnchorSolid
     }
 
     /// <summary>A block over the planking: within a slab of the deck's top at that spot, and not over a hatch,
-    /// which `Top` leaves clear (LED-13).</summary>
+    /// which `Top` leaves clear.</summary>
     public override bool Blocks(Vector3 p, float r, bool outboard)
     {
         float? top = Top(p.x, p.y);

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Broadside;
 
-/// <summary>The anchor a windlass hangs from and drops (LED-13) and the cable that joins them (LED-14): built and
+/// <summary>The anchor a windlass hangs from and drops and the cable that joins them: built and
 /// taken down with the piece and the ship, and told nothing about rope (the same seam KwBpDock keeps from
 /// KwBpShip): it reports the blueprint's pieces and how the rope lies, and this draws it. A look on a cheap
 /// cadence, only when a player is near and while the mod draws at all; with the mod's drawing off it draws
@@ -80,7 +80,7 @@ public sealed class KwAnchorDock : MonoBehaviour, Hoverable
         return sign;
     }
 
-    // The ship's pieces as blueprint pieces, this windlass among them, handed to the planner (CER-07).
+    // The ship's pieces as blueprint pieces, this windlass among them, handed to the planner.
     KwAnchorLead Plan()
     {
         KwBpDockInfo base_ = KwBpDock.Find(transform.position);
