@@ -91,7 +91,7 @@ public static class KwCannonWork
     {
         var from = breech.BagFrom;
         // Out past the rear by the charge length plus a margin, e.g. Charge 0.1 gives X -0.142.
-        var purpose = new Vector3(-(0.042f + breech.Charge), -0.03f, 0.02f);
+        var shelf = new Vector3(-(0.042f + breech.Charge), -0.03f, 0.02f);
         // A little narrower than the bore so the bag fits inside it.
         var radius = breech.Bore - 0.012f;
         var length = breech.Charge;
@@ -105,8 +105,8 @@ public static class KwCannonWork
         // reload track.
         powder.Fire.Key(0, Vector3.zero, Vector3.zero, null, false);     // in the bore
         powder.Reload
-            .Key(0, purpose, Vector3.zero, null, false)                  // set aside
-            .Key(BagShown, purpose)
+            .Key(0, shelf, Vector3.zero, null, false)                    // set aside
+            .Key(BagShown, shelf)
             .Key(BagIn, Vector3.zero);                                   // rammed home
     }
 
