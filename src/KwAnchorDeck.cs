@@ -27,9 +27,9 @@ public sealed class KwAnchorDeck : KwAnchorSolid
         float x0 = def.Stations[0].X, x1 = def.Stations[def.Stations.Count - 1].X, bulk = 0.1f;
         foreach (Vector2 p in edge) bulk = Mathf.Max(bulk, p.y);
         // The block's floor is a slab below the lower end; its top is at the higher end.
-        float fastener = Mathf.Min(z(x0), z(x1)) - Slab, top = Mathf.Max(z(x0), z(x1));
+        float floor = Mathf.Min(z(x0), z(x1)) - Slab, top = Mathf.Max(z(x0), z(x1));
         // The block spans the deck's edge and a slab below its lower end.
-        Round(pose, new Vector3(Mathf.Min(x0, x1), -bulk, fastener), new Vector3(Mathf.Max(x0, x1), bulk, top));
+        Round(pose, new Vector3(Mathf.Min(x0, x1), -bulk, floor), new Vector3(Mathf.Max(x0, x1), bulk, top));
     }
 
     /// <summary>The deck's top at a point, ship space: null over a hatch or off the planking (past either end,
