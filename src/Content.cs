@@ -118,8 +118,8 @@ namespace Broadside
             for (int i = piece.transform.childCount - 1; i >= 0; i--)
                 UnityEngine.Object.DestroyImmediate(piece.transform.GetChild(i).gameObject);
 
-            Type[] shifty = { typeof(LODGroup), typeof(Renderer), typeof(MeshFilter), typeof(Collider) };
-            foreach (Type type in shifty)
+            Type[] drawnOrSolid = { typeof(LODGroup), typeof(Renderer), typeof(MeshFilter), typeof(Collider) };
+            foreach (Type type in drawnOrSolid)
                 foreach (Component part in piece.GetComponents(type)) UnityEngine.Object.DestroyImmediate(part);
         }
 
