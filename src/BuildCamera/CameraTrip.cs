@@ -148,8 +148,8 @@ internal static class CameraTrip
     private static CameraEnd? ViewTaken(Player player, GameCamera game)
     {
         // If GameCamera.instance is no longer the camera taken at Begin, the trip ends.
-        bool stolen = camera == null || game == camera;
-        if (game == null || !stolen || player.IsDead() || player.IsTeleporting() || player.InCutscene())
+        bool kept = camera == null || game == camera;
+        if (game == null || !kept || player.IsDead() || player.IsTeleporting() || player.InCutscene())
         {
             return CameraEnd.ViewTaken;
         }
