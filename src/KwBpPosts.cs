@@ -21,15 +21,15 @@ internal sealed class KwBpPosts
         Vector3? moved = null;
         foreach ((Vector3 postTop, Vector3 lower, Vector3 rudderTop, Vector3 under) in posts)
         {
-            Vector3 keigh = rudder ? lower : postTop;
-            float gap = Vector3.Distance(keigh, fitting.Position);
+            Vector3 mount = rudder ? lower : postTop;
+            float gap = Vector3.Distance(mount, fitting.Position);
             // The reach shrinks to each accepted gap, so the nearest mate wins; a tie keeps the
             // earlier one.
             if (gap >= reach) { continue; }
             reach = gap;
             // The fitting moves by the offset from the old mount to the new one, so it keeps its
             // own offset from the mount.
-            moved = fitting.Position + (rudder ? under : rudderTop) - keigh;
+            moved = fitting.Position + (rudder ? under : rudderTop) - mount;
         }
         return moved;
     }
@@ -40,12 +40,12 @@ internal sealed class KwBpPosts
     public void Add(KwBpPiece keel, Vector3 at, string text)
     {
         // Both the keel's current text and its new text must parse; otherwise no post is recorded.
-        if (!KwKeelSpec.TryParse(KwShipParts.Saved(keel), out KwKeelSpec keigh)
+        if (!KwKeelSpec.TryParse(KwShipParts.Saved(keel), out KwKeelSpec current)
             || !KwKeelSpec.TryParse(text, out KwKeelSpec one))
         {
             return;
         }
-        if (Points(keel.Position, keel.Rotation, keigh, out Vector3 top, out Vector3 rudder)
+        if (Points(keel.Position, keel.Rotation, current, out Vector3 top, out Vector3 rudder)
             && Points(at, keel.Rotation, one, out Vector3 rod, out Vector3 rest))
         {
             posts.Add((top, rudder, rod, rest));
