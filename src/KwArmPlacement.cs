@@ -90,21 +90,21 @@ public static class KwArmPortSnap
         if (deck == null || deck.Plan == null || body == null || body.Blueprint == null)
             return null;
 
-        Transform psp = head.transform;
+        Transform shipFrame = head.transform;
         Transform ghost = player.m_placementGhost != null ? player.m_placementGhost.transform : null;
 
         (KwGunport Port, float Sink)? to = KwGunports.Nearest(
             KwGunports.Of(deck.Plan, body.Blueprint),
-            psp.InverseTransformPoint(point),
+            shipFrame.InverseTransformPoint(point),
             head, cannon, ghost);
         if (to is null) return null;
 
         Vector3 stand = KwGunports.Stand(to.Value.Port, cannon, to.Value.Sink);
         // The port's facing is local to the ship, so the ship's rotation turns it into a world
         // rotation.
-        Quaternion way = psp.rotation * Quaternion.LookRotation(to.Value.Port.Way, Vector3.up);
+        Quaternion way = shipFrame.rotation * Quaternion.LookRotation(to.Value.Port.Way, Vector3.up);
 
-        return (psp.TransformPoint(stand), way);
+        return (shipFrame.TransformPoint(stand), way);
     }
 }
 
