@@ -159,12 +159,12 @@ public static class KwArmReload
     /// </summary>
     static string Uncharged(KwAmmoStore store, KwShot shot)
     {
-        foreach ((string jar, int each) in shot.Charge)
+        foreach ((string prefab, int each) in shot.Charge)
         {
-            string chunk = KwArmWords.SharedName(jar);
+            string name = KwArmWords.SharedName(prefab);
             // A charge prefab with no item behind it counts as missing.
-            if (chunk == null || store.Count(chunk) < each)
-                return jar;
+            if (name == null || store.Count(name) < each)
+                return prefab;
         }
         return null;
     }
@@ -181,8 +181,8 @@ public static class KwArmReload
     static void Take(KwAmmoStore store, KwShot shot, string prefab)
     {
         // The charge is drawn with the load, by its shared item name.
-        foreach ((string jar, int each) in shot.Charge)
-            store.Remove(KwArmWords.SharedName(jar) ?? jar, each);
+        foreach ((string charge, int each) in shot.Charge)
+            store.Remove(KwArmWords.SharedName(charge) ?? charge, each);
 
         if (KwArmWords.SharedName(prefab) is { } ball)
             store.Remove(ball, shot.AmmoPerShot);
