@@ -400,7 +400,7 @@ namespace Broadside {
         if (part == null) continue;
         // A part on the root loses only the component; elsewhere its whole object goes, so the
         // root survives.
-        UnityEngine.Object gone = part.gameObject == root ? (UnityEngine.Object)part : part.gameObject;
+        UnityEngine.Object gone = part.gameObject == root ? part : part.gameObject;
         UnityEngine.Object.DestroyImmediate(gone);
       }
     }
