@@ -39,12 +39,12 @@ namespace Broadside
             // ends.
             KwCaps.Foot(b, Profile[0].y, 0.14f, BoardX);
             List<Vector3> axis = new List<Vector3>();
-            List<Vector2> diameters = new List<Vector2>();
+            List<Vector2> radii = new List<Vector2>();
             // A straight vertical axis; each ring is round, with the profile radius used both
             // ways.
-            foreach (Vector2 p in Profile) { axis.Add(new Vector3(0f, 0f, p.y)); diameters.Add(new Vector2(p.x, p.x)); }
+            foreach (Vector2 p in Profile) { axis.Add(new Vector3(0f, 0f, p.y)); radii.Add(new Vector2(p.x, p.x)); }
             // Ten sides is enough for the turned look; more sides add faces on every ring.
-            KwCapSweep.Tube(b, axis, diameters, KwCapSweep.Round(TurnedSides));
+            KwCapSweep.Tube(b, axis, radii, KwCapSweep.Round(TurnedSides));
         }
 
         // A flat board, a bevelled block on it, and a ridge board along its top.
