@@ -87,12 +87,12 @@ public static class KwCannonParts
         };
 
         // U coordinate along the profile, from the mean of each point's x and radius.
-        var lengths = (p.x + p.y) * 0.5f;
-        var deeper = (q.x + q.y) * 0.5f;
+        var u0 = (p.x + p.y) * 0.5f;
+        var u1 = (q.x + q.y) * 0.5f;
 
         b.Polygon(ring, new List<Vector2>
         {
-            new(lengths, s0), new(deeper, s0), new(deeper, s1), new(lengths, s1)
+            new(u0, s0), new(u1, s0), new(u1, s1), new(u0, s1)
         });
     }
 
