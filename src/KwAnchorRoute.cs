@@ -143,13 +143,13 @@ namespace Broadside
         /// two heights, plus a margin that narrows as the line levels out.</summary>
         static float Off(Vector3 toward, float y)
         {
-            float ashore = Mathf.Max(KwAnchorCoil.Surface(y),
+            float surface = Mathf.Max(KwAnchorCoil.Surface(y),
                 KwAnchorCoil.Surface(Mathf.Clamp(toward.y, -CoilEnd, CoilEnd)));
-            // map is 1 for a level line and falls to 0 at Angle 0.05. That gives a margin of
+            // level is 1 for a level line and falls to 0 at Angle 0.05. That gives a margin of
             // 0.0085 when level and 0.0225 when steep.
-            float map = Mathf.Clamp01(1f - 20f * Angle(toward));
+            float level = Mathf.Clamp01(1f - 20f * Angle(toward));
 
-            return ashore + 0.0225f - 0.014f * map;
+            return surface + 0.0225f - 0.014f * level;
         }
 
         public static Vector3 Sagged(Vector3 a, Vector3 b, float t)
