@@ -25,14 +25,10 @@ public sealed class KwArmLaunch
 
     public void Hold(KwShot shot, Player by, ItemDrop.ItemData item)
     {
-        var fly = shot;
-        var pilot = by;
-        var cartridge = item;
-        var now = Time.time;
-        flying = fly;
-        gunner = pilot;
-        ammo = cartridge;
-        heldAt = now;
+        flying = shot;
+        gunner = by;
+        ammo = item;
+        heldAt = Time.time;
     }
 
     public void Tick(KwArm arm, in WeaponState s)
