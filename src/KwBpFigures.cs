@@ -80,17 +80,17 @@ public sealed class KwBpFigures
         // The band is a quarter length on each side of the origin, so it covers half the hull.
         var band = hull.Length / 4f;
         var hullTop = float.MaxValue;
-        var ever = float.MaxValue;
+        var lowest = float.MaxValue;
         foreach (var section in slices)
         {
             var top = float.MinValue;
             foreach (var point in section.Shape) top = Mathf.Max(top, point.y);
-            ever = Mathf.Min(ever, top);
+            lowest = Mathf.Min(lowest, top);
             if (Mathf.Abs(section.Z - midship) <= band) hullTop = Mathf.Min(hullTop, top);
         }
         // No section in the midship band: the lowest top of any section, else
         // the hull's depth.
-        return (hullTop < float.MaxValue ? hullTop : ever < float.MaxValue ? ever : hull.Depth) - waterline;
+        return (hullTop < float.MaxValue ? hullTop : lowest < float.MaxValue ? lowest : hull.Depth) - waterline;
     }
 }
 
@@ -317,13 +317,13 @@ internal static class KwBpFiguresBuild
     private static void Centre(RectTransform window)
     {
         var parentWidth = window.transform.parent is RectTransform host ? host.rect.width : 0f;
-        var canvas = window.sizeDelta.x + Gap + Width;
+        var needed = window.sizeDelta.x + Gap + Width;
         // 236 is the leftward shift used when the screen is wide enough. A narrow screen lowers
         // it, and never below zero.
         var left = 236f;
         // The extra 40 allows a margin. When a narrow screen applies, the window is centred and
         // then shifted left by the margin.
-        if (parentWidth > 0f && canvas + 40f > parentWidth)
+        if (parentWidth > 0f && needed + 40f > parentWidth)
             left = Mathf.Max(0f, (parentWidth - window.sizeDelta.x) / 2f - Margin);
         window.anchoredPosition = new Vector2(-left, window.anchoredPosition.y);
     }
