@@ -153,21 +153,14 @@ internal sealed class KwBpFiguresParts
         RectTransform root, TMP_Text[] texts, TMP_InputField[] boxes)
     {
         Root = root;
-        var words = texts;
-        var fields = boxes;
         // The texts must come in the order Texts returns them: dock head, dock body, pick head,
         // pick body, note.
-        var head = words[0];
-        var body = words[1];
-        var pick = words[2];
-        var pickBody = words[3];
-        var why = words[4];
-        DockHead = head;
-        DockBody = body;
-        PickHead = pick;
-        PickBody = pickBody;
-        Note = why;
-        Boxes = fields;
+        DockHead = texts[0];
+        DockBody = texts[1];
+        PickHead = texts[2];
+        PickBody = texts[3];
+        Note = texts[4];
+        Boxes = boxes;
     }
 
     public RectTransform Root { get; }
