@@ -124,11 +124,10 @@ public sealed class KwBall
         // Last.y 2, At.y -1 and sea 0 give 2/3 along the step; with no fall, entry is at Last.
         Entered = Vector3.Lerp(Last, At, Mathf.Clamp01(fall));
 
-        float level = sea;
         Under = true;
         // Depth is measured from the surface where it entered, and path and drag start again from
         // zero.
-        top = level;
+        top = sea;
         path = 0f;
         dragged = 0f;
         // The first swim covers only the part of the step below the surface.
