@@ -86,7 +86,7 @@ namespace Broadside
                 solids.Add(Box(pose, -0.17f, 0.17f, side * 0.40f, side * 0.52f, 0.08f, CapLong));            // standards
                 solids.Add(Box(pose, -0.03f, 0.03f, side * 0.60f, side * 0.64f, 0.475f, 0.82f));
                 solids.Add(Box(pose, -0.03f, 0.03f, side * 0.62f, side * 0.82f, 0.765f, 0.815f));
-                solids.Add(new KwAnchorDisc("the windlass's drum", side * 0.335f, side * 0.37f, 0.245f));    // barrel heads
+                solids.Add(new KwAnchorDisc("the windlass's drum", side * KwAnchorShapes.FlangeIn, side * KwAnchorShapes.FlangeOut, KwAnchorShapes.Flange));    // barrel heads
             }
             solids.Add(Box(pose, -0.06f, 0.06f, -0.52f, 0.52f, CapLong, 0.88f));                             // the bitt bar
             return solids;

@@ -63,9 +63,8 @@ namespace Broadside
 
             foreach (float s in new[] { -1f, 1f })
             {
-                // These are the same values as FlangeIn and FlangeOut. Change them together.
-                Solid.Log(b, new Vector3(0f, s * 0.335f, Axle),
-                    new Vector3(0f, s * 0.37f, Axle), Flange, 14);
+                Solid.Log(b, new Vector3(0f, s * FlangeIn, Axle),
+                    new Vector3(0f, s * FlangeOut, Axle), Flange, 14);
             }
 
             // The bar across the top.
