@@ -34,13 +34,13 @@ public static class KwAnchorCoil
     // The centreline's knots: (turn, along the drum, radius).
     static readonly (float y, float x, float z)[] Knots =
     {
-        (0f, -0.305f, 0.107f),
-        (0.3f, -0.305f, 0.161f),
-        (13.008334f, 0.305f, 0.161f),
-        (13.308334f, 0.305f, 0.203f),
-        (16.908335f, 0.1322f, 0.203f),
-        (17.408335f, -0.0378f, 0.203f),
-        (17.758333f, -0.0578f, 0.107f),
+        (0f, -Reach, Tucked),
+        (0.3f, -Reach, Full),
+        (13.008334f, Reach, Full),
+        (13.308334f, Reach, Riding),
+        (16.908335f, 0.1322f, Riding),
+        (17.408335f, -0.0378f, Riding),
+        (17.758333f, -0.0578f, Tucked),
     };
 
     /// <summary>The height of the coil's upper surface at a point along the drum: the riding turns from
