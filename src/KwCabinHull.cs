@@ -202,8 +202,8 @@ namespace Broadside {
                              float along) {
       var first = sections[0];
       var last = sections[sections.Count - 1];
-      if (Mathf.Abs(along - first.At) < 0.3f) return first.Flat ? 2 : 1;
-      if (Mathf.Abs(along - last.At) < 0.3f) return last.Flat ? 2 : 1;
+      if (Mathf.Abs(along - first.At) < AtEnd) return first.Flat ? 2 : 1;
+      if (Mathf.Abs(along - last.At) < AtEnd) return last.Flat ? 2 : 1;
       return 0;
     }
 
