@@ -131,7 +131,7 @@ namespace Broadside
         public static void Move(PlayerProfile profile, KwBedRecord bed, Vector3 at)
         {
             // Moves under 5 cm are ignored, so the profile is written rarely.
-            if ((at - bed.At).sqrMagnitude < 0.05f * 0.05f)
+            if ((at - bed.At).sqrMagnitude < Moved * Moved)
             {
                 return;
             }
