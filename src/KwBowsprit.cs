@@ -120,8 +120,8 @@ namespace Broadside
         private static void Shape(MeshBuilder b, KwBowsprit s)
         {
             Vector3 t = s.Direction;
-            // Starts 0.35 behind the stem, the same as Heel, so the heel runs inboard.
-            KwRound.Taper(b, s.Along(-0.35f), s.Tip, s.Radius, s.Radius * 0.7f, 10);
+            // Starts Heel behind the stem, so the heel runs inboard.
+            KwRound.Taper(b, s.Along(-Heel), s.Tip, s.Radius, s.Radius * 0.7f, 10);
             foreach (float at in new[] { -0.12f, 0.12f })
                 KwRound.Ring(b, s.Along(at), t, s.Radius + 0.02f, 0.022f, 10, 4);
             KwRound.Ring(b, s.Along(s.Length - 0.25f), t, s.Radius * 0.72f + 0.012f, 0.02f, 10, 4);
