@@ -108,7 +108,7 @@ public sealed class KwBall
         }
 
         // The liquid level is sampled only within 5 units above sea level.
-        if (At.y > Sea + 5f)
+        if (At.y > Sea + Waves)
             return false; // Still well above the sea.
 
         // The local surface can stand above or below Sea, so it is sampled at the ball.
