@@ -22,12 +22,9 @@ namespace Broadside
 
         private void Awake()
         {
-            ZNetView net = GetComponent<ZNetView>();
-            ZSyncTransform tran = GetComponent<ZSyncTransform>();
-            Rigidbody rig = GetComponent<Rigidbody>();
-            view = net;
-            sync = tran;
-            body = rig;
+            view = GetComponent<ZNetView>();
+            sync = GetComponent<ZSyncTransform>();
+            body = GetComponent<Rigidbody>();
         }
 
         private void OnEnable()
