@@ -34,17 +34,17 @@ internal sealed class SegmentBounds : ICameraBounds
     public Vector3 Nearest(Vector3 point)
     {
         Vector3 along = To - From;
-        float length = along.sqrMagnitude;
+        float squaredLength = along.sqrMagnitude;
         // Ends closer than 1 mm apart (squared length under 1e-6) are taken as a single point,
         // which also avoids dividing by zero.
-        if (length < 1e-6f)
+        if (squaredLength < 1e-6f)
         {
             return From;
         }
 
         // The fraction is clamped to 0..1 so the nearest point never passes an end. From (0,0,0)
         // to (10,0,0), the point (15,3,0) gives 1.5, clamped to 1, so the result is (10,0,0).
-        float fraction = Mathf.Clamp01(Vector3.Dot(point - From, along) / length);
+        float fraction = Mathf.Clamp01(Vector3.Dot(point - From, along) / squaredLength);
         return From + (along * fraction);
     }
 }
