@@ -152,11 +152,11 @@ public static class KwCannonFiring
             - (breech.Tee + drawn);
 
         // Length in the XY plane, so the pitch angle is taken against it.
-        var up = new Vector2(veer.x, veer.y).magnitude;
+        var flat = new Vector2(veer.x, veer.y).magnitude;
 
         return new Vector3(
             0,
-            Mathf.Atan2(-veer.z, up) * Mathf.Rad2Deg,
+            Mathf.Atan2(-veer.z, flat) * Mathf.Rad2Deg,
             Mathf.Atan2(veer.y, veer.x) * Mathf.Rad2Deg);
     }
 
