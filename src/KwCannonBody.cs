@@ -47,9 +47,9 @@ namespace Broadside
         {
             BoxCollider box = root.gameObject.AddComponent<BoxCollider>();
             box.center = KwMesh.ToUnity(centre);
-            Vector3 kept = KwMesh.ToUnity(size);
+            Vector3 unitySize = KwMesh.ToUnity(size);
             // The axis swap in ToUnity can flip signs, and a box collider needs a positive size.
-            box.size = new Vector3(Mathf.Abs(kept.x), Mathf.Abs(kept.y), Mathf.Abs(kept.z));
+            box.size = new Vector3(Mathf.Abs(unitySize.x), Mathf.Abs(unitySize.y), Mathf.Abs(unitySize.z));
             return box;
         }
 
