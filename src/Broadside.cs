@@ -46,7 +46,7 @@ public class Broadside : BaseUnityPlugin
     /// </summary>
     private static int PatchEverything(Harmony harmony)
     {
-        var skip = 0;
+        var failed = 0;
         foreach (var type in AccessTools.GetTypesFromAssembly(Assembly.GetExecutingAssembly()))
         {
             if (type.GetCustomAttributes(typeof(HarmonyPatch), true).Length == 0) continue;
@@ -56,10 +56,10 @@ public class Broadside : BaseUnityPlugin
             }
             catch (System.Exception e)
             {
-                skip++;
+                failed++;
                 Log.Error("Patch " + type.FullName + " failed to apply: " + e.Message);
             }
         }
-        return skip;
+        return failed;
     }
 }
