@@ -140,14 +140,14 @@ namespace Broadside
             Quaternion turn = t.rotation;
             ZDO zdo = rail.m_nview.GetZDO();
             KwBiomeTier tier = KwRailLooks.Tiered(zdo) ? KwBiomeTiers.Of(zdo) : null;
-            string materialsShip = zdo.GetString(KwBlueprintStation.ShipHash, "");
+            string ship = zdo.GetString(KwBlueprintStation.ShipHash, "");
             // Undo record taken before removal so the rail can be restored with its data.
             KwUndoPiece made = KwUndoWork.Kept(rail);
             if (!KwUndoWork.RemoveOne(rail))
                 return false;
             List<KwBpValue> keep = new List<KwBpValue>(made.Data);
-            if (materialsShip.Length > 0)
-                keep.Add(new KwBpValue(KwBlueprintStation.ShipHash, materialsShip));
+            if (ship.Length > 0)
+                keep.Add(new KwBpValue(KwBlueprintStation.ShipHash, ship));
             foreach (KwRailPiece piece in plan.Pieces)
                 KwTools.Spawn(player, "rail", before + way * piece.From, turn, KwRailCut.Text(plan.Saved, plan.Span, piece), tier, keep);
             KwUndo.Taken(player, made);
