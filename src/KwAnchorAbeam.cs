@@ -28,12 +28,12 @@ public static class KwAnchorAbeam
         KwAnchorSpot spot = over ?? Spot(ship, hull, side, Mathf.Clamp(local.x, hull.From + EndRoom, hull.To - EndRoom));
 
         // The route starts at the drum end on the same side of x as the spot's inner point. Where
-        // no hang is found, the anchor falls 0.32 straight below the outer point, with no slack
-        // and lift straight up.
+        // no hang is found, the anchor falls 0.32 straight below the outer point, with no reach
+        // and its up straight up.
         var route = new System.Collections.Generic.List<Vector3> { KwAnchorRoute.Drum(spot.Inner.x >= 0f ? 1f : -1f, spot.Inner), spot.Inner };
-        (float slack, Vector3 nock, Vector3 along, Vector3 lift) = KwAnchorHang.Find(ship, spot, out _)
+        (float reach, Vector3 ring, Vector3 stock, Vector3 up) = KwAnchorHang.Find(ship, spot, out _)
             ?? (0f, spot.Outer - new Vector3(0f, 0f, 0.32f), spot.Along, new Vector3(0f, 0f, 1f));
-        return KwAnchorPlan.Kneed(ship, new KwAnchorLead(spot, route, slack, nock, along, lift, why));
+        return KwAnchorPlan.Kneed(ship, new KwAnchorLead(spot, route, reach, ring, stock, up, why));
     }
 
     private static KwAnchorHull Nearest(System.Collections.Generic.List<KwAnchorHull> hulls)

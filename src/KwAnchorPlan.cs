@@ -71,14 +71,14 @@ namespace Broadside
                 why ??= Words(blocked, false);
                 return null;
             }
-            (float start, Vector3 ring, Vector3 hawse, Vector3 knuckle)? hang = KwAnchorHang.Find(ship, spot, out string dropped);
+            (float reach, Vector3 ring, Vector3 stock, Vector3 up)? hang = KwAnchorHang.Find(ship, spot, out string dropped);
             if (hang == null)
             {
                 why ??= Words(dropped, true);
                 return null;
             }
-            return Kneed(ship, new KwAnchorLead(spot, deck, hang.Value.start, hang.Value.ring,
-                hang.Value.hawse, hang.Value.knuckle, ""));
+            return Kneed(ship, new KwAnchorLead(spot, deck, hang.Value.reach, hang.Value.ring,
+                hang.Value.stock, hang.Value.up, ""));
         }
 
         // Where the arm reaches far enough out, a knee is sought under it.
