@@ -19,22 +19,22 @@ internal sealed class KwBpPosts
         bool rudder = KwRudder.Is(fitting.Prefab);
         float reach = Reach;
         Vector3? moved = null;
-        foreach ((Vector3 postTop, Vector3 lower, Vector3 rudderTop, Vector3 under) in posts)
+        foreach ((Vector3 top, Vector3 mount, Vector3 newTop, Vector3 newMount) in posts)
         {
-            Vector3 mount = rudder ? lower : postTop;
-            float gap = Vector3.Distance(mount, fitting.Position);
+            Vector3 mate = rudder ? mount : top;
+            float gap = Vector3.Distance(mate, fitting.Position);
             // The reach shrinks to each accepted gap, so the nearest mate wins; a tie keeps the
             // earlier one.
             if (gap >= reach) { continue; }
             reach = gap;
             // The fitting moves by the offset from the old mount to the new one, so it keeps its
             // own offset from the mount.
-            moved = fitting.Position + (rudder ? under : rudderTop) - mount;
+            moved = fitting.Position + (rudder ? newMount : newTop) - mate;
         }
         return moved;
     }
 
-    private readonly List<(Vector3 postTop, Vector3 lower, Vector3 rudderTop, Vector3 under)>
+    private readonly List<(Vector3 top, Vector3 mount, Vector3 newTop, Vector3 newMount)>
         posts = new List<(Vector3, Vector3, Vector3, Vector3)>();
 
     public void Add(KwBpPiece keel, Vector3 at, string text)
@@ -45,10 +45,10 @@ internal sealed class KwBpPosts
         {
             return;
         }
-        if (Points(keel.Position, keel.Rotation, current, out Vector3 top, out Vector3 rudder)
-            && Points(at, keel.Rotation, one, out Vector3 rod, out Vector3 rest))
+        if (Points(keel.Position, keel.Rotation, current, out Vector3 top, out Vector3 mount)
+            && Points(at, keel.Rotation, one, out Vector3 newTop, out Vector3 newMount))
         {
-            posts.Add((top, rudder, rod, rest));
+            posts.Add((top, mount, newTop, newMount));
         }
     }
 
