@@ -273,13 +273,12 @@ public static class KwUndoWork
     private static ZDO Build(Player player, KwUndoPiece piece, out Transform made)
     {
         made = null;
-        ZNetScene scene = ZNetScene.instance;
         // Only ship pieces are built again, whatever the stored prefab name says.
-        GameObject prefab = scene != null && KwBlueprintStation.IsShipPiece(piece.Prefab) ? scene.GetPrefab(piece.Prefab) : null;
-        if (prefab == null || !PrivateArea.CheckAccess(piece.Position))
+        if (!Buildable(piece))
         {
             return null;
         }
+        GameObject prefab = ZNetScene.instance.GetPrefab(piece.Prefab);
         GameObject instance = Object.Instantiate(prefab, piece.Position, piece.Rotation);
         made = instance.transform;
         ZNetView view = instance.GetComponent<ZNetView>();
