@@ -56,13 +56,13 @@ namespace Broadside
             at = Vector3.zero;
             foreach (KwHatchCover hatch in KwHatchCover.All)
             {
-                Transform between = hatch.transform;
-                // A destroyed hatch compares equal to null in Unity; the transform read above it
-                // is not used for it.
+                // A destroyed hatch compares equal to null in Unity, so it is skipped before its
+                // transform is read.
                 if (hatch == null)
                 {
                     continue;
                 }
+                Transform between = hatch.transform;
                 Plane sheet = new Plane(between.up, between.position);
                 if (!sheet.Raycast(ray, out float distance) || distance > before)
                 {
